@@ -10,7 +10,9 @@ namespace NPapgen.Evmetix
         /// <summary>JIS (no longer supported).</summary>
         JIS,
         /// <summary>Shift-JIS font.</summary>
-        SJIS
+        SJIS,
+        /// <summary>Mac OS (Roman) font.</summary>
+        MacOS
     }
 
     /// <summary>
@@ -22,5 +24,7 @@ namespace NPapgen.Evmetix
         ORIGO_BOTTOM_LEFT = 1,
         /// <summary> Origo as top left. </summary>
         ORIGO_TOP_LEFT = 2,
+        /// <summary> Origo at the centre. </summary>
+        CENTRED = 3,
     };
 }

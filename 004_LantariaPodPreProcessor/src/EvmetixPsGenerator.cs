@@ -10,9 +10,9 @@ namespace Lantaria.Pod.PreProcessor {
   using NPapgen.Evmetix;
   using NPapgen.Evmetix.Common;
   using NPapgen.Evmetix.ComponentModel;
-  using Lantaria.Printing.PatternManagement.PatternManager;
   using System.Drawing;
   using License = NPapgen.Evmetix.ComponentModel.License;
+  using Pidget = NPapgen.Evmetix.ComponentModel.Pidget;
 
   class EvmetixPsGenerator
   {

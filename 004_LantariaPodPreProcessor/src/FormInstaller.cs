@@ -148,7 +148,7 @@ namespace Lantaria.Pod.PreProcessor
 
 			XmlElement patternTypeEntry = doc.CreateElement("entry", ns);
 			patternTypeEntry.SetAttribute("key", "PatternType");
-			patternTypeEntry.SetAttribute("value", (formConfig.PatternType == PatternType.Copied) ? "copied" : "unique");
+			patternTypeEntry.SetAttribute("value", (formConfig.PatternType == ProcessingConfig.PatternType.Copied) ? "copied" : "unique");
 			localConfigProperties.AppendChild(patternTypeEntry);
 
 			XmlElement formWidthEntry = doc.CreateElement("entry", ns);

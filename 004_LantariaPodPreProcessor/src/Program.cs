@@ -1,6 +1,5 @@
 using System;
 using System.Diagnostics;
-using Spring.Threading;
 
 using System.ServiceProcess;
 

@@ -94,8 +94,8 @@ namespace Lantaria.Pod.PreProcessor
                     if ((copies > 1) && (jobMaps.Length > 1))
                         throw new Exception("Cannot have multiple copies of multiple prepopulated forms");
                     copies = Math.Max(jobMaps.Length, copies);
-                    // don't allocate more than one copy of map-less pdf's or odds
-                    if (fc.PatternType == FormConfig.PatternTypes.pdf)
+                    // a copied pattern is allocated once and printed as many times as asked
+                    if (fc.PatternType == ProcessingConfig.PatternType.Copied)
                     {
                         copies = 1;
                     }

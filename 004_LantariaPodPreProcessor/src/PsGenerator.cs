@@ -181,7 +181,7 @@ namespace Lantaria.Pod.PreProcessor
 		{
 			// Add diagonal lines
 			pdfCb.SetLineWidth(3);
-			pdfCb.SetColorFill(Color.GREEN);
+			pdfCb.SetColorFill(BaseColor.Green);
 			pdfCb.MoveTo(0, 0);
 			pdfCb.LineTo(pageWidth, pageHeight);
 			pdfCb.LineTo(0, pageHeight);
@@ -219,7 +219,7 @@ namespace Lantaria.Pod.PreProcessor
 		{
 			// Draw small white lines in each corner of the page.
 			pdfCb.SetLineWidth(1.0f);
-			pdfCb.SetColorStroke(Color.WHITE);
+			pdfCb.SetColorStroke(BaseColor.White);
 			// Point 0,0
 			pdfCb.MoveTo(0, 0);
 			pdfCb.LineTo(1, 0);
@@ -250,7 +250,7 @@ namespace Lantaria.Pod.PreProcessor
 			float ury)
 		{
 			pdfCb.SetLineWidth(1);
-			pdfCb.SetColorStroke(Color.GREEN);
+			pdfCb.SetColorStroke(BaseColor.Green);
 			pdfCb.MoveTo(llx, lly);
 			pdfCb.LineTo(llx, ury);
 			pdfCb.LineTo(urx, ury);
@@ -359,7 +359,7 @@ namespace Lantaria.Pod.PreProcessor
 
 			if (debugMode)
 			{
-				pdfCb.SetColorFill(Color.RED);
+				pdfCb.SetColorFill(BaseColor.Red);
 			}
 
 			switch (widget.Type)
@@ -405,7 +405,7 @@ namespace Lantaria.Pod.PreProcessor
 							if (debugMode)
 							{
 								pdfCb.SetLineWidth(1);
-								pdfCb.SetColorStroke(Color.CYAN);
+								pdfCb.SetColorStroke(BaseColor.Cyan);
 								pdfCb.MoveTo(llx + characterIndex * boxWidth, ury);
 								pdfCb.LineTo(llx + characterIndex * boxWidth, lly);
 								pdfCb.Stroke();

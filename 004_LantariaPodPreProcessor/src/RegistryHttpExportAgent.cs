@@ -6,7 +6,6 @@ namespace Lantaria.Pod.PreProcessor {
 
   using Lantaria.Pod.PreProcessor.PapgenApi;
 
-  using Lantaria.Printing.PatternManagement.PatternManager;
   using System.Net;
 
   class RegistryHttpExportAgent : IProcessor

@@ -86,9 +86,9 @@ namespace Lantaria.Pod.PreProcessor
 
       int numCopies = 1;
 
-      // Only print multiple copies if the form is finite. Infinite forms have
-      // their underlying stream multiplicated by the pod preprocessor.
-      if(job.FormConfig.PatternType == FormConfig.FormType.FINITE)
+      // Only print multiple copies if the pattern is copied. Unique patterns have
+      // one pattern id allocated per copy by the pod preprocessor.
+      if(job.FormConfig.PatternType == ProcessingConfig.PatternType.Copied)
       {
         numCopies = job.NumCopies;
       }

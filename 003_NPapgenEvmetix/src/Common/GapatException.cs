@@ -69,7 +69,7 @@ namespace NPapgen.Evmetix.Common
     public class NoMorePatternInBookException : GapatException
     {
         public NoMorePatternInBookException()
-            : base( GAPAT_ERROR.WARN_END_OF_ITERATORE )
+            : base( GAPAT_ERROR.OUT_OF_PAGES_BOOK )
         {
             
         }

@@ -43,9 +43,9 @@ namespace NPapgen.Evmetix.ComponentModel
 
                 if (_resourceHandle == IntPtr.Zero)
                 {
-                    // A zero handle is reported as GAP_E_OUT_OF_MEMORY, and the parent is set only
+                    // A zero handle is reported as CREATION_FAILED, and the parent is set only
                     // after this check, so a failed creation leaves no link to the page.
-                    throw new GapatException(GAPAT_ERROR.GAP_E_OUT_OF_MEMORY);
+                    throw new GapatException(GAPAT_ERROR.CREATION_FAILED);
                 }
 
                 _parent = page;

@@ -81,11 +81,11 @@ namespace NPapgen.Evmetix.ComponentModel
                 // licence stored in the loaded file.
                 InitLicenseFromDoc();
 
-                // A zero handle means loading failed; it is always reported as GAP_E_OUT_OF_MEMORY
+                // A zero handle means loading failed; it is always reported as CREATION_FAILED
                 // with the message "Failed to load PAD."
                 if (_resourceHandle == IntPtr.Zero)
                 {
-                    throw new GapatException(GAPAT_ERROR.GAP_E_OUT_OF_MEMORY, "Failed to load PAD.");
+                    throw new GapatException(GAPAT_ERROR.CREATION_FAILED, "Failed to load PAD.");
                 }
             }
         }
@@ -404,11 +404,11 @@ namespace NPapgen.Evmetix.ComponentModel
             lock (Library.Lock)
             {
                 // A zero handle back means there is no page with that address, and
-                // GAP_E_PAGE_DOESNT_EXIST is thrown before any wrapper is made.
+                // PAGE_NOT_FOUND is thrown before any wrapper is made.
                 res     = PPGMInternalCAPI.EvmetixDocGetPage(_resourceHandle, address.ToString());
                 if (res == IntPtr.Zero)
                 {
-                    throw new GapatException(GAPAT_ERROR.GAP_E_PAGE_DOESNT_EXIST);
+                    throw new GapatException(GAPAT_ERROR.PAGE_NOT_FOUND);
                 }
 
                 // Each call wraps the result in a new Page, so two calls with the same address

@@ -34,10 +34,10 @@ namespace NPapgen.Evmetix.ComponentModel
 				byte[] licenseUtf8 = UtfConvert.StringToUtf8(info.FullName);
 				_resourceHandle = PPGMInternalCAPI.LicenseLoadFromFile(licenseUtf8);
 
-				// Any zero handle from the loader is reported as GAPAT_ERROR.MEMORY_ERROR, so the
+				// Any zero handle from the loader is reported as GAPAT_ERROR.CREATION_FAILED, so the
 				// exception code does not tell a failed load apart from other causes.
 				if (_resourceHandle == IntPtr.Zero)
-					throw new GapatException(GAPAT_ERROR.MEMORY_ERROR);
+					throw new GapatException(GAPAT_ERROR.CREATION_FAILED);
 			}
 		}
 
@@ -353,7 +353,7 @@ namespace NPapgen.Evmetix.ComponentModel
 				_resourceHandle = PPGMInternalCAPI.EvmetixDocCreatePage(doc.ResourceHandle, addressUtf8, nameUtf8, size.Width, size.Height);
 				if (_resourceHandle == IntPtr.Zero)
 				{
-					throw new GapatException(GAPAT_ERROR.MEMORY_ERROR);
+					throw new GapatException(GAPAT_ERROR.CREATION_FAILED);
 				}
 
 				// The parent is set only after the handle is checked, so a failed creation throws
@@ -484,7 +484,7 @@ namespace NPapgen.Evmetix.ComponentModel
 				// marshalling applies; any negative width throws, while zero is returned as is.
 				result = PPGMInternalCAPI.PageGetPidgetWidth(_resourceHandle, pidgetName);
 				if (result < 0.0f)
-					throw new GapatException(GAPAT_ERROR.PIDGET_WIDTH_ERROR, "pidget was not found in license.");
+					throw new GapatException(GAPAT_ERROR.PAPER_ELEMENT_NOT_FOUND, "pidget was not found in license.");
 
 				return result;
 			}
@@ -497,10 +497,10 @@ namespace NPapgen.Evmetix.ComponentModel
 				float result;
 
 				// Like GetPidgetWidth, a negative height is turned into an exception, here with
-				// PIDGET_HEIGHT_ERROR.
+				// PAPER_ELEMENT_NOT_FOUND.
 				result = PPGMInternalCAPI.PageGetPidgetHeight(_resourceHandle, pidgetName);
 				if (result < 0.0f)
-					throw new GapatException(GAPAT_ERROR.PIDGET_HEIGHT_ERROR, "pidget was not found in license.");
+					throw new GapatException(GAPAT_ERROR.PAPER_ELEMENT_NOT_FOUND, "pidget was not found in license.");
 
 				return result;
 			}
@@ -878,7 +878,7 @@ namespace NPapgen.Evmetix.ComponentModel
 				_resourceHandle = PPGMInternalCAPI.PageCreatePidget(page.ResourceHandle, pidgetName, position.Y, position.X);
 				if (_resourceHandle == IntPtr.Zero)
 				{
-					throw new GapatException(GAPAT_ERROR.MEMORY_ERROR, "Failed to create pidget:" + pidgetName);
+					throw new GapatException(GAPAT_ERROR.CREATION_FAILED, "Failed to create pidget:" + pidgetName);
 				}
 
 				// Parent is set only after creation succeeds, matching the Page constructor.

@@ -28,11 +28,11 @@ namespace NPapgen.Evmetix.ComponentModel
         // The native side receives the directory's full path as UTF-8 bytes, not as a .NET string.
         byte[] dir = UtfConvert.StringToUtf8(directory.FullName);
         _resourceHandle = PPGMInternalCAPI.UpcEnable(dir, templateId);
-        // A zero handle means the native store could not be opened. It is reported as an
-        // out-of-memory error, so no object is left holding an unusable handle.
+        // A zero handle means the native store could not be opened. It is reported as
+        // CREATION_FAILED, so no object is left holding an unusable handle.
         if (_resourceHandle == IntPtr.Zero)
         {
-          throw new GapatException(GAPAT_ERROR.GAPAT_ERR_NOT_ENOUGH_MEM);
+          throw new GapatException(GAPAT_ERROR.CREATION_FAILED);
         }
       }
     }

@@ -40,8 +40,8 @@ namespace NPapgen.Evmetix.ComponentModel
         _resourceHandle = PPGMInternalCAPI.DrawingAreaCreateUserArea(parent.ResourceHandle, name1, position.Y, position.X, size.Width, size.Height);
         if (_resourceHandle == IntPtr.Zero)
         {
-          // A zero handle means creation failed, and it is reported as an out-of-memory error.
-          throw new GapatException(GAPAT_ERROR.GAPAT_ERR_NOT_ENOUGH_MEM);
+          // A zero handle means creation failed, and it is reported as CREATION_FAILED.
+          throw new GapatException(GAPAT_ERROR.CREATION_FAILED);
         }
 
         // The parent is recorded only after native creation has succeeded.
