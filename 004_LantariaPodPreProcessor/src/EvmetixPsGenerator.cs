@@ -160,8 +160,8 @@ namespace Lantaria.Pod.PreProcessor {
         return;
       }
 
-      string licenseDirFull = Path.GetFullPath(strLicenseDir + "\\");
-      string licenseFilePath = Path.GetFullPath(strLicenseDir + "\\" + response.Filename);
+      string licenseDirFull = Path.GetFullPath(strLicenseDir + Path.DirectorySeparatorChar);
+      string licenseFilePath = Path.GetFullPath(strLicenseDir + Path.DirectorySeparatorChar + response.Filename);
       if (!licenseFilePath.StartsWith(licenseDirFull, StringComparison.OrdinalIgnoreCase))
       {
         this.logger.Warn("PsGenerator::PamFetchLicense(), License file name '" + response.Filename + "' does not resolve to a file inside " + strLicenseDir + ", ignoring it.");
@@ -293,7 +293,7 @@ namespace Lantaria.Pod.PreProcessor {
                 else if (widgetType == "anotostatement")
                 {
                     this.logger.Debug("PsGenerator::CreatePs(), Inserting Evmetix Functionality Statement");
-                    string file = System.AppDomain.CurrentDomain.BaseDirectory + "\\afs.eps";
+                    string file = System.AppDomain.CurrentDomain.BaseDirectory + Path.DirectorySeparatorChar + "afs.eps";
                     page.AddImage(new FileInfo(file), new PointF(widget.Left, widget.Top + widget.Height), new SizeF(0, 0), 0);
                 }
                 else if (!job.GenerateOverlay && (widget.Name == job.GetStringProperty("IdentifierField")))

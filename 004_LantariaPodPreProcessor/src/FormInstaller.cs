@@ -77,7 +77,7 @@ namespace Lantaria.Pod.PreProcessor
 			string version = (string)appData["version"];
 			string lastModified = (string)appData["modified"];
 
-			string formConfigDirectory = DefaultAppHomeDirectory + "\\" + appId;
+			string formConfigDirectory = DefaultAppHomeDirectory + Path.DirectorySeparatorChar + appId;
 			// create direcotry for this app config
 			if (!Directory.Exists(formConfigDirectory))
 			{
@@ -108,9 +108,9 @@ namespace Lantaria.Pod.PreProcessor
 					SaveBase64(fileData, ResolveInsideDirectory(formConfigDirectory, fileName));
 				}
 			}
-			FormConfig fc = new FormConfig(formConfigDirectory + "\\config.xml");
-			string outputPath = formConfigDirectory + "\\background.eps.tar";
-			ZipUtils.GZipExtractFile(formConfigDirectory + "\\background.eps.tar.gz", outputPath);
+			FormConfig fc = new FormConfig(formConfigDirectory + Path.DirectorySeparatorChar + "config.xml");
+			string outputPath = formConfigDirectory + Path.DirectorySeparatorChar + "background.eps.tar";
+			ZipUtils.GZipExtractFile(formConfigDirectory + Path.DirectorySeparatorChar + "background.eps.tar.gz", outputPath);
 			ZipUtils.TarExtractFile(outputPath, formConfigDirectory);
 			File.Delete(outputPath);
 
@@ -172,19 +172,19 @@ namespace Lantaria.Pod.PreProcessor
 			string[] epsFiles = new string[pages];
 			for (int i = 1; i <= pages; i++)
 			{
-				epsFiles[i - 1] = appDirFullPath + "\\background." + i + ".eps";
+				epsFiles[i - 1] = appDirFullPath + Path.DirectorySeparatorChar + "background." + i + ".eps";
 			}
 			epsFilesProperty.SetAttribute("value", String.Join("|", epsFiles));
 
 			// set form config file location
 			XmlElement formConfigProperty = (XmlElement)doc.SelectSingleNode("//mh:entry[@key='FormConfigFile']", nsmgr);
-			formConfigProperty.SetAttribute("value", appDirFullPath + "\\config.xml");
+			formConfigProperty.SetAttribute("value", appDirFullPath + Path.DirectorySeparatorChar + "config.xml");
 
 			XmlElement applicationDirectory = (XmlElement)doc.SelectSingleNode("//mh:entry[@key='ApplicationDirectory']", nsmgr);
 			applicationDirectory.SetAttribute("value", appDirFullPath);
 
 			// set watched folder location
-			string formInbox = appDirFullPath + "\\inbox";
+			string formInbox = appDirFullPath + Path.DirectorySeparatorChar + "inbox";
 			XmlElement watchedFolderProperty = (XmlElement)doc.SelectSingleNode("//mh:property[@name='WatchedFolder']", nsmgr);
 			watchedFolderProperty.SetAttribute("value", formInbox);
 
@@ -235,7 +235,7 @@ namespace Lantaria.Pod.PreProcessor
 
 			if (!Directory.Exists(formInbox)) Directory.CreateDirectory(formInbox);
 
-			doc.Save(appConfigDirectory + "\\app_" + appId + ".xml");
+			doc.Save(appConfigDirectory + Path.DirectorySeparatorChar + "app_" + appId + ".xml");
 
 		}
 
@@ -272,7 +272,7 @@ namespace Lantaria.Pod.PreProcessor
 
 		public void updateFormConfig(string appId, ProcessingJob job)
 		{
-			string configPath = DefaultAppHomeDirectory + "\\" + appId + "\\config.xml";
+			string configPath = DefaultAppHomeDirectory + Path.DirectorySeparatorChar + appId + Path.DirectorySeparatorChar + "config.xml";
 			FormConfig fc = new FormConfig(configPath);
 			job.FormConfig = fc;
 		}
@@ -333,7 +333,7 @@ namespace Lantaria.Pod.PreProcessor
 
 		private string GetFullPath(string appId)
 		{
-			return Path.GetFullPath("appConfigs\\app_" + appId + ".xml");
+			return Path.GetFullPath("appConfigs" + Path.DirectorySeparatorChar + "app_" + appId + ".xml");
 		}
 
 		private string[] FilterApps(string[] apps, bool keepExisting)

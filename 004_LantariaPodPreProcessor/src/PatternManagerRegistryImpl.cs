@@ -102,6 +102,15 @@ namespace Lantaria.Pod.PreProcessor
 		
 
 		/// <summary>
+		/// Registry username
+		/// </summary>
+		public string BasicAuthUsername
+		{
+			get { return this.basicAuthUsername; }
+			set { this.basicAuthUsername = value; }
+		}
+
+		/// <summary>
 		/// Registry password
 		/// </summary>
 		public string BasicAuthPassword

@@ -14,7 +14,7 @@ namespace Lantaria.Pod.PreProcessor
 	{
 		// You have to update the version of the prop-file setting namespace whenever
 		// you change something. This to make sure that the files correspond to the same version.
-		public const string SettingsNamespace    = "http://www.printvendor.example/printprocessor";
+		public const string SettingsNamespace    = "http://www.velrimex.se/printprocessor";
 
 		private static char SER_PROPERTY_SEP = '&';
 		private static char ARR_PROPERTY_SEP = '|';

@@ -97,7 +97,7 @@ namespace Lantaria.Pod.PreProcessor
 			set
 			{
 				// Check that the home directory exists, otherwise create it
-				this.strHomeDir = value.EndsWith("\\") ? value : value + "\\";
+				this.strHomeDir = value.EndsWith(Path.DirectorySeparatorChar.ToString()) ? value : value + Path.DirectorySeparatorChar;
 				DirectoryInfo homeDirInfo = new DirectoryInfo(this.strHomeDir);
 				this.strHomeDir = homeDirInfo.FullName;
 				if (!Directory.Exists(this.strHomeDir))
@@ -355,7 +355,7 @@ namespace Lantaria.Pod.PreProcessor
 						+ jobInfoFilePath + "'. Will move to failed folder.", e);
 					try
 					{
-						File.Move(jobInfoFilePath, this.strFailedDir + "\\" + fileInfoList[i].Name);
+						File.Move(jobInfoFilePath, this.strFailedDir + Path.DirectorySeparatorChar + fileInfoList[i].Name);
 					}
 					catch (Exception e2)
 					{
@@ -640,7 +640,7 @@ namespace Lantaria.Pod.PreProcessor
 		/// <returns>Fully qualified job data file name</returns>
 		private string GetJobDataFileName(int jobId, string configName, string strDirectory)
 		{
-			return strDirectory + "\\" + jobId + "_" + configName + ".pjd";
+			return strDirectory + Path.DirectorySeparatorChar + jobId + "_" + configName + ".pjd";
 		}
 
 		/// <summary>
@@ -651,7 +651,7 @@ namespace Lantaria.Pod.PreProcessor
 		/// <returns>Fully qualified job info file name</returns>
 		private string GetJobInfoFileName(int jobId, string configName, string strDirectory)
 		{
-			return strDirectory + "\\" + jobId + "_" + configName + ".pji";
+			return strDirectory + Path.DirectorySeparatorChar + jobId + "_" + configName + ".pji";
 		}
 	}
 }

@@ -511,7 +511,7 @@ namespace Lantaria.Pod.PreProcessor
                 if ( configFile != null ) 
                 {
                     // Add additional data
-                    string appConfigPath = configFile + "\\config.xml";
+                    string appConfigPath = configFile + Path.DirectorySeparatorChar + "config.xml";
                     if (File.Exists(appConfigPath))
                     {
                         FormConfig formConfig = new FormConfig(appConfigPath);
@@ -527,7 +527,7 @@ namespace Lantaria.Pod.PreProcessor
                 doc.AppendChild(root);
               
                 // save the file in the printer queue
-                String filename = filePath + "\\printjob_"+DateTime.Now.Ticks+".xml";
+                String filename = filePath + Path.DirectorySeparatorChar + "printjob_"+DateTime.Now.Ticks+".xml";
                 doc.Save(filename);
                 logger.Debug("RemoteListener::OnPrintFormEvent(), Saved file to '"+filename+"'");
             }

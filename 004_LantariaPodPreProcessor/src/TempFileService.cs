@@ -26,7 +26,7 @@ namespace Lantaria.Pod.PreProcessor
 		{
 			set
 			{
-				this.strTmpDir = value.EndsWith("\\") ? value : value + "\\";
+				this.strTmpDir = value.EndsWith(Path.DirectorySeparatorChar.ToString()) ? value : value + Path.DirectorySeparatorChar;
 				this.strTmpDir = new DirectoryInfo(strTmpDir).FullName;
 				if (!Directory.Exists(strTmpDir))
 				{
