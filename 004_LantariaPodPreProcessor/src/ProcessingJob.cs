@@ -348,6 +348,7 @@ namespace Lantaria.Pod.PreProcessor
 		}
 
 		private static HttpApplication _app;
+		private static HttpServerUtility _server;
 
 		public static HttpServerUtility ServerUtility
 		{
@@ -358,10 +359,15 @@ namespace Lantaria.Pod.PreProcessor
 					return HttpContext.Current.Server;
 				}
 				else {
-					if (_app == null)
-						_app = new HttpApplication();
+					if (_server == null)
+					{
+						// Under Mono an HttpApplication's Server has no context to take its encodings from
+						HttpRequest request = new HttpRequest("", "http://localhost/", "");
+						request.ContentEncoding = Encoding.UTF8;
+						_server = new HttpContext(request, new HttpResponse(TextWriter.Null)).Server;
+					}
 				}
-				return _app.Server;
+				return _server;
 			}
 		}
 

@@ -1,0 +1,142 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Lantaria.Pod.PreProcessor;
+using log4net.Appender;
+using Xunit;
+
+namespace PreProcessor.Tests
+{
+	/// <summary>
+	/// The director as the service joins it (the shipped objects.xml and common.xml), on a temp home, inbox and app configuration.
+	/// </summary>
+	public class JobLifecycleTests : IDisposable
+	{
+		private readonly string dir = Path.Combine(Path.GetTempPath(), "pplife" + Guid.NewGuid().ToString("N"));
+		private readonly MemoryAppender log = new MemoryAppender();
+		private ProcessingDirector director;
+
+		public JobLifecycleTests()
+		{
+			foreach (string sub in new[] { "appConfigs", "inbox", "out", "temp" })
+				Directory.CreateDirectory(Path.Combine(dir, sub));
+			log4net.Config.BasicConfigurator.Configure(log4net.LogManager.GetRepository(typeof(ProcessingDirector).Assembly), log);
+		}
+
+		public void Dispose()
+		{
+			if (director != null) director.Shutdown();
+			Directory.Delete(dir, true);
+		}
+
+		internal static string Build(string name) => Path.Combine(Path.GetDirectoryName(typeof(ProcessingDirector).Assembly.Location), name);
+
+		/// <summary>Writes app_x.xml with the given chain and starts the director from the shipped objects file.</summary>
+		private void Start(string processors, string formConfigFile = "")
+		{
+			File.WriteAllText(Path.Combine(dir, "appConfigs", "app_x.xml"),
+@"<objects xmlns='http://www.springframework.net'>
+  <object id='app_x' type='Lantaria.Pod.PreProcessor.ProcessingConfig, PreProcessor' parent='loggable'>
+    <property name='Name' value='x' />
+    <property name='Properties'><dictionary><entry key='MaxRetries' value='2' /><entry key='FormConfigFile' value='" + formConfigFile + @"' /></dictionary></property>
+    <property name='Providers'><list>
+      <object type='Lantaria.Pod.PreProcessor.FsWatcherProcessingJobDataProvider, PreProcessor' parent='loggable'>
+        <property name='WatchedFolder' value='" + Path.Combine(dir, "inbox") + @"' />
+        <property name='WatchFilter' value='*.xml' />
+      </object></list></property>
+    <property name='Processors'><list>" + processors + @"</list></property>
+  </object>
+</objects>");
+			string objects = File.ReadAllText(Build("objects.xml"))
+				.Replace("value=\"appConfigs\"", "value=\"" + Path.Combine(dir, "appConfigs") + "\"")
+				.Replace("value=\"common.xml\"", "value=\"" + Build("common.xml") + "\"")
+				.Replace("value=\"jobs\"", "value=\"" + Path.Combine(dir, "jobs") + "\"")
+				.Replace("value=\"temp\"", "value=\"" + Path.Combine(dir, "temp") + "\"")
+				.Replace("value=\"300\"", "value=\"0\"")
+				.Replace("<property name=\"RemoteListener\" ref=\"remoteListener\" />", "");
+			File.WriteAllText(Path.Combine(dir, "objects.xml"), objects);
+			director = (ProcessingDirector)new Spring.Context.Support.XmlApplicationContext(Path.Combine(dir, "objects.xml")).GetObject("director");
+			ProcessingDirector.Startup(director);
+		}
+
+		private const string SaveChain =
+@"<object type='Lantaria.Pod.PreProcessor.ForwardingProcessor, PreProcessor' parent='loggable'>
+    <property name='Id' value='saver' />
+    <property name='PropertyMapping' value='JobDataFile:FileToSave|$InputFileName$.saved:DestinationFile' />
+    <property name='Processor'><object type='Lantaria.Pod.PreProcessor.FileSaveAgent, PreProcessor' parent='loggable'>
+      <property name='DestinationDir' value='{0}' /></object></property>
+  </object>";
+
+		private static bool WaitFor(Func<bool> condition)
+		{
+			for (int i = 0; i < 200 && !condition(); i++) Thread.Sleep(50);
+			return condition();
+		}
+
+		private string Home(string folder) => Path.Combine(dir, "jobs", folder);
+
+		private int Logged(string text) => log.GetEvents().Count(e => e.RenderedMessage.Contains(text));
+
+		[Fact]
+		public void DroppedJobRunsThroughTheChainAndEndsInSuccess()
+		{
+			Start(string.Format(SaveChain, Path.Combine(dir, "out") + Path.DirectorySeparatorChar));
+			File.WriteAllText(Path.Combine(dir, "inbox", "order.xml"), "<order>1</order>");
+
+			Assert.True(WaitFor(() => File.Exists(Path.Combine(Home("success"), "1_x.pji"))));
+			Assert.True(File.Exists(Path.Combine(Home("success"), "1_x.pjd")));
+			Assert.Equal("<order>1</order>", File.ReadAllText(Path.Combine(dir, "out", "order.xml.saved")));
+			Assert.Empty(Directory.GetFiles(Home("inprocess")));
+			Assert.False(File.Exists(Path.Combine(dir, "inbox", "order.xml")));
+		}
+
+		[Fact]
+		public void JobThatCannotBeParsedEndsInFailed()
+		{
+			string formConfig = Path.Combine(dir, "config.xml");
+			File.WriteAllText(formConfig, "<Form><PatternType>unique</PatternType></Form>");
+			Start(@"<object type='Lantaria.Pod.PreProcessor.ForwardingProcessor, PreProcessor' parent='loggable'>
+    <property name='Id' value='psGenPreProcessor' />
+    <property name='PropertyMapping' value='JobDataFile:XmlDataFile' />
+    <property name='Processor' ref='patternAllocator' />
+  </object>", formConfig);
+			File.WriteAllText(Path.Combine(dir, "inbox", "broken.xml"), "<order>");
+
+			Assert.True(WaitFor(() => File.Exists(Path.Combine(Home("failed"), "1_x.pji"))));
+			Assert.True(File.Exists(Path.Combine(Home("failed"), "1_x.pjd")));
+			Assert.Empty(Directory.GetFiles(Home("success")));
+		}
+
+		[Fact]
+		public void RetryLaterJobIsRetriedMaxRetriesTimesThenFailed()
+		{
+			Start(string.Format(SaveChain, Path.Combine(dir, "missing") + Path.DirectorySeparatorChar));
+			File.WriteAllText(Path.Combine(dir, "inbox", "order.xml"), "<order>1</order>");
+
+			Assert.True(WaitFor(() => File.Exists(Path.Combine(Home("failed"), "1_x.pji"))));
+			Assert.Equal(2, Logged("Will retry Job: 1"));
+			Assert.Equal(3, Logged("FileSaveAgent::Process(), Starting processing jobId: 1"));
+		}
+
+		[Fact]
+		public void JobLeftInProcessRunsAtNextStartAndUnreadableJobGoesToFailed()
+		{
+			Directory.CreateDirectory(Home("inprocess"));
+			string data = Path.Combine(Home("inprocess"), "7_x.pjd");
+			File.WriteAllText(data, "<order>7</order>");
+			ProcessingJob job = new ProcessingJob(7, "x", log4net.LogManager.GetLogger("test"));
+			job.Properties = new System.Collections.Hashtable();
+			job.JobDataFile = data;
+			job.InputFilePath = Path.Combine(dir, "inbox", "left.xml");
+			File.WriteAllText(Path.Combine(Home("inprocess"), "7_x.pji"), job.Serialize());
+			File.WriteAllText(Path.Combine(Home("inprocess"), "8_x.pji"), "");
+
+			Start(string.Format(SaveChain, Path.Combine(dir, "out") + Path.DirectorySeparatorChar));
+
+			Assert.True(WaitFor(() => File.Exists(Path.Combine(Home("success"), "7_x.pji"))));
+			Assert.Equal("<order>7</order>", File.ReadAllText(Path.Combine(dir, "out", "left.xml.saved")));
+			Assert.True(File.Exists(Path.Combine(Home("failed"), "8_x.pji")));
+		}
+	}
+}
