@@ -64,8 +64,10 @@ namespace Lantaria.Pod.PreProcessor
 		{
 			if (args != null && args.Length > 0 && args[0].ToLower().IndexOf("standalone") != -1)
 			{
-				// Run as console application
+				// Run as console application; the main thread stays, so a reload (which stops every
+				// other foreground thread for a moment) doesn't end the process
 				Startup(null);
+				Thread.Sleep(Timeout.Infinite);
 			}
 			else
 			{

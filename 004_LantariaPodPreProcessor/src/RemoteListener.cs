@@ -124,6 +124,7 @@ namespace Lantaria.Pod.PreProcessor
                 mi_Transfer.ev_SetRegistrySettings += new cTransfer.del_SetRegistrySettings(OnSetRegistrySettings);
                 mi_Transfer.ev_ReloadConfig += new cTransfer.del_ReloadConfig(OnReloadConfig);
                 mi_Transfer.ev_TestConnection += new cTransfer.del_TestConnection(OnTestConnection);
+                mi_Transfer.ev_GetDefaultPrinter += new cTransfer.del_GetDefaultPrinter(OnGetDefaultPrinter);
 
                 transferXmlCredentials();
 
@@ -192,6 +193,11 @@ namespace Lantaria.Pod.PreProcessor
             res.hashTable.Add("proxyDomain", reg.ProxyDomain);
 
             return res;
+        }
+
+        private sResponse OnGetDefaultPrinter()
+        {
+            return new sResponse() { s_Result = ((WindowsPrintAgent)xmlAppContext.GetObject("defaultPrinter")).PrinterName };
         }
 
         private bResponse OnTestConnection(string address)

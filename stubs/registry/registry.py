@@ -92,6 +92,8 @@ class Handler(BaseHTTPRequestHandler):
             self.answer(200, b"OK")
         elif action == "fetchlicense":
             self.answer(403, b"no licence")
+        elif action == "":
+            self.answer(200, b"registry")
         else:
             self.answer(400, b"unknown action")
 

@@ -74,6 +74,13 @@ namespace PreProcessor.Tests
 			return condition();
 		}
 
+		/// <summary>Drops a job file into the inbox whole, as a move.</summary>
+		private void Drop(string name, string content)
+		{
+			File.WriteAllText(Path.Combine(dir, name), content);
+			File.Move(Path.Combine(dir, name), Path.Combine(dir, "inbox", name));
+		}
+
 		private string Home(string folder) => Path.Combine(dir, "jobs", folder);
 
 		private int Logged(string text) => log.GetEvents().Count(e => e.RenderedMessage.Contains(text));
@@ -82,7 +89,7 @@ namespace PreProcessor.Tests
 		public void DroppedJobRunsThroughTheChainAndEndsInSuccess()
 		{
 			Start(string.Format(SaveChain, Path.Combine(dir, "out") + Path.DirectorySeparatorChar));
-			File.WriteAllText(Path.Combine(dir, "inbox", "order.xml"), "<order>1</order>");
+			Drop("order.xml", "<order>1</order>");
 
 			Assert.True(WaitFor(() => File.Exists(Path.Combine(Home("success"), "1_x.pji"))));
 			Assert.True(File.Exists(Path.Combine(Home("success"), "1_x.pjd")));
@@ -101,7 +108,7 @@ namespace PreProcessor.Tests
     <property name='PropertyMapping' value='JobDataFile:XmlDataFile' />
     <property name='Processor' ref='patternAllocator' />
   </object>", formConfig);
-			File.WriteAllText(Path.Combine(dir, "inbox", "broken.xml"), "<order>");
+			Drop("broken.xml", "<order>");
 
 			Assert.True(WaitFor(() => File.Exists(Path.Combine(Home("failed"), "1_x.pji"))));
 			Assert.True(File.Exists(Path.Combine(Home("failed"), "1_x.pjd")));
@@ -112,7 +119,7 @@ namespace PreProcessor.Tests
 		public void RetryLaterJobIsRetriedMaxRetriesTimesThenFailed()
 		{
 			Start(string.Format(SaveChain, Path.Combine(dir, "missing") + Path.DirectorySeparatorChar));
-			File.WriteAllText(Path.Combine(dir, "inbox", "order.xml"), "<order>1</order>");
+			Drop("order.xml", "<order>1</order>");
 
 			Assert.True(WaitFor(() => File.Exists(Path.Combine(Home("failed"), "1_x.pji"))));
 			Assert.Equal(2, Logged("Will retry Job: 1"));
