@@ -333,7 +333,7 @@ namespace Lantaria.Pod.PreProcessor
 
 		private string GetFullPath(string appId)
 		{
-			return Path.GetFullPath("appConfigs" + Path.DirectorySeparatorChar + "app_" + appId + ".xml");
+			return Path.GetFullPath(appConfigDir + Path.DirectorySeparatorChar + "app_" + appId + ".xml");
 		}
 
 		private string[] FilterApps(string[] apps, bool keepExisting)

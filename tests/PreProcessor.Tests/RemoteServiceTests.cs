@@ -20,14 +20,24 @@ namespace PreProcessor.Tests
 	public class ServiceProcess : IDisposable
 	{
 		public readonly string Dir = Path.Combine(Path.GetTempPath(), "ppsvc" + Guid.NewGuid().ToString("N"));
-		public readonly FakeRegistry Registry = new FakeRegistry();
+		public readonly FakeRegistry Registry;
 		public readonly cTransfer Transfer;
 		private readonly Process process;
 		private static readonly object channelLock = new object();
 		private static bool channelRegistered;
 
-		public ServiceProcess()
+		public ServiceProcess() : this(null)
 		{
+		}
+
+		/// <summary>Without a registry Url, a FakeRegistry answers.</summary>
+		protected ServiceProcess(string registryUrl)
+		{
+			if (registryUrl == null)
+			{
+				Registry = new FakeRegistry();
+				registryUrl = Registry.Url;
+			}
 			string build = Path.GetDirectoryName(JobLifecycleTests.Build("PreProcessor.exe"));
 			foreach (string sub in new[] { "appConfigs", "inbox", "out" })
 				Directory.CreateDirectory(Path.Combine(Dir, sub));
@@ -35,14 +45,16 @@ namespace PreProcessor.Tests
 				File.Copy(file, Path.Combine(Dir, Path.GetFileName(file)));
 			int port = FreePort();
 			Edit("objects.xml", "value=\"4711\"", "value=\"" + port + "\"");
-			Edit("common.xml", "http://127.0.0.1:18080/", Registry.Url);
+			Edit("common.xml", "http://127.0.0.1:18080/", registryUrl);
 			File.WriteAllText(Path.Combine(Dir, "appConfigs", "app_x.xml"), AppConfig("x", "Form X"));
 
-			ProcessStartInfo start = new ProcessStartInfo("mono", "PreProcessor.exe standalone") { WorkingDirectory = Dir, UseShellExecute = false, RedirectStandardOutput = true };
+			ProcessStartInfo start = new ProcessStartInfo("mono", "PreProcessor.exe standalone") { WorkingDirectory = Dir, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
 			start.EnvironmentVariables["HOME"] = Dir;
 			process = Process.Start(start);
 			process.OutputDataReceived += (s, e) => { };
+			process.ErrorDataReceived += (s, e) => { };
 			process.BeginOutputReadLine();
+			process.BeginErrorReadLine();
 			for (int i = 0; i < 300 && !Answers(port); i++) Thread.Sleep(100);
 
 			lock (channelLock)
@@ -95,11 +107,11 @@ namespace PreProcessor.Tests
 			catch (SocketException) { return false; }
 		}
 
-		public void Dispose()
+		public virtual void Dispose()
 		{
 			process.Kill();
 			process.WaitForExit();
-			Registry.Dispose();
+			Registry?.Dispose();
 			Directory.Delete(Dir, true);
 		}
 	}

@@ -1,0 +1,127 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Remote;
+using Xunit;
+
+namespace PreProcessor.Tests
+{
+	/// <summary>The service (from a copy of build/) against the registry stand-in stubs/registry/registry.py serving a forms folder of its own.</summary>
+	public class StandInRegistryService : ServiceProcess
+	{
+		public static readonly int RegistryPort = FreePort();
+		public static readonly string Forms = Path.Combine(Path.GetTempPath(), "ppforms" + Guid.NewGuid().ToString("N"));
+		private readonly Process registry;
+
+		public StandInRegistryService() : base("http://127.0.0.1:" + RegistryPort + "/")
+		{
+			string script = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(JobLifecycleTests.Build("PreProcessor.exe")), "..", "..", "stubs", "registry", "registry.py"));
+			Directory.CreateDirectory(Forms);
+			registry = Process.Start(new ProcessStartInfo("python3", "\"" + script + "\" --port " + RegistryPort + " --data \"" + Path.Combine(Forms, "data") + "\" --forms \"" + Forms + "\"") { UseShellExecute = false, RedirectStandardError = true });
+			registry.ErrorDataReceived += (s, e) => { };
+			registry.BeginErrorReadLine();
+			Thread.Sleep(1000);
+		}
+
+		/// <summary>Puts the stand-in's sample form into the registry's forms folder as the given version.</summary>
+		public void Publish(int version)
+		{
+			string sample = Path.Combine(Path.GetDirectoryName(JobLifecycleTests.Build("PreProcessor.exe")), "..", "..", "stubs", "registry", "forms", "sample-1.xml");
+			File.Copy(sample, Path.Combine(Forms, "sample-" + version + ".xml"), true);
+		}
+
+		public void Unpublish()
+		{
+			foreach (string file in Directory.GetFiles(Forms, "*.xml")) File.Delete(file);
+		}
+
+		public override void Dispose()
+		{
+			if (!registry.HasExited) registry.Kill();
+			base.Dispose();
+			Directory.Delete(Forms, true);
+		}
+	}
+
+	public class FormInstallerTests : IClassFixture<StandInRegistryService>
+	{
+		private readonly StandInRegistryService service;
+		private readonly string appConfig;
+
+		public FormInstallerTests(StandInRegistryService service)
+		{
+			this.service = service;
+			appConfig = Path.Combine(service.Dir, "appConfigs", "app_sample.xml");
+			service.Unpublish();
+		}
+
+		private FormApp[] Apps() => service.Transfer.GetAppList().appList.Cast<FormApp>().ToArray();
+
+		[Fact]
+		public void DownloadAppsInstallsTheRegistrysFormAndASecondFetchChangesNothing()
+		{
+			service.Publish(1);
+			Assert.True(service.Transfer.DownloadApps(true).success);
+
+			FormApp app = Apps().Single(a => a.Name == "sample");
+			Assert.Equal("Sample order form", app.Description);
+			Assert.Equal("1", app.Version);
+			Assert.Equal(1, app.Pages);
+			Assert.Equal("unique", app.PatternType);
+			Assert.Equal("A4", app.PageSize);
+			string home = Path.Combine(service.Dir, "apps", "sample");
+			Assert.True(File.Exists(Path.Combine(home, "background.1.eps")));
+			Assert.False(File.Exists(Path.Combine(home, "background.eps.tar")));
+			string config = File.ReadAllText(appConfig);
+			Assert.Contains("value=\"" + Path.Combine(home, "config.xml") + "\"", config);
+			Assert.Contains("<property name=\"WatchedFolder\" value=\"" + Path.Combine(home, "inbox") + "\" />", config);
+			Assert.Contains("id=\"app_sample\"", config);
+
+			// the installed app's inbox takes jobs
+			File.WriteAllText(Path.Combine(service.Dir, "j.xml"), "<root><customer>Ann</customer></root>");
+			File.Move(Path.Combine(service.Dir, "j.xml"), Path.Combine(home, "inbox", "j.xml"));
+			Assert.True(SpinWait.SpinUntil(() => Directory.GetFiles(Path.Combine(service.Dir, "jobs"), "*_sample.pji", SearchOption.AllDirectories).Any(), 10000));
+
+			DateTime written = File.GetLastWriteTimeUtc(appConfig);
+			Assert.True(service.Transfer.DownloadApps(false).success);
+			Assert.Equal(written, File.GetLastWriteTimeUtc(appConfig));
+			Assert.Equal(config, File.ReadAllText(appConfig));
+		}
+
+		[Fact]
+		public void AppsNoLongerListedAreRemovedAndDeletingApplicationsEmptiesBothFolders()
+		{
+			service.Publish(1);
+			Assert.True(service.Transfer.DownloadApps(true).success);
+			Assert.True(File.Exists(appConfig));
+
+			service.Unpublish();
+			Assert.True(service.Transfer.DownloadApps(false).success);
+			Assert.False(File.Exists(appConfig));
+			Assert.DoesNotContain(Apps(), a => a.Name == "sample");
+
+			Assert.True(service.Transfer.DownloadApps(true).success);
+			Assert.Empty(Directory.GetFileSystemEntries(Path.Combine(service.Dir, "appConfigs")));
+			Assert.Empty(Directory.GetFileSystemEntries(Path.Combine(service.Dir, "apps")));
+		}
+
+		[Fact]
+		public void AllocationAnsweredOutdatedInstallsTheNewerVersionAndRetriesTheJobWithIt()
+		{
+			service.Publish(1);
+			Assert.True(service.Transfer.DownloadApps(true).success);
+			service.Publish(2);
+
+			string inbox = Path.Combine(service.Dir, "apps", "sample", "inbox");
+			File.WriteAllText(Path.Combine(service.Dir, "k.xml"), "<root><customer>Bo</customer></root>");
+			File.Move(Path.Combine(service.Dir, "k.xml"), Path.Combine(inbox, "k.xml"));
+
+			string allocations = Path.Combine(StandInRegistryService.Forms, "data", "allocations");
+			Assert.True(SpinWait.SpinUntil(() => File.Exists(allocations) && File.ReadAllText(allocations).Contains("\"sample\""), 15000));
+			Assert.Contains("<entry key=\"Version\" value=\"2\" />", File.ReadAllText(appConfig));
+			Assert.Equal("2", Apps().Single(a => a.Name == "sample").Version);
+		}
+	}
+}
