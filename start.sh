@@ -3,6 +3,7 @@
 # from the build output: `./start.sh` runs it standalone, `./start.sh service` under mono-service.
 cd "$(dirname "$0")"
 curl -s -o /dev/null "http://127.0.0.1:18080/" || { python3 stubs/registry/registry.py >>build/registry.log 2>&1 & sleep 1; }
+export PATH="$PWD/stubs/bin:$PATH"
 cd build
 if [ "$1" = service ]; then exec mono-service -d:. -l:PreProcessor.lock --no-daemon PreProcessor.exe; fi
 exec mono PreProcessor.exe standalone

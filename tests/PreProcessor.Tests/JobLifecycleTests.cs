@@ -11,13 +11,13 @@ namespace PreProcessor.Tests
 	/// <summary>
 	/// The director as the service joins it (the shipped objects.xml and common.xml), on a temp home, inbox and app configuration.
 	/// </summary>
-	public class JobLifecycleTests : IDisposable
+	public abstract class DirectorHome : IDisposable
 	{
-		private readonly string dir = Path.Combine(Path.GetTempPath(), "pplife" + Guid.NewGuid().ToString("N"));
+		protected readonly string dir = Path.Combine(Path.GetTempPath(), "pplife" + Guid.NewGuid().ToString("N"));
 		private readonly MemoryAppender log = new MemoryAppender();
 		private ProcessingDirector director;
 
-		public JobLifecycleTests()
+		protected DirectorHome()
 		{
 			foreach (string sub in new[] { "appConfigs", "inbox", "out", "temp" })
 				Directory.CreateDirectory(Path.Combine(dir, sub));
@@ -33,13 +33,13 @@ namespace PreProcessor.Tests
 		internal static string Build(string name) => Path.Combine(Path.GetDirectoryName(typeof(ProcessingDirector).Assembly.Location), name);
 
 		/// <summary>Writes app_x.xml with the given chain and starts the director from the shipped objects file.</summary>
-		private void Start(string processors, string formConfigFile = "")
+		protected void Start(string processors, string formConfigFile = "")
 		{
 			File.WriteAllText(Path.Combine(dir, "appConfigs", "app_x.xml"),
 @"<objects xmlns='http://www.springframework.net'>
   <object id='app_x' type='Lantaria.Pod.PreProcessor.ProcessingConfig, PreProcessor' parent='loggable'>
     <property name='Name' value='x' />
-    <property name='Properties'><dictionary><entry key='MaxRetries' value='2' /><entry key='FormConfigFile' value='" + formConfigFile + @"' /></dictionary></property>
+    <property name='Properties'><dictionary><entry key='MaxRetries' value='2' /><entry key='Version' value='1' /><entry key='FormConfigFile' value='" + formConfigFile + @"' /></dictionary></property>
     <property name='Providers'><list>
       <object type='Lantaria.Pod.PreProcessor.FsWatcherProcessingJobDataProvider, PreProcessor' parent='loggable'>
         <property name='WatchedFolder' value='" + Path.Combine(dir, "inbox") + @"' />
@@ -60,7 +60,7 @@ namespace PreProcessor.Tests
 			ProcessingDirector.Startup(director);
 		}
 
-		private const string SaveChain =
+		protected const string SaveChain =
 @"<object type='Lantaria.Pod.PreProcessor.ForwardingProcessor, PreProcessor' parent='loggable'>
     <property name='Id' value='saver' />
     <property name='PropertyMapping' value='JobDataFile:FileToSave|$InputFileName$.saved:DestinationFile' />
@@ -68,23 +68,29 @@ namespace PreProcessor.Tests
       <property name='DestinationDir' value='{0}' /></object></property>
   </object>";
 
-		private static bool WaitFor(Func<bool> condition)
+		protected static bool WaitFor(Func<bool> condition)
 		{
 			for (int i = 0; i < 200 && !condition(); i++) Thread.Sleep(50);
 			return condition();
 		}
 
 		/// <summary>Drops a job file into the inbox whole, as a move.</summary>
-		private void Drop(string name, string content)
+		protected void Drop(string name, string content)
 		{
 			File.WriteAllText(Path.Combine(dir, name), content);
 			File.Move(Path.Combine(dir, name), Path.Combine(dir, "inbox", name));
 		}
 
-		private string Home(string folder) => Path.Combine(dir, "jobs", folder);
+		protected string Home(string folder) => Path.Combine(dir, "jobs", folder);
 
-		private int Logged(string text) => log.GetEvents().Count(e => e.RenderedMessage.Contains(text));
+		protected string Problems() => string.Join("\n", log.GetEvents().Where(e => e.Level >= log4net.Core.Level.Warn).Select(e => e.RenderedMessage + " " + e.ExceptionObject));
 
+		protected int Logged(string text) => log.GetEvents().Count(e => e.RenderedMessage.Contains(text));
+
+	}
+
+	public class JobLifecycleTests : DirectorHome
+	{
 		[Fact]
 		public void DroppedJobRunsThroughTheChainAndEndsInSuccess()
 		{

@@ -1,0 +1,142 @@
+using System;
+using System.IO;
+using System.Linq;
+using ICSharpCode.SharpZipLib.GZip;
+using ICSharpCode.SharpZipLib.Tar;
+using Xunit;
+
+namespace PreProcessor.Tests
+{
+	/// <summary>Each processor in a configured chain of the director, its result copied out by a FileSaveAgent.</summary>
+	public class ProcessorChainTests : DirectorHome
+	{
+		private static string Step(string id, string mapping, string processor) =>
+			"<object type='Lantaria.Pod.PreProcessor.ForwardingProcessor, PreProcessor' parent='loggable'><property name='Id' value='" + id
+			+ "' /><property name='PropertyMapping' value='" + mapping + "' /><property name='Processor'>" + processor + "</property></object>";
+
+		private static string Agent(string type, string properties) =>
+			"<object type='Lantaria.Pod.PreProcessor." + type + ", PreProcessor' parent='loggable'>" + properties + "</object>";
+
+		private string SaveAs(string property, string name) =>
+			Step("keep", property + ":FileToSave|" + name + ":DestinationFile", Agent("FileSaveAgent", "<property name='DestinationDir' value='" + Out("") + "' />"));
+
+		private string Out(string name) => Path.Combine(dir, "out") + Path.DirectorySeparatorChar + name;
+
+		private bool Ends(string folder) => WaitFor(() => File.Exists(Path.Combine(Home(folder), "1_x.pji")));
+
+		[Fact]
+		public void ExternalProgramAgentRunsTheProgramWithSubstitutedArgumentsAndFailsOnOtherExitCodesOrAMissingProgram()
+		{
+			Start(Step("run", "JobDataFile:Source", Agent("ExternalProgramAgent",
+				"<property name='ExternalProgram' value='cp' /><property name='ExternalProgramArguments' value='$Source$ " + Out("copied.xml") + "' />")));
+			Drop("a.xml", "<a/>");
+			Assert.True(Ends("success"));
+			Assert.Equal("<a/>", File.ReadAllText(Out("copied.xml")));
+		}
+
+		[Theory]
+		[InlineData("false", "0")]
+		[InlineData("true", "3")]
+		[InlineData("no-such-program", "0")]
+		public void ExternalProgramAgentFailsTheJob(string program, string successExitCode)
+		{
+			Start(Agent("ExternalProgramAgent", "<property name='ExternalProgram' value='" + program + "' /><property name='SuccessExitCode' value='" + successExitCode + "' />"));
+			Drop("a.xml", "<a/>");
+			Assert.True(Ends("failed"));
+		}
+
+		[Fact]
+		public void DirectPrintAgentSpoolsThroughLprAndRetriesForAnUnknownQueue()
+		{
+			string spool = Path.Combine(dir, "spool");
+			Directory.CreateDirectory(Path.Combine(spool, "printhost", "laser"));
+			Environment.SetEnvironmentVariable("PREPROCESSOR_SPOOL", spool);
+			Environment.SetEnvironmentVariable("PATH", Path.GetFullPath(Path.Combine(Path.GetDirectoryName(Build("PreProcessor.exe")), "..", "..", "stubs", "bin")) + ":" + Environment.GetEnvironmentVariable("PATH"));
+			Start(Step("print", "JobDataFile:FilesToPrint", Agent("DirectPrintAgent", "<property name='PrinterHost' value='printhost' /><property name='PrinterName' value='laser' />")));
+			Drop("a.xml", "<a/>");
+			Assert.True(Ends("success"));
+			Assert.Equal("<a/>", File.ReadAllText(Path.Combine(spool, "printhost", "laser", "1_x.pjd")));
+
+			Directory.Delete(Path.Combine(spool, "printhost", "laser"), true);
+			Drop("b.xml", "<b/>");
+			Assert.True(WaitFor(() => Logged("Will retry Job: 2") > 0));
+		}
+
+		[Fact]
+		public void FileMoveAgentMovesTheFileOverAnOlderOne()
+		{
+			File.WriteAllText(Path.Combine(dir, "made.txt"), "new");
+			File.WriteAllText(Out("moved.txt"), "old");
+			Start(Step("move", Path.Combine(dir, "made.txt") + ":FileToSave|moved.txt:DestinationFile", Agent("FileMoveAgent", "<property name='DestinationDir' value='" + Out("") + "' />")));
+			Drop("a.xml", "<a/>");
+			Assert.True(Ends("success"));
+			Assert.Equal("new", File.ReadAllText(Out("moved.txt")));
+			Assert.False(File.Exists(Path.Combine(dir, "made.txt")));
+		}
+
+		[Fact]
+		public void TarGzipEncoderPacksTheFilesUnderTheirNamesAndSkipsMissingOnes()
+		{
+			Start(Step("tar", "JobDataFile:FilesToZip|" + Path.Combine(dir, "missing.xml") + ":FilesToZip|data.xml:ZipFileNames|gone.xml:ZipFileNames",
+				Agent("TarGzipEncoder", "<property name='TmpFileService' ref='tempFiles' />")) + SaveAs("GZippedFilePath", "job.tar.gz"));
+			Drop("a.xml", "<a/>");
+			Assert.True(Ends("success"));
+			using (TarInputStream tar = new TarInputStream(new GZipInputStream(File.OpenRead(Out("job.tar.gz")))))
+			{
+				Assert.Equal("data.xml", tar.GetNextEntry().Name);
+				Assert.Null(tar.GetNextEntry());
+			}
+		}
+
+		[Fact]
+		public void TarGzipEncoderRetriesWhenNamesAndFilesDontPair()
+		{
+			Start(Step("tar", "JobDataFile:FilesToZip|one.xml:ZipFileNames|two.xml:ZipFileNames", Agent("TarGzipEncoder", "<property name='TmpFileService' ref='tempFiles' />")));
+			Drop("a.xml", "<a/>");
+			Assert.True(WaitFor(() => Logged("Will retry Job: 1") > 0));
+		}
+
+		[Fact]
+		public void FontBBoxPatcherWritesThePatchedPdf()
+		{
+			Start(Step("bbox", "JobDataFile:PdfToPatch", Agent("FontBBoxPatcher", "<property name='TmpFileService' ref='tempFiles' />")) + SaveAs("PatchedPdf", "patched.pdf"));
+			Drop("a.xml", "1 0 obj<</FontBBox[0 0 1 1]/FontBBox[0.2 -0.1 0.6 0.7]/Widths 2 0 R>>");
+			Assert.True(Ends("success"));
+			Assert.Equal("1 0 obj<</FontBBox[0 0 0.3 0.3]/FontBBox[0.2 -0.1 0.6 0.7]/Widths 2 0 R>>", File.ReadAllText(Out("patched.pdf")).TrimEnd());
+		}
+
+		[Fact]
+		public void IsoLatinPatcherReencodesTheFontsBeforeTheEndOfThePrologAndFailsForAMissingFile()
+		{
+			Start(Step("latin", "JobDataFile:FileToPatch", Agent("IsoLatinPatcher", "")) + SaveAs("JobDataFile", "patched.ps"));
+			Drop("a.xml", "%!PS\n%%EndProlog\nshowpage\n");
+			Assert.True(Ends("success"));
+			string patched = File.ReadAllText(Out("patched.ps"));
+			int prolog = patched.IndexOf("%%EndProlog");
+			foreach (string font in new[] { "Courier", "Times-Roman", "Helvetica" })
+				Assert.InRange(patched.IndexOf(font), 0, prolog);
+			Assert.Contains("ISOLatin1Encoding", patched);
+		}
+
+		[Fact]
+		public void IsoLatinPatcherFailsForAMissingFile()
+		{
+			Start(Step("latin", Path.Combine(dir, "missing.ps") + ":FileToPatch", Agent("IsoLatinPatcher", "")));
+			Drop("a.xml", "<a/>");
+			Assert.True(Ends("failed"));
+		}
+
+		[Fact]
+		public void PatternManagerFakeImplAllocatesFakePatternsWithoutARegistry()
+		{
+			string formConfig = Path.Combine(dir, "config.xml");
+			File.WriteAllText(formConfig, "<Form><PatternType>unique</PatternType><Pages>2</Pages></Form>");
+			Start(Step("psGenPreProcessor", "JobDataFile:XmlDataFile", Agent("PsGenPreProcessor",
+				"<property name='PatternManager'>" + Agent("PatternManagerFakeImpl", "") + "</property><property name='TmpFileService' ref='tempFiles' />")), formConfig);
+			Drop("a.xml", "<root><name>Ann</name></root>");
+			Assert.True(Ends("success"), Problems());
+			string info = File.ReadAllText(Path.Combine(Home("success"), "1_x.pji"));
+			Assert.Contains("patternid=21.1971.9.0", info.ToLower());
+		}
+	}
+}
