@@ -347,7 +347,6 @@ namespace Lantaria.Pod.PreProcessor
 			}
 		}
 
-		private static HttpApplication _app;
 		private static HttpServerUtility _server;
 
 		public static HttpServerUtility ServerUtility

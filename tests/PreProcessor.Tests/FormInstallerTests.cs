@@ -17,7 +17,7 @@ namespace PreProcessor.Tests
 
 		public StandInRegistryService() : base("http://127.0.0.1:" + RegistryPort + "/")
 		{
-			string script = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(JobLifecycleTests.Build("PreProcessor.exe")), "..", "..", "stubs", "registry", "registry.py"));
+			string script = DirectorHome.Stubs("registry", "registry.py");
 			Directory.CreateDirectory(Forms);
 			registry = Process.Start(new ProcessStartInfo("python3", "\"" + script + "\" --port " + RegistryPort + " --data \"" + Path.Combine(Forms, "data") + "\" --forms \"" + Forms + "\"") { UseShellExecute = false, RedirectStandardError = true });
 			registry.ErrorDataReceived += (s, e) => { };
@@ -28,7 +28,7 @@ namespace PreProcessor.Tests
 		/// <summary>Puts the stand-in's sample form into the registry's forms folder as the given version.</summary>
 		public void Publish(int version)
 		{
-			string sample = Path.Combine(Path.GetDirectoryName(JobLifecycleTests.Build("PreProcessor.exe")), "..", "..", "stubs", "registry", "forms", "sample-1.xml");
+			string sample = DirectorHome.Stubs("registry", "forms", "sample-1.xml");
 			File.Copy(sample, Path.Combine(Forms, "sample-" + version + ".xml"), true);
 		}
 
@@ -57,15 +57,13 @@ namespace PreProcessor.Tests
 			service.Unpublish();
 		}
 
-		private FormApp[] Apps() => service.Transfer.GetAppList().appList.Cast<FormApp>().ToArray();
-
 		[Fact]
 		public void DownloadAppsInstallsTheRegistrysFormAndASecondFetchChangesNothing()
 		{
 			service.Publish(1);
 			Assert.True(service.Transfer.DownloadApps(true).success);
 
-			FormApp app = Apps().Single(a => a.Name == "sample");
+			FormApp app = service.Apps().Single(a => a.Name == "sample");
 			Assert.Equal("Sample order form", app.Description);
 			Assert.Equal("1", app.Version);
 			Assert.Equal(1, app.Pages);
@@ -80,8 +78,7 @@ namespace PreProcessor.Tests
 			Assert.Contains("id=\"app_sample\"", config);
 
 			// the installed app's inbox takes jobs
-			File.WriteAllText(Path.Combine(service.Dir, "j.xml"), "<root><customer>Ann</customer></root>");
-			File.Move(Path.Combine(service.Dir, "j.xml"), Path.Combine(home, "inbox", "j.xml"));
+			DirectorHome.DropInto(Path.Combine(home, "inbox"), "j.xml", "<root><customer>Ann</customer></root>");
 			Assert.True(SpinWait.SpinUntil(() => Directory.GetFiles(Path.Combine(service.Dir, "jobs"), "*_sample.pji", SearchOption.AllDirectories).Any(), 10000));
 
 			DateTime written = File.GetLastWriteTimeUtc(appConfig);
@@ -100,7 +97,7 @@ namespace PreProcessor.Tests
 			service.Unpublish();
 			Assert.True(service.Transfer.DownloadApps(false).success);
 			Assert.False(File.Exists(appConfig));
-			Assert.DoesNotContain(Apps(), a => a.Name == "sample");
+			Assert.DoesNotContain(service.Apps(), a => a.Name == "sample");
 
 			Assert.True(service.Transfer.DownloadApps(true).success);
 			Assert.Empty(Directory.GetFileSystemEntries(Path.Combine(service.Dir, "appConfigs")));
@@ -115,13 +112,12 @@ namespace PreProcessor.Tests
 			service.Publish(2);
 
 			string inbox = Path.Combine(service.Dir, "apps", "sample", "inbox");
-			File.WriteAllText(Path.Combine(service.Dir, "k.xml"), "<root><customer>Bo</customer></root>");
-			File.Move(Path.Combine(service.Dir, "k.xml"), Path.Combine(inbox, "k.xml"));
+			DirectorHome.DropInto(inbox, "k.xml", "<root><customer>Bo</customer></root>");
 
 			string allocations = Path.Combine(StandInRegistryService.Forms, "data", "allocations");
 			Assert.True(SpinWait.SpinUntil(() => File.Exists(allocations) && File.ReadAllText(allocations).Contains("\"sample\""), 15000));
 			Assert.Contains("<entry key=\"Version\" value=\"2\" />", File.ReadAllText(appConfig));
-			Assert.Equal("2", Apps().Single(a => a.Name == "sample").Version);
+			Assert.Equal("2", service.Apps().Single(a => a.Name == "sample").Version);
 		}
 	}
 }

@@ -68,18 +68,26 @@ namespace PreProcessor.Tests
       <property name='DestinationDir' value='{0}' /></object></property>
   </object>";
 
-		protected static bool WaitFor(Func<bool> condition)
+		internal static bool WaitFor(Func<bool> condition)
 		{
 			for (int i = 0; i < 200 && !condition(); i++) Thread.Sleep(50);
 			return condition();
 		}
 
 		/// <summary>Drops a job file into the inbox whole, as a move.</summary>
-		protected void Drop(string name, string content)
+		protected void Drop(string name, string content) => DropInto(Path.Combine(dir, "inbox"), name, content);
+
+		/// <summary>Writes the job file beside the inbox and moves it in whole.</summary>
+		internal static void DropInto(string inbox, string name, string content)
 		{
-			File.WriteAllText(Path.Combine(dir, name), content);
-			File.Move(Path.Combine(dir, name), Path.Combine(dir, "inbox", name));
+			string part = Path.Combine(Path.GetDirectoryName(inbox), name + ".part");
+			File.WriteAllText(part, content);
+			File.Move(part, Path.Combine(inbox, name));
 		}
+
+		/// <summary>A path under the repository's stubs/ folder.</summary>
+		internal static string Stubs(params string[] path) =>
+			Path.GetFullPath(Path.Combine(Path.GetDirectoryName(Build("PreProcessor.exe")), "..", "..", "stubs", Path.Combine(path)));
 
 		protected string Home(string folder) => Path.Combine(dir, "jobs", folder);
 

@@ -51,7 +51,7 @@ namespace PreProcessor.Tests
 			string spool = Path.Combine(dir, "spool");
 			Directory.CreateDirectory(Path.Combine(spool, "printhost", "laser"));
 			Environment.SetEnvironmentVariable("PREPROCESSOR_SPOOL", spool);
-			Environment.SetEnvironmentVariable("PATH", Path.GetFullPath(Path.Combine(Path.GetDirectoryName(Build("PreProcessor.exe")), "..", "..", "stubs", "bin")) + ":" + Environment.GetEnvironmentVariable("PATH"));
+			Environment.SetEnvironmentVariable("PATH", Stubs("bin") + ":" + Environment.GetEnvironmentVariable("PATH"));
 			Start(Step("print", "JobDataFile:FilesToPrint", Agent("DirectPrintAgent", "<property name='PrinterHost' value='printhost' /><property name='PrinterName' value='laser' />")));
 			Drop("a.xml", "<a/>");
 			Assert.True(Ends("success"));

@@ -86,6 +86,8 @@ namespace PreProcessor.Tests
   </object>
 </objects>";
 
+		public FormApp[] Apps() => Transfer.GetAppList().appList.Cast<FormApp>().ToArray();
+
 		public void Edit(string file, string from, string to)
 		{
 			string path = Path.Combine(Dir, file);
@@ -159,14 +161,6 @@ namespace PreProcessor.Tests
 			service.Registry.Status = HttpStatusCode.OK;
 		}
 
-		private static bool WaitFor(Func<bool> condition)
-		{
-			for (int i = 0; i < 200 && !condition(); i++) Thread.Sleep(50);
-			return condition();
-		}
-
-		private FormApp[] Apps() => transfer.GetAppList().appList.Cast<FormApp>().ToArray();
-
 		[Fact]
 		public void CallSlaveAnswersWithTheSendersComputer()
 		{
@@ -177,7 +171,7 @@ namespace PreProcessor.Tests
 		[Fact]
 		public void GetAppListDescribesEachLoadedApp()
 		{
-			FormApp app = Apps().Single(a => a.Name == "x");
+			FormApp app = service.Apps().Single(a => a.Name == "x");
 			Assert.Equal("Form X", app.Description);
 			Assert.Equal("3", app.Version);
 			Assert.Equal(2, app.Pages);
@@ -221,7 +215,7 @@ namespace PreProcessor.Tests
 		{
 			transfer.PrintForm(new PrintJob { appId = "x", toFile = true, pdf = true, destination = "copy.pdf", numCopies = 2, duplex = true, paperPrintCodeSize = 1.5f });
 			string saved = Path.Combine(service.Dir, "out", "copy.pdf");
-			Assert.True(WaitFor(() => File.Exists(saved)));
+			Assert.True(DirectorHome.WaitFor(() => File.Exists(saved)));
 			string job = File.ReadAllText(saved);
 			Assert.Contains("name=\"NumCopies\" value=\"2\"", job);
 			Assert.Contains("name=\"Duplex\" value=\"True\"", job);
@@ -243,20 +237,20 @@ namespace PreProcessor.Tests
 		{
 			File.WriteAllText(Path.Combine(service.Dir, "appConfigs", "app_y.xml"), service.AppConfig("y", "Form Y"));
 			Assert.True(transfer.ReloadConfig().success);
-			Assert.Contains(Apps(), a => a.Name == "y");
+			Assert.Contains(service.Apps(), a => a.Name == "y");
 		}
 
 		[Fact]
 		public void DownloadAppsKeepsListedAppsAndReportsAnUnauthorisedRegistry()
 		{
 			Assert.True(transfer.DownloadApps(false).success);
-			Assert.Contains(Apps(), a => a.Name == "x");
+			Assert.Contains(service.Apps(), a => a.Name == "x");
 
 			service.Registry.Status = HttpStatusCode.Unauthorized;
 			bResponse refused = transfer.DownloadApps(false);
 			Assert.False(refused.success);
 			Assert.StartsWith("Authorization against", refused.message);
-			Assert.Contains(Apps(), a => a.Name == "x");
+			Assert.Contains(service.Apps(), a => a.Name == "x");
 		}
 	}
 
