@@ -97,7 +97,7 @@ namespace Lantaria.Pod.PreProcessor
 			if (processorThread != null)
 			{
 				processorThread.Interrupt();
-				processorThread.Join();
+				while (!processorThread.Join(1000)) processorThread.Interrupt();
 			}
 			logger.Debug("ProcessingDirector::Shutdown(), Processing thread shut down!");
 

@@ -534,7 +534,10 @@ namespace Lantaria.Pod.PreProcessor
               
                 // save the file in the printer queue
                 String filename = filePath + Path.DirectorySeparatorChar + "printjob_"+DateTime.Now.Ticks+".xml";
-                doc.Save(filename);
+                // written beside the inbox and moved in whole: the inbox watcher may open a file as soon as it is created
+                string part = Path.Combine(Path.GetFullPath(Path.Combine(filePath, "..")), Path.GetFileName(filename) + ".part");
+                doc.Save(part);
+                File.Move(part, filename);
                 logger.Debug("RemoteListener::OnPrintFormEvent(), Saved file to '"+filename+"'");
             }
             catch (Exception e)

@@ -6,8 +6,10 @@
 #   listapps / fetchapp     form packages from the forms folder, named <appid>-<version>.xml (304 when not newer)
 #   uploadmultioverlaydata  stores the uploaded files in the data folder
 #   fetchlicense            always refuses: licences are never handed out
+#   /export?app=<app>       HttpExportAgent's upload: asks for basic auth, refuses an empty user name, and
+#                           stores the file under data/exports/<app>/ with its x-lantaria headers in <file>.headers
 # Usage: registry.py [--port 18080] [--data DIR] [--forms DIR]
-import argparse, email.parser, email.utils, glob, json, os, re, threading
+import argparse, base64, email.parser, email.utils, glob, json, os, re, threading
 from http.server import ThreadingHTTPServer, BaseHTTPRequestHandler
 from urllib.parse import urlparse, parse_qs
 
@@ -44,6 +46,30 @@ class Handler(BaseHTTPRequestHandler):
         self.end_headers()
         self.wfile.write(body)
 
+    def parts(self):
+        """The files of a multipart/form-data upload: (name, bytes)."""
+        body = self.rfile.read(int(self.headers.get("Content-Length") or 0))
+        message = email.parser.BytesParser().parsebytes(
+            b"Content-Type: " + self.headers["Content-Type"].encode() + b"\r\n\r\n" + body)
+        return [(os.path.basename(part.get_filename()), part.get_payload(decode=True)) for part in message.get_payload()]
+
+    def export(self, q):
+        files = self.parts()
+        auth = self.headers.get("Authorization", "")
+        user = base64.b64decode(auth[6:]).decode().split(":")[0] if auth.startswith("Basic ") else ""
+        if not user:
+            return self.answer(401, b"unauthorised", {"WWW-Authenticate": 'Basic realm="registry"'})
+        folder = os.path.join(self.server.data, "exports", os.path.basename(q.get("app", "")))
+        os.makedirs(folder, exist_ok=True)
+        headers = {k.lower(): v for k, v in self.headers.items() if k.lower().startswith("x-lantaria")}
+        headers["user"] = user
+        for name, content in files:
+            with open(os.path.join(folder, name), "wb") as f:
+                f.write(content)
+            with open(os.path.join(folder, name + ".headers"), "w") as f:
+                json.dump(headers, f)
+        self.answer(200, b"OK")
+
     def do_GET(self):
         self.handle_action()
 
@@ -52,6 +78,8 @@ class Handler(BaseHTTPRequestHandler):
 
     def handle_action(self):
         q = {k: v[0] for k, v in parse_qs(urlparse(self.path).query).items()}
+        if urlparse(self.path).path == "/export":
+            return self.export(q)
         action = q.get("action", "")
         data, folder = self.server.data, self.server.forms
         if action == "registerprintprocessor":
@@ -82,13 +110,10 @@ class Handler(BaseHTTPRequestHandler):
             self.answer(200, open(path, "rb").read(), {"X-LANTARIA-filename": q["appid"] + ".dpp",
                         "X-LANTARIA-version": str(version), "X-LANTARIA-modified": modified})
         elif action == "uploadmultioverlaydata":
-            body = self.rfile.read(int(self.headers.get("Content-Length") or 0))
-            message = email.parser.BytesParser().parsebytes(
-                b"Content-Type: " + self.headers["Content-Type"].encode() + b"\r\n\r\n" + body)
             os.makedirs(os.path.join(data, "overlays"), exist_ok=True)
-            for part in message.get_payload():
-                with open(os.path.join(data, "overlays", os.path.basename(part.get_filename())), "wb") as f:
-                    f.write(part.get_payload(decode=True))
+            for name, content in self.parts():
+                with open(os.path.join(data, "overlays", name), "wb") as f:
+                    f.write(content)
             self.answer(200, b"OK")
         elif action == "fetchlicense":
             self.answer(403, b"no licence")

@@ -77,9 +77,9 @@ namespace PreProcessor.Tests
 			Assert.Contains("<property name=\"WatchedFolder\" value=\"" + Path.Combine(home, "inbox") + "\" />", config);
 			Assert.Contains("id=\"app_sample\"", config);
 
-			// the installed app's inbox takes jobs
+			// the installed app's inbox takes jobs; the job has run before the next download stops the director
 			DirectorHome.DropInto(Path.Combine(home, "inbox"), "j.xml", "<root><customer>Ann</customer></root>");
-			Assert.True(SpinWait.SpinUntil(() => Directory.GetFiles(Path.Combine(service.Dir, "jobs"), "*_sample.pji", SearchOption.AllDirectories).Any(), 10000));
+			Assert.True(DirectorHome.WaitFor(() => service.Log().Contains("application ID: sample")));
 
 			DateTime written = File.GetLastWriteTimeUtc(appConfig);
 			Assert.True(service.Transfer.DownloadApps(false).success);

@@ -10,7 +10,9 @@ namespace PreProcessor.Tests
 {
 	/// <summary>
 	/// The director as the service joins it (the shipped objects.xml and common.xml), on a temp home, inbox and app configuration.
+	/// Its tests run one at a time: the log they count is the process's.
 	/// </summary>
+	[Collection("director")]
 	public abstract class DirectorHome : IDisposable
 	{
 		protected readonly string dir = Path.Combine(Path.GetTempPath(), "pplife" + Guid.NewGuid().ToString("N"));
@@ -27,6 +29,7 @@ namespace PreProcessor.Tests
 		public void Dispose()
 		{
 			if (director != null) director.Shutdown();
+			((log4net.Repository.Hierarchy.Hierarchy)log4net.LogManager.GetRepository(typeof(ProcessingDirector).Assembly)).Root.RemoveAppender(log);
 			Directory.Delete(dir, true);
 		}
 

@@ -1,8 +1,11 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using ICSharpCode.SharpZipLib.GZip;
 using ICSharpCode.SharpZipLib.Tar;
+using Lantaria.Pod.PreProcessor;
 using Xunit;
 
 namespace PreProcessor.Tests
@@ -124,6 +127,72 @@ namespace PreProcessor.Tests
 			Start(Step("latin", Path.Combine(dir, "missing.ps") + ":FileToPatch", Agent("IsoLatinPatcher", "")));
 			Drop("a.xml", "<a/>");
 			Assert.True(Ends("failed"));
+		}
+
+		[Fact]
+		public void PdfMergeAgentStampsTheForegroundOverTheBackground()
+		{
+			foreach (string name in new[] { "Background", "Foreground" })
+			{
+				iTextSharp.text.Document doc = new iTextSharp.text.Document();
+				iTextSharp.text.pdf.PdfWriter.GetInstance(doc, new FileStream(Path.Combine(dir, name + ".pdf"), FileMode.Create));
+				doc.Open();
+				doc.Add(new iTextSharp.text.Paragraph(name + "Text"));
+				doc.Close();
+			}
+			Start(Step("merge", Path.Combine(dir, "Background.pdf") + ":BackgroundPdf|" + Path.Combine(dir, "Foreground.pdf") + ":ForegroundPdf",
+				Agent("PdfMergeAgent", "<property name='TmpFileService' ref='tempFiles' />")) + SaveAs("PdfMergedFile", "merged.pdf"));
+			Drop("a.xml", "<a/>");
+			Assert.True(Ends("success"), Problems());
+			Process text = Process.Start(new ProcessStartInfo("pdftotext", "\"" + Out("merged.pdf") + "\" -") { UseShellExecute = false, RedirectStandardOutput = true });
+			string merged = text.StandardOutput.ReadToEnd();
+			Assert.Contains("BackgroundText", merged);
+			Assert.Contains("ForegroundText", merged);
+		}
+
+		/// <summary>Runs an HttpExportAgent with that user name against the registry stand-in's export path.</summary>
+		private void Export(string user, Action<string> check)
+		{
+			int port = ServiceProcess.FreePort();
+			Process registry = Process.Start(new ProcessStartInfo("python3", "\"" + Stubs("registry", "registry.py") + "\" --port " + port + " --data \"" + Path.Combine(dir, "registry") + "\"") { UseShellExecute = false, RedirectStandardError = true });
+			registry.BeginErrorReadLine();
+			try
+			{
+				Thread.Sleep(1000);
+				Start(Step("export", "JobDataFile:FileToForward|3:NumPages|k9:Key|21.1971.9.1:PatternId", Agent("HttpExportAgent",
+					"<property name='Url' value='http://127.0.0.1:" + port + "/export' /><property name='BasicAuthUsername' value='" + user + "' />")));
+				Drop("a.xml", "<a/>");
+				check(Path.Combine(dir, "registry", "exports", "x", "1_x.pjd"));
+			}
+			finally { registry.Kill(); }
+		}
+
+		[Fact]
+		public void HttpExportAgentUploadsTheFileWithItsHeaders() => Export("pp", stored =>
+		{
+			Assert.True(Ends("success"), Problems());
+			Assert.Equal("<a/>", File.ReadAllText(stored));
+			string headers = File.ReadAllText(stored + ".headers");
+			foreach (string header in new[] { "\"x-lantaria-paper-id\": \"21.1971.9.1\"", "\"x-lantaria-numpages\": \"3\"", "\"x-lantaria-key\": \"k9\"", "\"user\": \"pp\"" })
+				Assert.Contains(header, headers);
+		});
+
+		[Fact]
+		public void HttpExportAgentRetriesARefusedUpload() => Export("", stored =>
+		{
+			Assert.True(WaitFor(() => Logged("Will retry Job: 1") > 0), Problems());
+			Assert.False(File.Exists(stored));
+		});
+
+		[Fact]
+		public void ForwardingProcessorTakesTheJobFilesRuntimeMappingsAndSkipsAProcessorItDisables()
+		{
+			Start(Step("stop", "JobDataFile:Source", Agent("ExternalProgramAgent", "<property name='ExternalProgram' value='false' />")) + SaveAs("JobDataFile", "static.xml"));
+			Drop("a.xml", "<job xmlns:s='" + ProcessingJob.SettingsNamespace + "'><s:settings><s:processors><s:object ref='stop'><s:property name='Enabled' value='false' /></s:object>"
+				+ "<s:object ref='keep'><s:propertymapping name='DestinationFile' value='$InputFileName$.runtime' /></s:object></s:processors></s:settings></job>");
+			Assert.True(Ends("success"), Problems());
+			Assert.True(File.Exists(Out("a.xml.runtime")));
+			Assert.False(File.Exists(Out("static.xml")));
 		}
 
 		[Fact]

@@ -109,6 +109,8 @@ namespace PreProcessor.Tests
 			catch (SocketException) { return false; }
 		}
 
+		public string Log() => File.ReadAllText(Path.Combine(Dir, "log", "PreProcessor.log"));
+
 		public virtual void Dispose()
 		{
 			process.Kill();
