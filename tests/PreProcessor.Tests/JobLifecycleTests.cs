@@ -10,9 +10,9 @@ namespace PreProcessor.Tests
 {
 	/// <summary>
 	/// The director as the service joins it (the shipped objects.xml and common.xml), on a temp home, inbox and app configuration.
-	/// Its tests run one at a time: the log they count is the process's.
+	/// Its tests run one at a time, and not beside other tests of process-wide state: the log they count is the process's.
 	/// </summary>
-	[Collection("director")]
+	[Collection("process-wide state")]
 	public abstract class DirectorHome : IDisposable
 	{
 		protected readonly string dir = Path.Combine(Path.GetTempPath(), "pplife" + Guid.NewGuid().ToString("N"));

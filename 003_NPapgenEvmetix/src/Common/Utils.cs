@@ -97,16 +97,17 @@ namespace NPapgen.Evmetix.Common
 			lock (Library.Lock)
 			{
 				StringCollection col = new StringCollection();
-				string[] availablePrinters = null;
+				// Filled as StringBuilders: Mono does not copy strings of a string[] back from native code
+				System.Text.StringBuilder[] availablePrinters = null;
 				int apNumber = PPGMInternalCAPI.GetAvailablePrinters(availablePrinters);
 				GapatException.RaiseIfResultLessThenZero(apNumber);
-				availablePrinters = new string[apNumber];
+				availablePrinters = new System.Text.StringBuilder[apNumber];
 				for (int i = 0; i < apNumber; i++)
 				{
-					availablePrinters[i] = new string(' ', 256);
+					availablePrinters[i] = new System.Text.StringBuilder(256);
 				}
 				GapatException.RaiseIfResultLessThenZero(PPGMInternalCAPI.GetAvailablePrinters(availablePrinters));
-				col.AddRange(availablePrinters);
+				col.AddRange(Array.ConvertAll(availablePrinters, name => name.ToString()));
 
 				return col;
 			}
