@@ -11,19 +11,13 @@ namespace PreProcessor.Tests
 	/// <summary>The service (from a copy of build/) against the registry stand-in stubs/registry/registry.py serving a forms folder of its own.</summary>
 	public class StandInRegistryService : ServiceProcess
 	{
-		public static readonly int RegistryPort = FreePort();
-		public static readonly string Forms = Path.Combine(Path.GetTempPath(), "ppforms" + Guid.NewGuid().ToString("N"));
-		private readonly Process registry;
+		private static RegistryStandIn registry;
 
-		public StandInRegistryService() : base("http://127.0.0.1:" + RegistryPort + "/")
+		public StandInRegistryService() : base((registry = new RegistryStandIn()).Url)
 		{
-			string script = DirectorHome.Stubs("registry", "registry.py");
-			Directory.CreateDirectory(Forms);
-			registry = Process.Start(new ProcessStartInfo("python3", "\"" + script + "\" --port " + RegistryPort + " --data \"" + Path.Combine(Forms, "data") + "\" --forms \"" + Forms + "\"") { UseShellExecute = false, RedirectStandardError = true });
-			registry.ErrorDataReceived += (s, e) => { };
-			registry.BeginErrorReadLine();
-			Thread.Sleep(1000);
 		}
+
+		public static string Forms => registry.Folder;
 
 		/// <summary>Puts the stand-in's sample form into the registry's forms folder as the given version.</summary>
 		public void Publish(int version)
@@ -39,9 +33,8 @@ namespace PreProcessor.Tests
 
 		public override void Dispose()
 		{
-			if (!registry.HasExited) registry.Kill();
 			base.Dispose();
-			Directory.Delete(Forms, true);
+			registry.Dispose();
 		}
 	}
 

@@ -19,6 +19,9 @@ namespace PreProcessor.Tests
 		private readonly MemoryAppender log = new MemoryAppender();
 		private ProcessingDirector director;
 
+		/// <summary>The programs the processors run come from stubs/bin, as start.sh puts it on the PATH.</summary>
+		static DirectorHome() => Environment.SetEnvironmentVariable("PATH", Stubs("bin") + ":" + Environment.GetEnvironmentVariable("PATH"));
+
 		protected DirectorHome()
 		{
 			foreach (string sub in new[] { "appConfigs", "inbox", "out", "temp" })
@@ -35,14 +38,15 @@ namespace PreProcessor.Tests
 
 		internal static string Build(string name) => Path.Combine(Path.GetDirectoryName(typeof(ProcessingDirector).Assembly.Location), name);
 
-		/// <summary>Writes app_x.xml with the given chain and starts the director from the shipped objects file.</summary>
-		protected void Start(string processors, string formConfigFile = "")
+		/// <summary>Writes app_x.xml with the given chain (and app properties) and starts the director from the shipped objects
+		/// file, its common.xml's registry at registryUrl when given.</summary>
+		protected void Start(string processors, string formConfigFile = "", string properties = "", string registryUrl = null)
 		{
 			File.WriteAllText(Path.Combine(dir, "appConfigs", "app_x.xml"),
 @"<objects xmlns='http://www.springframework.net'>
   <object id='app_x' type='Lantaria.Pod.PreProcessor.ProcessingConfig, PreProcessor' parent='loggable'>
     <property name='Name' value='x' />
-    <property name='Properties'><dictionary><entry key='MaxRetries' value='2' /><entry key='Version' value='1' /><entry key='FormConfigFile' value='" + formConfigFile + @"' /></dictionary></property>
+    <property name='Properties'><dictionary><entry key='MaxRetries' value='2' /><entry key='Version' value='1' /><entry key='FormConfigFile' value='" + formConfigFile + "' />" + properties + @"</dictionary></property>
     <property name='Providers'><list>
       <object type='Lantaria.Pod.PreProcessor.FsWatcherProcessingJobDataProvider, PreProcessor' parent='loggable'>
         <property name='WatchedFolder' value='" + Path.Combine(dir, "inbox") + @"' />
@@ -53,12 +57,14 @@ namespace PreProcessor.Tests
 </objects>");
 			string objects = File.ReadAllText(Build("objects.xml"))
 				.Replace("value=\"appConfigs\"", "value=\"" + Path.Combine(dir, "appConfigs") + "\"")
-				.Replace("value=\"common.xml\"", "value=\"" + Build("common.xml") + "\"")
+				.Replace("value=\"common.xml\"", "value=\"" + Path.Combine(dir, "common.xml") + "\"")
 				.Replace("value=\"jobs\"", "value=\"" + Path.Combine(dir, "jobs") + "\"")
 				.Replace("value=\"temp\"", "value=\"" + Path.Combine(dir, "temp") + "\"")
 				.Replace("value=\"300\"", "value=\"0\"")
 				.Replace("<property name=\"RemoteListener\" ref=\"remoteListener\" />", "");
 			File.WriteAllText(Path.Combine(dir, "objects.xml"), objects);
+			File.WriteAllText(Path.Combine(dir, "common.xml"), File.ReadAllText(Build("common.xml"))
+				.Replace("http://127.0.0.1:18080/", registryUrl ?? "http://127.0.0.1:18080/").Replace("value=\"temp\"", "value=\"" + Path.Combine(dir, "temp") + "\""));
 			director = (ProcessingDirector)new Spring.Context.Support.XmlApplicationContext(Path.Combine(dir, "objects.xml")).GetObject("director");
 			ProcessingDirector.Startup(director);
 		}

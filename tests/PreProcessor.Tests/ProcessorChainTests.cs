@@ -10,6 +10,30 @@ using Xunit;
 
 namespace PreProcessor.Tests
 {
+	/// <summary>The registry stand-in stubs/registry/registry.py on a free port, its data and forms in a folder of its own.</summary>
+	public class RegistryStandIn : IDisposable
+	{
+		public readonly string Folder = Path.Combine(Path.GetTempPath(), "ppregistry" + Guid.NewGuid().ToString("N"));
+		public readonly string Url = "http://127.0.0.1:" + ServiceProcess.FreePort() + "/";
+		private readonly Process process;
+
+		public RegistryStandIn()
+		{
+			Directory.CreateDirectory(Folder);
+			process = Process.Start(new ProcessStartInfo("python3", "\"" + DirectorHome.Stubs("registry", "registry.py") + "\" --port " + new Uri(Url).Port
+				+ " --data \"" + Path.Combine(Folder, "data") + "\" --forms \"" + Folder + "\"") { UseShellExecute = false, RedirectStandardError = true });
+			process.BeginErrorReadLine();
+			Thread.Sleep(1000);
+		}
+
+		public void Dispose()
+		{
+			if (!process.HasExited) process.Kill();
+			process.WaitForExit();
+			Directory.Delete(Folder, true);
+		}
+	}
+
 	/// <summary>Each processor in a configured chain of the director, its result copied out by a FileSaveAgent.</summary>
 	public class ProcessorChainTests : DirectorHome
 	{
@@ -54,7 +78,6 @@ namespace PreProcessor.Tests
 			string spool = Path.Combine(dir, "spool");
 			Directory.CreateDirectory(Path.Combine(spool, "printhost", "laser"));
 			Environment.SetEnvironmentVariable("PREPROCESSOR_SPOOL", spool);
-			Environment.SetEnvironmentVariable("PATH", Stubs("bin") + ":" + Environment.GetEnvironmentVariable("PATH"));
 			Start(Step("print", "JobDataFile:FilesToPrint", Agent("DirectPrintAgent", "<property name='PrinterHost' value='printhost' /><property name='PrinterName' value='laser' />")));
 			Drop("a.xml", "<a/>");
 			Assert.True(Ends("success"));
@@ -153,18 +176,13 @@ namespace PreProcessor.Tests
 		/// <summary>Runs an HttpExportAgent with that user name against the registry stand-in's export path.</summary>
 		private void Export(string user, Action<string> check)
 		{
-			int port = ServiceProcess.FreePort();
-			Process registry = Process.Start(new ProcessStartInfo("python3", "\"" + Stubs("registry", "registry.py") + "\" --port " + port + " --data \"" + Path.Combine(dir, "registry") + "\"") { UseShellExecute = false, RedirectStandardError = true });
-			registry.BeginErrorReadLine();
-			try
+			using (RegistryStandIn registry = new RegistryStandIn())
 			{
-				Thread.Sleep(1000);
 				Start(Step("export", "JobDataFile:FileToForward|3:NumPages|k9:Key|21.1971.9.1:PatternId", Agent("HttpExportAgent",
-					"<property name='Url' value='http://127.0.0.1:" + port + "/export' /><property name='BasicAuthUsername' value='" + user + "' />")));
+					"<property name='Url' value='" + registry.Url + "export' /><property name='BasicAuthUsername' value='" + user + "' />")));
 				Drop("a.xml", "<a/>");
-				check(Path.Combine(dir, "registry", "exports", "x", "1_x.pjd"));
+				check(Path.Combine(registry.Folder, "data", "exports", "x", "1_x.pjd"));
 			}
-			finally { registry.Kill(); }
 		}
 
 		[Fact]
