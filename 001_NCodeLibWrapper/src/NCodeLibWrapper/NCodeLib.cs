@@ -69,6 +69,7 @@ namespace NCodeLibWrapper
 				for (int i = 0; i < pPubData.numpages; ++i)
 				{
 					pPubData.vecPageDesc[i] = new PageInfo();
+					*pPubData.vecPageDesc[i].PageCodeDesc = pPubData.PublishingInfoPtr->vecPageDesc[i];
 					pPubData.vecPageDesc[i].section = pPubData.vecPageDesc[i].PageCodeDesc->section;
 					pPubData.vecPageDesc[i].owner = pPubData.vecPageDesc[i].PageCodeDesc->owner;
 					pPubData.vecPageDesc[i].book = pPubData.vecPageDesc[i].PageCodeDesc->book;
