@@ -5,6 +5,9 @@ cd "$(dirname "$0")"
 curl -s -o /dev/null "http://127.0.0.1:18080/" || { python3 stubs/registry/registry.py >>build/registry.log 2>&1 & sleep 1; }
 export PATH="$PWD/stubs/bin:$PATH"
 ln -sf "$PWD/stubs/bin/pdftops.exe" 'build/xpdf\pdftops.exe'
+# PsGenerator registers the fonts in %SystemRoot%/Fonts/: Debian's DejaVu fonts (fonts-dejavu-core)
+mkdir -p build/SystemRoot && ln -sfn /usr/share/fonts/truetype/dejavu build/SystemRoot/Fonts
+export SystemRoot="$PWD/build/SystemRoot"
 cd build
 if [ "$1" = service ]; then exec mono-service -d:. -l:PreProcessor.lock --no-daemon PreProcessor.exe; fi
 exec mono PreProcessor.exe standalone

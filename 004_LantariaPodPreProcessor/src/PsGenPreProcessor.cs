@@ -179,6 +179,12 @@ namespace Lantaria.Pod.PreProcessor
             return valueTable;
         } // TraverseXmlTree
 
+        // the configured JobDataMapClass, a plain JobDataMap when unset
+        private JobDataMap NewJobDataMap()
+        {
+            return strJobDataMapClass == null ? new JobDataMap() : (JobDataMap)Activator.CreateInstance(Type.GetType(strJobDataMapClass, true));
+        }
+
         private JobDataMap[] FindPrepopValues(XmlDocument doc)
         {
             XmlNode firstNode = doc.FirstChild;
@@ -193,7 +199,7 @@ namespace Lantaria.Pod.PreProcessor
                 JobDataMap[] tht = new JobDataMap[prepopDocs.Count];
                 for (int i = 0; i < prepopDocs.Count; i++)
                 {
-                    JobDataMap jobMap = new JobDataMap();
+                    JobDataMap jobMap = NewJobDataMap();
                     jobMap.OriginalXML = prepopDocs[i];
                     jobMap.PrepopValues = TraverseXmlTree(prepopDocs[i]);
                     tht[i] = jobMap;
@@ -202,7 +208,7 @@ namespace Lantaria.Pod.PreProcessor
             }
             else
             {
-                JobDataMap jobMap = new JobDataMap();
+                JobDataMap jobMap = NewJobDataMap();
                 jobMap.PrepopValues = TraverseXmlTree(firstNode);
                 return new JobDataMap[] { jobMap };
             }

@@ -348,7 +348,7 @@ namespace Lantaria.Pod.PreProcessor
 			}
 
 			// Get value to render
-			string value = xmlData.GetValue(fieldId);
+			string value = xmlData.GetValue(fieldId, fieldId);
 
 			float lineHeight = (float)Math.Round((decimal)UnitConversionUtils.ADToPT(widget.LineSpacing), 1);
 

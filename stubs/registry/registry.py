@@ -4,7 +4,8 @@
 #   registerprintprocessor  records the print processor's version
 #   allocate                hands out pattern ids from a persisted counter: "pattern:<id>|<id>\nsize:<pages>\nkey:<key>"
 #   listapps / fetchapp     form packages from the forms folder, named <appid>-<version>.xml (304 when not newer)
-#   uploadmultioverlaydata  stores the uploaded files in the data folder
+#   uploadmultioverlaydata  stores the uploaded overlay data of allocated pattern ids in data/overlays/<pattern id>;
+#                           refuses (409, X-LANTARIA-paper-desc) a pattern id it never allocated
 #   fetchlicense            always refuses: licences are never handed out
 #   /export?app=<app>       HttpExportAgent's upload: asks for basic auth, refuses an empty user name, and
 #                           stores the file under data/exports/<app>/ with its x-lantaria headers in <file>.headers
@@ -51,7 +52,8 @@ class Handler(BaseHTTPRequestHandler):
         body = self.rfile.read(int(self.headers.get("Content-Length") or 0))
         message = email.parser.BytesParser().parsebytes(
             b"Content-Type: " + self.headers["Content-Type"].encode() + b"\r\n\r\n" + body)
-        return [(os.path.basename(part.get_filename()), part.get_payload(decode=True)) for part in message.get_payload()]
+        return [(os.path.basename(part.get_filename()), part.get_payload(decode=True))
+                for part in message.get_payload() if part.get_filename()]
 
     def export(self, q):
         files = self.parts()
@@ -110,8 +112,15 @@ class Handler(BaseHTTPRequestHandler):
             self.answer(200, open(path, "rb").read(), {"X-LANTARIA-filename": q["appid"] + ".dpp",
                         "X-LANTARIA-version": str(version), "X-LANTARIA-modified": modified})
         elif action == "uploadmultioverlaydata":
+            files, allocated = self.parts(), set()
+            if os.path.exists(os.path.join(data, "allocations")):
+                for line in open(os.path.join(data, "allocations")):
+                    allocated.update(json.loads(line)["ids"])
+            unknown = [name for name, _ in files if name not in allocated]
+            if unknown:
+                return self.answer(409, b"not allocated", {"X-LANTARIA-paper-desc": "pattern %s was not allocated" % unknown[0]})
             os.makedirs(os.path.join(data, "overlays"), exist_ok=True)
-            for name, content in self.parts():
+            for name, content in files:
                 with open(os.path.join(data, "overlays", name), "wb") as f:
                     f.write(content)
             self.answer(200, b"OK")

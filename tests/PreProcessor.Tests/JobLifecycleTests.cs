@@ -19,8 +19,17 @@ namespace PreProcessor.Tests
 		private readonly MemoryAppender log = new MemoryAppender();
 		private ProcessingDirector director;
 
-		/// <summary>The programs the processors run come from stubs/bin, as start.sh puts it on the PATH.</summary>
-		static DirectorHome() => Environment.SetEnvironmentVariable("PATH", Stubs("bin") + ":" + Environment.GetEnvironmentVariable("PATH"));
+		/// <summary>As start.sh: the programs the processors run come from stubs/bin on the PATH, and the fonts PsGenerator
+		/// registers from %SystemRoot%/Fonts/ are Debian's DejaVu fonts.</summary>
+		static DirectorHome()
+		{
+			Environment.SetEnvironmentVariable("PATH", Stubs("bin") + ":" + Environment.GetEnvironmentVariable("PATH"));
+			string fonts = Path.Combine(Path.GetDirectoryName(Build("PreProcessor.exe")), "SystemRoot", "Fonts");
+			Directory.CreateDirectory(fonts);
+			foreach (string font in Directory.GetFiles("/usr/share/fonts/truetype/dejavu", "DejaVuSans.ttf"))
+				File.Copy(font, Path.Combine(fonts, Path.GetFileName(font)), true);
+			Environment.SetEnvironmentVariable("SystemRoot", Path.GetDirectoryName(fonts));
+		}
 
 		protected DirectorHome()
 		{
