@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using NPapgen.Evmetix;
 using NPapgen.Evmetix.Common;
 using NPapgen.Evmetix.ComponentModel;
@@ -57,13 +58,8 @@ namespace PapgenExample
 				}
 			}
 
-			Console.WriteLine("Printers: " + string.Join(", ", new System.Collections.Generic.List<string>(Cast(Utils.GetAvailablePrinters()))));
+			Console.WriteLine("Printers: " + string.Join(", ", Utils.GetAvailablePrinters().Cast<string>()));
 			return 0;
-		}
-
-		private static System.Collections.Generic.IEnumerable<string> Cast(System.Collections.Specialized.StringCollection names)
-		{
-			foreach (string name in names) yield return name;
 		}
 	}
 }

@@ -165,6 +165,11 @@ API Doc *CreateEvmetixDoc(void)
 	return d;
 }
 
+static void freeText(Text *t)
+{
+	free(t->text); free(t->size); free(t->font); free(t->encoding); free(t);
+}
+
 static void freePage(Page *p)
 {
 	for (int i = 0; i < p->areas.n; i++) {
@@ -176,10 +181,7 @@ static void freePage(Page *p)
 		free(a->users.items); free(a->name); free(a);
 	}
 	for (int i = 0; i < p->pidgets.n; i++) { free(((Pidget *)p->pidgets.items[i])->name); free(p->pidgets.items[i]); }
-	for (int i = 0; i < p->texts.n; i++) {
-		Text *t = p->texts.items[i];
-		free(t->text); free(t->size); free(t->font); free(t->encoding); free(t);
-	}
+	for (int i = 0; i < p->texts.n; i++) freeText(p->texts.items[i]);
 	for (int i = 0; i < p->images.n; i++) { free(((Image *)p->images.items[i])->file); free(p->images.items[i]); }
 	for (int i = 0; i < p->clears.n; i++) free(p->clears.items[i]);
 	free(p->areas.items); free(p->pidgets.items); free(p->texts.items); free(p->images.items); free(p->clears.items);
@@ -695,10 +697,7 @@ API int Page_RemoveAllText(Page *p)
 {
 	int n;
 	if (!is(p, T_PAGE)) return UNSPEC_ERROR;
-	for (int i = 0; i < p->texts.n; i++) {
-		Text *t = p->texts.items[i];
-		free(t->text); free(t->size); free(t->font); free(t->encoding); free(t);
-	}
+	for (int i = 0; i < p->texts.n; i++) freeText(p->texts.items[i]);
 	n = p->texts.n;
 	p->texts.n = 0;
 	return n;

@@ -109,6 +109,32 @@ namespace PreProcessor.Tests
 
 		protected string Home(string folder) => Path.Combine(dir, "jobs", folder);
 
+		/// <summary>Waits until that job of app x has ended in that folder.</summary>
+		protected bool Ends(string folder, int job = 1) => WaitFor(() => File.Exists(Path.Combine(Home(folder), job + "_x.pji")));
+
+		/// <summary>The ForwardingProcessors of default.xml, the chain every installed app gets.</summary>
+		protected static string[] DefaultChain() => System.Text.RegularExpressions.Regex.Matches(File.ReadAllText(Build("default.xml")),
+			"<object type=\"Lantaria.Pod.PreProcessor.ForwardingProcessor.*?</object>", System.Text.RegularExpressions.RegexOptions.Singleline)
+			.Cast<System.Text.RegularExpressions.Match>().Select(m => m.Value).ToArray();
+
+		/// <summary>Writes a PDF of that page size, a page per text, with these document information entries.</summary>
+		internal static void WritePdf(string path, iTextSharp.text.Rectangle size, string[] pages, params string[] info)
+		{
+			iTextSharp.text.Document document = new iTextSharp.text.Document(size);
+			using (FileStream output = new FileStream(path, FileMode.Create))
+			{
+				iTextSharp.text.pdf.PdfWriter.GetInstance(document, output);
+				for (int i = 0; i < info.Length; i += 2) document.AddHeader(info[i], info[i + 1]);
+				document.Open();
+				for (int i = 0; i < pages.Length; i++)
+				{
+					if (i > 0) document.NewPage();
+					document.Add(new iTextSharp.text.Paragraph(pages[i]));
+				}
+				document.Close();
+			}
+		}
+
 		protected string Problems() => string.Join("\n", log.GetEvents().Where(e => e.Level >= log4net.Core.Level.Warn).Select(e => e.RenderedMessage + " " + e.ExceptionObject));
 
 		protected int Logged(string text) => log.GetEvents().Count(e => e.RenderedMessage.Contains(text));

@@ -24,22 +24,8 @@ namespace PreProcessor.Tests
 		/// <summary>A two-page PDF, landscape or not, with publishing information when page codes are given.</summary>
 		private void Write(bool landscape, string pageCodes = null)
 		{
-			iTextSharp.text.Document document = new iTextSharp.text.Document(landscape ? iTextSharp.text.PageSize.A4.Rotate() : iTextSharp.text.PageSize.A4);
-			using (FileStream output = new FileStream(pdf, FileMode.Create))
-			{
-				iTextSharp.text.pdf.PdfWriter.GetInstance(document, output);
-				if (pageCodes != null)
-				{
-					document.AddHeader("NCodePublishingFile", "order.afd");
-					document.AddHeader("NCodePatternType", "2");
-					document.AddHeader("NCodePageCodes", pageCodes);
-				}
-				document.Open();
-				document.Add(new iTextSharp.text.Paragraph("one"));
-				document.NewPage();
-				document.Add(new iTextSharp.text.Paragraph("two"));
-				document.Close();
-			}
+			DirectorHome.WritePdf(pdf, landscape ? iTextSharp.text.PageSize.A4.Rotate() : iTextSharp.text.PageSize.A4, new[] { "one", "two" },
+				pageCodes == null ? new string[0] : new[] { "NCodePublishingFile", "order.afd", "NCodePatternType", "2", "NCodePageCodes", pageCodes });
 		}
 
 		private PublishingInfo Retrieve(int expected)

@@ -138,13 +138,7 @@ namespace PreProcessor.Tests
 		{
 			string eps = Path.Combine(dir, "background.eps"), pdf = Path.Combine(dir, "background.pdf");
 			File.WriteAllText(eps, "%!PS-Adobe-3.0 EPSF-3.0\n%%BoundingBox: 0 0 100 50\n0 0 1 setrgbcolor 0 0 100 50 rectfill\nshowpage\n");
-			iTextSharp.text.Document document = new iTextSharp.text.Document(new iTextSharp.text.Rectangle(200, 100));
-			iTextSharp.text.pdf.PdfWriter.GetInstance(document, new FileStream(pdf, FileMode.Create));
-			document.Open();
-			document.Add(new iTextSharp.text.Paragraph("one"));
-			document.NewPage();
-			document.Add(new iTextSharp.text.Paragraph("two"));
-			document.Close();
+			DirectorHome.WritePdf(pdf, new iTextSharp.text.Rectangle(200, 100), new[] { "one", "two" });
 			NewPage("1.1.1.1").SetPaperLayout(new FileInfo(eps));
 			NewPage("1.1.1.2").SetPDFPaperLayout(new FileInfo(pdf), 2);
 			NewPage("1.1.1.3");

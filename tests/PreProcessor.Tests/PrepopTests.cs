@@ -36,8 +36,7 @@ namespace PreProcessor.Tests
 
 		private void StartPrepop(string patternType = "unique", string jobDataMapClass = null, string widget = "customer")
 		{
-			string chain = string.Concat(Regex.Matches(File.ReadAllText(Build("default.xml")), "<object type=\"Lantaria.Pod.PreProcessor.ForwardingProcessor.*?</object>", RegexOptions.Singleline)
-				.Cast<Match>().Take(2).Select(m => m.Value));
+			string chain = string.Concat(DefaultChain().Take(2));
 			if (jobDataMapClass != null)
 				chain = chain.Replace("<property name=\"Processor\" ref=\"patternAllocator\" />", "<property name='Processor'><object type='Lantaria.Pod.PreProcessor.PsGenPreProcessor, PreProcessor' parent='loggable'>"
 					+ "<property name='PatternManager' ref='registry' /><property name='TmpFileService' ref='tempFiles' /><property name='JobDataMapClass' value='" + jobDataMapClass + "' /></object></property>");
@@ -52,8 +51,6 @@ namespace PreProcessor.Tests
 		private string Job(string layout, params string[] documents) => "<root xmlns:s='" + ProcessingJob.SettingsNamespace + "'><s:settings><s:processors>"
 			+ "<s:object ref='psGenerator'><s:property name='PrintPsFile' value='" + Path.Combine(dir, "page.ps") + "' /></s:object>" + "</s:processors>"
 			+ (layout == null ? "" : "<s:layout>" + layout + "</s:layout>") + "</s:settings>" + string.Concat(documents.Select(d => "<prepopdocument>" + d + "</prepopdocument>")) + "</root>";
-
-		private bool Ends(string folder) => WaitFor(() => File.Exists(Path.Combine(Home(folder), "1_x.pji")));
 
 		/// <summary>The pattern ids allocated for the jobs so far, in order.</summary>
 		private string[] Allocated() => Regex.Matches(File.ReadAllText(Path.Combine(registry.Folder, "data", "allocations")), "21\\.1971\\.9\\.\\d+").Cast<Match>().Select(m => m.Value).ToArray();
@@ -86,20 +83,21 @@ namespace PreProcessor.Tests
 			return (int)ppm[at] + "," + (int)ppm[at + 1] + "," + (int)ppm[at + 2];
 		}
 
+		/// <summary>The file gzipped, in base64.</summary>
+		private static string Gzipped(string file)
+		{
+			MemoryStream gzipped = new MemoryStream();
+			byte[] bytes = File.ReadAllBytes(file);
+			using (GZipStream gzip = new GZipStream(gzipped, CompressionMode.Compress)) gzip.Write(bytes, 0, bytes.Length);
+			return Convert.ToBase64String(gzipped.ToArray());
+		}
+
 		[Fact]
 		public void PrepopDocumentsGetOverlaysWithTheLayoutsWidgetsAndBackgroundsZippedAndUploaded()
 		{
 			string png = Path.Combine(dir, "red.png"), refBackground = Path.Combine(dir, "ref.eps");
 			Process.Start(new ProcessStartInfo("gs", "-q -dNOPAUSE -dBATCH -sDEVICE=png16m -g8x8 -sOutputFile=\"" + png + "\" -c \"1 0 0 setrgbcolor 0 0 8 8 rectfill showpage\"") { UseShellExecute = false }).WaitForExit();
-			MemoryStream gzipped = new MemoryStream();
-			using (GZipStream gzip = new GZipStream(gzipped, CompressionMode.Compress)) gzip.Write(File.ReadAllBytes(png), 0, (int)new FileInfo(png).Length);
-			string image = Convert.ToBase64String(gzipped.ToArray());
-			gzipped = new MemoryStream();
-			using (GZipStream gzip = new GZipStream(gzipped, CompressionMode.Compress))
-			{
-				byte[] eps = File.ReadAllBytes(Path.Combine(dir, "background.eps"));
-				gzip.Write(eps, 0, eps.Length);
-			}
+			string image = Gzipped(png);
 			File.Copy(Path.Combine(dir, "background.eps"), refBackground);
 			StartPrepop();
 
@@ -109,7 +107,7 @@ namespace PreProcessor.Tests
 				+ "<s:Widget type='textfield' name='note' prepop='true' font='DejaVu Sans' fontSize='12' top='200' left='100' width='800' height='60' />"
 				+ "<s:Widget type='image' name='logo' prepop='true' compression='gzip' top='600' left='200' width='100' height='100' />"
 				+ "<s:Background page='1' ref='" + refBackground + "' deleteRef='true' />"
-				+ "<s:Background page='2' compression='application/x-gzip'>" + Convert.ToBase64String(gzipped.ToArray()) + "</s:Background>",
+				+ "<s:Background page='2' compression='application/x-gzip'>" + Gzipped(Path.Combine(dir, "background.eps")) + "</s:Background>",
 				"<customer>Ann Andersson</customer><zip>12345</zip><express>yes</express><note>Note</note><logo>" + image + "</logo>",
 				"<customer>Bo Berg</customer><zip>54321</zip><express>no</express>"));
 			Assert.True(Ends("success"), Problems());

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Text.RegularExpressions;
 using Lantaria.Pod.PreProcessor;
 using Xunit;
 
@@ -28,7 +27,7 @@ namespace PreProcessor.Tests
 		/// <summary>Starts the app with default.xml's chain, a one-page form of that pattern type and the registry at url.</summary>
 		private void StartApp(string patternType = "unique", string url = null)
 		{
-			string chain = Regex.Match(File.ReadAllText(Build("default.xml")), "<property name=\"Processors\">\\s*<list>(.*)</list>", RegexOptions.Singleline).Groups[1].Value;
+			string chain = string.Concat(DefaultChain());
 			string form = Path.Combine(dir, "config.xml");
 			File.WriteAllText(form, "<Form><Name>x</Name><PatternType>" + patternType + "</PatternType><Width>200</Width><Height>100</Height><Pages>1</Pages></Form>");
 			Start(chain, form, "<entry key='LicenseFolder' value='" + Path.Combine(dir, "licences") + "' /><entry key='LicenseTemplateId' value='0' />"
@@ -44,8 +43,6 @@ namespace PreProcessor.Tests
 			+ "<object ref='formPrinter'><property name='PrinterName' value='laser' /></object>" + more);
 
 		private string[] Printed() => Directory.GetFiles(Path.Combine(spool, "laser"));
-
-		private bool Ends(string folder, int job) => WaitFor(() => File.Exists(Path.Combine(Home(folder), job + "_x.pji")));
 
 		[Theory]
 		[InlineData(HttpStatusCode.Conflict, "PAM response 409", "failed", 0)]

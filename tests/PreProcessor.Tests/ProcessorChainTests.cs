@@ -49,8 +49,6 @@ namespace PreProcessor.Tests
 
 		private string Out(string name) => Path.Combine(dir, "out") + Path.DirectorySeparatorChar + name;
 
-		private bool Ends(string folder) => WaitFor(() => File.Exists(Path.Combine(Home(folder), "1_x.pji")));
-
 		[Fact]
 		public void ExternalProgramAgentRunsTheProgramWithSubstitutedArgumentsAndFailsOnOtherExitCodesOrAMissingProgram()
 		{
@@ -156,13 +154,7 @@ namespace PreProcessor.Tests
 		public void PdfMergeAgentStampsTheForegroundOverTheBackground()
 		{
 			foreach (string name in new[] { "Background", "Foreground" })
-			{
-				iTextSharp.text.Document doc = new iTextSharp.text.Document();
-				iTextSharp.text.pdf.PdfWriter.GetInstance(doc, new FileStream(Path.Combine(dir, name + ".pdf"), FileMode.Create));
-				doc.Open();
-				doc.Add(new iTextSharp.text.Paragraph(name + "Text"));
-				doc.Close();
-			}
+				WritePdf(Path.Combine(dir, name + ".pdf"), iTextSharp.text.PageSize.A4, new[] { name + "Text" });
 			Start(Step("merge", Path.Combine(dir, "Background.pdf") + ":BackgroundPdf|" + Path.Combine(dir, "Foreground.pdf") + ":ForegroundPdf",
 				Agent("PdfMergeAgent", "<property name='TmpFileService' ref='tempFiles' />")) + SaveAs("PdfMergedFile", "merged.pdf"));
 			Drop("a.xml", "<a/>");
