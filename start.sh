@@ -4,7 +4,9 @@
 cd "$(dirname "$0")"
 curl -s -o /dev/null "http://127.0.0.1:18080/" || { python3 stubs/registry/registry.py >>build/registry.log 2>&1 & sleep 1; }
 export PATH="$PWD/stubs/bin:$PATH"
-ln -sf "$PWD/stubs/bin/pdftops.exe" 'build/xpdf\pdftops.exe'
+# PdfUtils runs xpdf\pdftops.exe: Mono looks for that very name in the working folder, then starts the build's
+# xpdf/pdftops.exe. common.xml's fileSaver saves into output/.
+ln -sf "$PWD/stubs/bin/pdftops.exe" 'build/xpdf\pdftops.exe' && mkdir -p build/output
 # PsGenerator registers the fonts in %SystemRoot%/Fonts/: Debian's DejaVu fonts (fonts-dejavu-core)
 mkdir -p build/SystemRoot && ln -sfn /usr/share/fonts/truetype/dejavu build/SystemRoot/Fonts
 export SystemRoot="$PWD/build/SystemRoot"

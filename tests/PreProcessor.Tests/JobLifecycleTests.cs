@@ -19,11 +19,13 @@ namespace PreProcessor.Tests
 		private readonly MemoryAppender log = new MemoryAppender();
 		private ProcessingDirector director;
 
-		/// <summary>As start.sh: the programs the processors run come from stubs/bin on the PATH, and the fonts PsGenerator
+		/// <summary>As start.sh: the programs the processors run come from stubs/bin on the PATH, Mono finds `xpdf\pdftops.exe`
+		/// by that name in the working folder (before it starts the build's xpdf/pdftops.exe), and the fonts PsGenerator
 		/// registers from %SystemRoot%/Fonts/ are Debian's DejaVu fonts.</summary>
 		static DirectorHome()
 		{
 			Environment.SetEnvironmentVariable("PATH", Stubs("bin") + ":" + Environment.GetEnvironmentVariable("PATH"));
+			File.Copy(Stubs("bin", "pdftops.exe"), "xpdf\\pdftops.exe", true);
 			string fonts = Path.Combine(Path.GetDirectoryName(Build("PreProcessor.exe")), "SystemRoot", "Fonts");
 			Directory.CreateDirectory(fonts);
 			foreach (string font in Directory.GetFiles("/usr/share/fonts/truetype/dejavu", "DejaVuSans.ttf"))

@@ -131,6 +131,17 @@ namespace PreProcessor.Tests
 			Assert.DoesNotContain("x", Gs("txtwrite", Path.Combine(second, "overlay.1.eps")));
 		}
 
+		[Fact]
+		public void APdfBackgroundIsConvertedByPdftopsAndUploadedAsTheReferencedBackground()
+		{
+			string pdf = Path.Combine(dir, "background.pdf");
+			WritePdf(pdf, iTextSharp.text.PageSize.A4, new[] { "Background page" });
+			StartPrepop();
+			Drop("a.xml", Job("<s:Background page='1' type='application/pdf' ref='" + pdf + "' />", "<customer>Ann</customer>"));
+			Assert.True(Ends("success"), Problems());
+			Assert.Contains("Background page", Gs("txtwrite", Path.Combine(Unzip(Allocated().Last()), "background.1.ps")));
+		}
+
 		[Theory]
 		[InlineData("<s:Widget name='customer' type='textfield' />")]
 		[InlineData("<s:Background page='1' compression='zip'>AAAA</s:Background>")]
