@@ -1,8 +1,10 @@
 #!/bin/bash
-# Starts the registry stand-in on 127.0.0.1:18080 (unless one answers already), then the PreProcessor
+# Starts the registry stand-in on https://127.0.0.1:18080 (unless one answers already), then the PreProcessor
 # from the build output: `./start.sh` runs it standalone, `./start.sh service` under mono-service.
 cd "$(dirname "$0")"
-curl -s -o /dev/null "http://127.0.0.1:18080/" || { python3 stubs/registry/registry.py >>build/registry.log 2>&1 & sleep 1; }
+curl -sk -o /dev/null "https://127.0.0.1:18080/" || { python3 stubs/registry/registry.py >>build/registry.log 2>&1 & }
+# the stand-in answers once it has made its self-signed certificate, which Mono then trusts in the user's store
+curl -sk -o /dev/null --retry 20 --retry-connrefused --retry-delay 1 "https://127.0.0.1:18080/" && cert-sync --user stubs/registry/registry.pem >/dev/null
 export PATH="$PWD/stubs/bin:$PATH"
 # PdfUtils runs xpdf\pdftops.exe: Mono looks for that very name in the working folder, then starts the build's
 # xpdf/pdftops.exe. common.xml's fileSaver saves into output/.

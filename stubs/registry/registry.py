@@ -9,8 +9,11 @@
 #   fetchlicense            always refuses: licences are never handed out
 #   /export?app=<app>       HttpExportAgent's upload: asks for basic auth, refuses an empty user name, and
 #                           stores the file under data/exports/<app>/ with its x-lantaria headers in <file>.headers
+# All over https (TLS 1.0 and newer, as the service asks for TLS 1.0), with a self-signed certificate for 127.0.0.1,
+# made with openssl where it is missing: registry.pem beside this file (key and certificate), which Mono trusts after
+# `cert-sync --user stubs/registry/registry.pem`.
 # Usage: registry.py [--port 18080] [--data DIR] [--forms DIR]
-import argparse, base64, email.parser, email.utils, glob, json, os, re, threading
+import argparse, base64, email.parser, email.utils, glob, json, os, re, ssl, subprocess, tempfile, threading
 from http.server import ThreadingHTTPServer, BaseHTTPRequestHandler
 from urllib.parse import urlparse, parse_qs
 
@@ -36,6 +39,23 @@ def next_ids(data, count, pages):
         with open(counter, "w") as f:
             f.write(str(start + count * pages))
     return ["21.1971.9.%d" % (start + i * pages) for i in range(count)]
+
+
+def certificate():
+    """registry.pem beside this file; made once (a stand-in started at the same time keeps the first one made)."""
+    pem = os.path.join(HERE, "registry.pem")
+    if not os.path.exists(pem):
+        made = subprocess.run(["openssl", "req", "-x509", "-newkey", "rsa:2048", "-nodes", "-days", "3650", "-subj", "/CN=127.0.0.1",
+                               "-addext", "subjectAltName=IP:127.0.0.1", "-keyout", "/dev/stdout", "-out", "/dev/stdout"],
+                              check=True, capture_output=True).stdout
+        with tempfile.NamedTemporaryFile(dir=HERE) as f:
+            f.write(made)
+            f.flush()
+            try:
+                os.link(f.name, pem)
+            except FileExistsError:
+                pass
+    return pem
 
 
 class Handler(BaseHTTPRequestHandler):
@@ -139,6 +159,12 @@ if __name__ == "__main__":
     p.add_argument("--forms", default=os.path.join(HERE, "forms"))
     a = p.parse_args()
     os.makedirs(a.data, exist_ok=True)
+    context = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
+    context.minimum_version = ssl.TLSVersion.TLSv1
+    context.set_ciphers("DEFAULT:@SECLEVEL=0")
+    context.load_cert_chain(certificate())
     server = ThreadingHTTPServer(("127.0.0.1", a.port), Handler)
+    # the handshake runs in each request's thread, on its first read
+    server.socket = context.wrap_socket(server.socket, server_side=True, do_handshake_on_connect=False)
     server.data, server.forms = a.data, a.forms
     server.serve_forever()

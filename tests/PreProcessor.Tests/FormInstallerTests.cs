@@ -8,14 +8,23 @@ using Xunit;
 
 namespace PreProcessor.Tests
 {
-	/// <summary>The service (from a copy of build/) against the registry stand-in stubs/registry/registry.py serving a forms folder of its own.</summary>
+	/// <summary>
+	/// The service (from a copy of build/) against the registry stand-in stubs/registry/registry.py serving a forms folder of its own.
+	/// Its forms allow no retry, so a job stopped at the licence gate ends in jobs/failed and no later download's restart runs it
+	/// again: under Mono a registry request that a download's shutdown interrupts keeps its connection, and after two such the
+	/// service's requests to the registry wait until they time out.
+	/// </summary>
 	public class StandInRegistryService : ServiceProcess
 	{
 		private static RegistryStandIn registry;
 
 		public StandInRegistryService() : base((registry = new RegistryStandIn()).Url)
 		{
+			Edit("default.xml", "<entry key=\"MaxRetries\" value=\"3\" />", "<entry key=\"MaxRetries\" value=\"0\" />");
 		}
+
+		/// <summary>How many jobs of the sample form have ended in jobs/failed.</summary>
+		public int Failed() => Directory.GetFiles(Path.Combine(Dir, "jobs", "failed"), "*_sample.pji").Length;
 
 		public static string Forms => registry.Folder;
 
@@ -70,9 +79,10 @@ namespace PreProcessor.Tests
 			Assert.Contains("<property name=\"WatchedFolder\" value=\"" + Path.Combine(home, "inbox") + "\" />", config);
 			Assert.Contains("id=\"app_sample\"", config);
 
-			// the installed app's inbox takes jobs; the job has run before the next download stops the director
+			// the installed app's inbox takes jobs; the job has ended before the next download stops the director
+			int failed = service.Failed();
 			DirectorHome.DropInto(Path.Combine(home, "inbox"), "j.xml", "<root><customer>Ann</customer></root>");
-			Assert.True(DirectorHome.WaitFor(() => service.Log().Contains("application ID: sample")));
+			Assert.True(DirectorHome.WaitFor(() => service.Failed() > failed));
 
 			DateTime written = File.GetLastWriteTimeUtc(appConfig);
 			Assert.True(service.Transfer.DownloadApps(false).success);
@@ -103,6 +113,7 @@ namespace PreProcessor.Tests
 			service.Publish(1);
 			Assert.True(service.Transfer.DownloadApps(true).success);
 			service.Publish(2);
+			int failed = service.Failed();
 
 			string inbox = Path.Combine(service.Dir, "apps", "sample", "inbox");
 			DirectorHome.DropInto(inbox, "k.xml", "<root><customer>Bo</customer></root>");
@@ -111,6 +122,7 @@ namespace PreProcessor.Tests
 			Assert.True(SpinWait.SpinUntil(() => File.Exists(allocations) && File.ReadAllText(allocations).Contains("\"sample\""), 15000));
 			Assert.Contains("<entry key=\"Version\" value=\"2\" />", File.ReadAllText(appConfig));
 			Assert.Equal("2", service.Apps().Single(a => a.Name == "sample").Version);
+			Assert.True(DirectorHome.WaitFor(() => service.Failed() > failed));
 		}
 	}
 }

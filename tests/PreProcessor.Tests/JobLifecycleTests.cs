@@ -75,7 +75,7 @@ namespace PreProcessor.Tests
 				.Replace("<property name=\"RemoteListener\" ref=\"remoteListener\" />", "");
 			File.WriteAllText(Path.Combine(dir, "objects.xml"), objects);
 			File.WriteAllText(Path.Combine(dir, "common.xml"), File.ReadAllText(Build("common.xml"))
-				.Replace("http://127.0.0.1:18080/", registryUrl ?? "http://127.0.0.1:18080/").Replace("value=\"temp\"", "value=\"" + Path.Combine(dir, "temp") + "\""));
+				.Replace("https://127.0.0.1:18080/", registryUrl ?? "https://127.0.0.1:18080/").Replace("value=\"temp\"", "value=\"" + Path.Combine(dir, "temp") + "\""));
 			director = (ProcessingDirector)new Spring.Context.Support.XmlApplicationContext(Path.Combine(dir, "objects.xml")).GetObject("director");
 			ProcessingDirector.Startup(director);
 		}

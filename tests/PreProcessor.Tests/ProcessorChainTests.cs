@@ -10,12 +10,16 @@ using Xunit;
 
 namespace PreProcessor.Tests
 {
-	/// <summary>The registry stand-in stubs/registry/registry.py on a free port, its data and forms in a folder of its own.</summary>
+	/// <summary>The registry stand-in stubs/registry/registry.py on a free port, its data and forms in a folder of its own; its
+	/// https certificate trusted, as start.sh does.</summary>
 	public class RegistryStandIn : IDisposable
 	{
 		public readonly string Folder = Path.Combine(Path.GetTempPath(), "ppregistry" + Guid.NewGuid().ToString("N"));
-		public readonly string Url = "http://127.0.0.1:" + ServiceProcess.FreePort() + "/";
+		public readonly string Url = "https://127.0.0.1:" + ServiceProcess.FreePort() + "/";
 		private readonly Process process;
+		/// <summary>Once for all stand-ins, which share the certificate: cert-syncs at the same time can spoil the store.</summary>
+		private static readonly Lazy<bool> trusted = new Lazy<bool>(() => Process.Start(new ProcessStartInfo("cert-sync",
+			"--user \"" + DirectorHome.Stubs("registry", "registry.pem") + "\"") { UseShellExecute = false, RedirectStandardOutput = true }).WaitForExit(30000));
 
 		public RegistryStandIn()
 		{
@@ -23,7 +27,8 @@ namespace PreProcessor.Tests
 			process = Process.Start(new ProcessStartInfo("python3", "\"" + DirectorHome.Stubs("registry", "registry.py") + "\" --port " + new Uri(Url).Port
 				+ " --data \"" + Path.Combine(Folder, "data") + "\" --forms \"" + Folder + "\"") { UseShellExecute = false, RedirectStandardError = true });
 			process.BeginErrorReadLine();
-			Thread.Sleep(1000);
+			DirectorHome.WaitFor(() => ServiceProcess.Answers(new Uri(Url).Port));
+			Assert.True(trusted.Value);
 		}
 
 		public void Dispose()

@@ -15,7 +15,8 @@ namespace PreProcessor.Tests
 {
 	/// <summary>
 	/// The service started with `mono PreProcessor.exe standalone` from a copy of the build output in a temp folder
-	/// (its own HOME for the credential store), with an app x installed and its registry Url pointing at FakeRegistry.
+	/// (its own HOME for the credential store, the user's Mono certificate store), with an app x installed and its registry Url
+	/// pointing at FakeRegistry.
 	/// </summary>
 	public class ServiceProcess : IDisposable
 	{
@@ -45,11 +46,12 @@ namespace PreProcessor.Tests
 				File.Copy(file, Path.Combine(Dir, Path.GetFileName(file)));
 			int port = FreePort();
 			Edit("objects.xml", "value=\"4711\"", "value=\"" + port + "\"");
-			Edit("common.xml", "http://127.0.0.1:18080/", registryUrl);
+			Edit("common.xml", "https://127.0.0.1:18080/", registryUrl);
 			File.WriteAllText(Path.Combine(Dir, "appConfigs", "app_x.xml"), AppConfig("x", "Form X"));
 
 			ProcessStartInfo start = new ProcessStartInfo("mono", "PreProcessor.exe standalone") { WorkingDirectory = Dir, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
 			start.EnvironmentVariables["HOME"] = Dir;
+			start.EnvironmentVariables["XDG_CONFIG_HOME"] = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
 			process = Process.Start(start);
 			process.OutputDataReceived += (s, e) => { };
 			process.ErrorDataReceived += (s, e) => { };
@@ -103,7 +105,7 @@ namespace PreProcessor.Tests
 			return port;
 		}
 
-		private static bool Answers(int port)
+		internal static bool Answers(int port)
 		{
 			try { using (new TcpClient("127.0.0.1", port)) return true; }
 			catch (SocketException) { return false; }
