@@ -219,7 +219,7 @@ namespace PreProcessor.Tests
 		{
 			transfer.PrintForm(new PrintJob { appId = "x", toFile = true, pdf = true, destination = "copy.pdf", numCopies = 2, duplex = true, paperPrintCodeSize = 1.5f });
 			string saved = Path.Combine(service.Dir, "out", "copy.pdf");
-			Assert.True(DirectorHome.WaitFor(() => File.Exists(saved)));
+			Assert.True(DirectorHome.WaitFor(() => File.Exists(saved) && new FileInfo(saved).Length > 0));
 			string job = File.ReadAllText(saved);
 			Assert.Contains("name=\"NumCopies\" value=\"2\"", job);
 			Assert.Contains("name=\"Duplex\" value=\"True\"", job);
