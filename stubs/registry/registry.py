@@ -42,11 +42,12 @@ def next_ids(data, count, pages):
 
 
 def certificate():
-    """registry.pem beside this file; made once (a stand-in started at the same time keeps the first one made)."""
+    """registry.pem beside this file; made once (a stand-in started at the same time keeps the first one made). Its subject
+    is its own: Mono's store files a certificate by its subject's hash, and cert-sync drops both of two that share one."""
     pem = os.path.join(HERE, "registry.pem")
     if not os.path.exists(pem):
-        made = subprocess.run(["openssl", "req", "-x509", "-newkey", "rsa:2048", "-nodes", "-days", "3650", "-subj", "/CN=127.0.0.1",
-                               "-addext", "subjectAltName=IP:127.0.0.1", "-keyout", "/dev/stdout", "-out", "/dev/stdout"],
+        made = subprocess.run(["openssl", "req", "-x509", "-newkey", "rsa:2048", "-nodes", "-days", "3650",
+                               "-subj", "/CN=127.0.0.1/OU=registry stand-in " + os.urandom(8).hex(), "-addext", "subjectAltName=IP:127.0.0.1", "-keyout", "/dev/stdout", "-out", "/dev/stdout"],
                               check=True, capture_output=True).stdout
         with tempfile.NamedTemporaryFile(dir=HERE) as f:
             f.write(made)
