@@ -47,7 +47,8 @@ def certificate():
     pem = os.path.join(HERE, "registry.pem")
     if not os.path.exists(pem):
         made = subprocess.run(["openssl", "req", "-x509", "-newkey", "rsa:2048", "-nodes", "-days", "3650",
-                               "-subj", "/CN=127.0.0.1/OU=registry stand-in " + os.urandom(8).hex(), "-addext", "subjectAltName=IP:127.0.0.1", "-keyout", "/dev/stdout", "-out", "/dev/stdout"],
+                               "-subj", "/CN=127.0.0.1/OU=registry stand-in " + os.urandom(8).hex(),
+                               "-addext", "subjectAltName=IP:127.0.0.1", "-keyout", "/dev/stdout", "-out", "/dev/stdout"],
                               check=True, capture_output=True).stdout
         with tempfile.NamedTemporaryFile(dir=HERE) as f:
             f.write(made)
