@@ -61,13 +61,6 @@ namespace Lantaria.Pod.PreProcessor
 
 			logger.Debug("HttpExportAgent::Process(), uploading file to " + Url);
 
-			// Patch for accepting self-signed certificates
-
-			ServicePointManager.ServerCertificateValidationCallback += (sender, cert, chain, sslError) => 
-			{ 
-			    return true; 
-			}; 
-
 			WebClient client = new WebClient();
 
 			// Use authentication

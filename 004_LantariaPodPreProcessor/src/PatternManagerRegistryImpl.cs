@@ -185,8 +185,8 @@ namespace Lantaria.Pod.PreProcessor
 		#region Constructors
 		public PatternManagerRegistryImpl()
 		{
-			// Force the requests to use TLS v1.0
-			ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls;
+			// The requests use TLS 1.2
+			ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 
 			instance = this;
 		}

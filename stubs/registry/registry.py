@@ -9,7 +9,7 @@
 #   fetchlicense            always refuses: licences are never handed out
 #   /export?app=<app>       HttpExportAgent's upload: asks for basic auth, refuses an empty user name, and
 #                           stores the file under data/exports/<app>/ with its x-lantaria headers in <file>.headers
-# All over https (TLS 1.0 and newer, as the service asks for TLS 1.0), with a self-signed certificate for 127.0.0.1,
+# All over https (TLS 1.2 and newer, as the service asks for TLS 1.2), with a self-signed certificate for 127.0.0.1,
 # made with openssl where it is missing: registry.pem beside this file (key and certificate), which Mono trusts after
 # `cert-sync --user stubs/registry/registry.pem`.
 # Usage: registry.py [--port 18080] [--data DIR] [--forms DIR]
@@ -162,8 +162,7 @@ if __name__ == "__main__":
     a = p.parse_args()
     os.makedirs(a.data, exist_ok=True)
     context = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
-    context.minimum_version = ssl.TLSVersion.TLSv1
-    context.set_ciphers("DEFAULT:@SECLEVEL=0")
+    context.minimum_version = ssl.TLSVersion.TLSv1_2
     context.load_cert_chain(certificate())
     server = ThreadingHTTPServer(("127.0.0.1", a.port), Handler)
     # the handshake runs in each request's thread, on its first read
