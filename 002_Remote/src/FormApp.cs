@@ -117,7 +117,7 @@ namespace Remote
 		}
 		
 		/// <summary>
-		/// Page width in mm
+		/// Page width in mm; set in px (1px = 1/72 inch), as the field keeps it
 		/// </summary>
 		public double Width
 		{
@@ -126,7 +126,7 @@ namespace Remote
 		}
 
 		/// <summary>
-		/// Page Height in mm
+		/// Page Height in mm; set in px (1px = 1/72 inch), as the field keeps it
 		/// </summary>
 		public double Height
 		{

@@ -100,7 +100,12 @@ namespace NCodeLibWrapper
 
 		private unsafe void ReleaseNative()
 		{
-			this.lib->Cleanup();
+			if (this.lib != null)
+			{
+				this.lib->Cleanup();
+				NativeMethods.Delete(this.lib);
+				this.lib = null;
+			}
 		}
 
 		protected virtual void Dispose(bool disposing)

@@ -33,6 +33,13 @@ namespace NCodeLibWrapper
 
 		private unsafe void ReleaseNative()
 		{
+			if (this.vecPageDesc != null)
+			{
+				foreach (PageInfo pageInfo in this.vecPageDesc)
+				{
+					pageInfo.Dispose();
+				}
+			}
 			if (this.PublishingInfoPtr != null)
 			{
 				NativeMethods.publishinginfo_Cleanup(this.PublishingInfoPtr);

@@ -77,16 +77,16 @@ namespace NPapgen.Evmetix.ComponentModel
                 utf8 = UtfConvert.StringToUtf8(file.FullName);
                 _resourceHandle = PPGMInternalCAPI.CreateEvmetixDocFromFile(utf8);
                 
-                // The licence wrapper is built right after loading, so License reflects the
-                // licence stored in the loaded file.
-                InitLicenseFromDoc();
-
                 // A zero handle means loading failed; it is always reported as CREATION_FAILED
                 // with the message "Failed to load PAD."
                 if (_resourceHandle == IntPtr.Zero)
                 {
                     throw new GapatException(GAPAT_ERROR.CREATION_FAILED, "Failed to load PAD.");
                 }
+
+                // The licence wrapper is built once loading has succeeded, so License reflects the
+                // licence stored in the loaded file.
+                InitLicenseFromDoc();
             }
         }
 
@@ -574,6 +574,7 @@ namespace NPapgen.Evmetix.ComponentModel
                 // First pass with a null buffer and length 0 returns the buffer size in bytes that
                 // the second call needs.
                 size = PPGMInternalCAPI.EvmetixDocGetAppInfoName(_resourceHandle, index, null, 0);
+                GapatException.RaiseIfResultLessThenZero(size);
                 str = new byte[size];
                 GapatException.RaiseIfResultLessThenZero(PPGMInternalCAPI.EvmetixDocGetAppInfoName(_resourceHandle, index, str, size));
                 // The last byte of the filled buffer is dropped before decoding, so for a 5-byte

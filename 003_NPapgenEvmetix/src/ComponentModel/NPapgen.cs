@@ -508,9 +508,9 @@ namespace NPapgen.Evmetix.ComponentModel
 
 		public int AddText(PointF position, float angle, string text, Font font, FontEncoding encoding)
 		{
-			// The font size is written as text with a "pt" suffix, for example 12f becomes "12pt";
-			// float.ToString() uses the current culture's number format.
-			return this.AddText(position, angle, text, font.Name, font.SizeInPoints.ToString() + "pt", encoding);
+			// The font size is written as text with a "pt" suffix, for example 12f becomes "12pt",
+			// with a decimal point whatever the current culture.
+			return this.AddText(position, angle, text, font.Name, font.SizeInPoints.ToString(System.Globalization.CultureInfo.InvariantCulture) + "pt", encoding);
 		}
 
 		public int AddText(PointF position, float angle, string text, string fontName, string fontsize, FontEncoding encoding)
@@ -554,8 +554,8 @@ namespace NPapgen.Evmetix.ComponentModel
 				string result;
 
 				length = PPGMInternalCAPI.PageGetName(_resourceHandle, null, int.MaxValue);
-				bytes = new byte[length];
 				GapatException.RaiseIfResultLessThenZero(length);
+				bytes = new byte[length];
 
 				// The fill call's return value replaces length, so the trim below uses the count
 				// reported by the second call rather than the first.

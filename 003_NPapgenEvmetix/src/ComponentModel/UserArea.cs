@@ -87,6 +87,7 @@ namespace NPapgen.Evmetix.ComponentModel
       {
         // Picks an entry by its index position and uses the same two-call size query as GetName.
         int length = PPGMInternalCAPI.UserAreaGetAppInfoName(_resourceHandle, index, null, Int32.MaxValue);
+        GapatException.RaiseIfResultLessThenZero(length);
         byte[] name = new byte[length];
         GapatException.RaiseIfResultLessThenZero(PPGMInternalCAPI.UserAreaGetAppInfoName(_resourceHandle, index, name, length));
 
