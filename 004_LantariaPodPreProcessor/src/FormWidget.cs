@@ -129,22 +129,20 @@ namespace Lantaria.Pod.PreProcessor
 				this.height = float.Parse(getAttribute(widgetNode, "height", "0"), ci);
 			}
 
-			if (widgetNode.Attributes.GetNamedItem("prepop") != null &&
-				getAttribute(widgetNode, "prepop", "false") == "true")
+			// a flag that is given is set to its value, also when a merge turns it off
+			if (widgetNode.Attributes.GetNamedItem("prepop") != null)
 			{
-				this.prepop = true;
+				this.prepop = getAttribute(widgetNode, "prepop", "false") == "true";
 			}
 
-			if (widgetNode.Attributes.GetNamedItem("selected") != null &&
-				getAttribute(widgetNode, "selected", "false") == "true")
+			if (widgetNode.Attributes.GetNamedItem("selected") != null)
 			{
-				this.selected = true;
+				this.selected = getAttribute(widgetNode, "selected", "false") == "true";
 			}
 
-			if (widgetNode.Attributes.GetNamedItem("sendToPc") != null &&
-				getAttribute(widgetNode, "sendToPc", "false") == "true")
+			if (widgetNode.Attributes.GetNamedItem("sendToPc") != null)
 			{
-				this.sendToPc = true;
+				this.sendToPc = getAttribute(widgetNode, "sendToPc", "false") == "true";
 			}
 
 			if (this.type == TYPE_ANOTOSTATEMENT)
@@ -248,8 +246,8 @@ namespace Lantaria.Pod.PreProcessor
 		/// <summary>
 		/// Returns the default value for the widget depending on the widget type.
 		/// defaultText for TYPE_TEXTFIELD and TYPE_BOXED
-		/// "false" for TYPE_CHECKBOX or "" for TYPE_IMAGE, TYPE_DRAWINGAREA
-		/// and TYPE_SIGNATURE.
+		/// "false" for TYPE_CHECKBOX or "" for TYPE_IMAGE, TYPE_DRAWINGAREA,
+		/// TYPE_SIGNATURE and the pidget, statement and hide-pattern types.
 		/// </summary>
 		public String Value
 		{
@@ -266,6 +264,11 @@ namespace Lantaria.Pod.PreProcessor
 					case TYPE_IMAGE:
 					case TYPE_DRAWINGAREA:
 					case TYPE_SIGNATURE:
+					case TYPE_SENDBOX:
+					case TYPE_STARTBOX:
+					case TYPE_BARCODEBOX:
+					case TYPE_ANOTOSTATEMENT:
+					case TYPE_HIDE_PATTERN:
 						return "";
 					default:
 						throw new Exception("Unknown widget type: " + type);

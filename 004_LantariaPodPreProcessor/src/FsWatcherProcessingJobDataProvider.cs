@@ -19,6 +19,7 @@ namespace Lantaria.Pod.PreProcessor
         private FileSystemEventQueue eventQueue;
         private Thread worker;
         private string strWatchFilter;
+        private const int RETRY_WAIT_MILLIS = 1000;
 
         public FsWatcherProcessingJobDataProvider() {
         }
@@ -94,6 +95,13 @@ namespace Lantaria.Pod.PreProcessor
                 }
                 catch (Exception e) {
                     logger.Warn("FsWatcherProcessingJobDataProvider::Run, " + e.GetType() + ": " + e.Message);
+                    // the file is offered again after a while, not at once
+                    try {
+                        Thread.Sleep(RETRY_WAIT_MILLIS);
+                    }
+                    catch (ThreadInterruptedException) {
+                        return;
+                    }
                     eventQueue.Enqueue(strFileName);
                 }
             }
@@ -118,6 +126,8 @@ namespace Lantaria.Pod.PreProcessor
 
             if (this.watcher != null) {
                 this.watcher.EnableRaisingEvents = false;
+                this.watcher.Dispose();
+                this.watcher = null;
             }
 
             if (this.worker != null) {

@@ -63,8 +63,10 @@ namespace Lantaria.Pod.PreProcessor
 							}
 
 							// Got here? No processable job in queue...
-							// Get Wait-time
+							// Get Wait-time, until the earliest retry
 							ProcessingJob first = (ProcessingJob)theQueue[0];
+							foreach (ProcessingJob queued in theQueue)
+								if (queued.RetryTicksTimestamp < first.RetryTicksTimestamp) first = queued;
 							int waitMillis = TicksToMillis(first.RetryTicksTimestamp - DateTime.Now.Ticks);
 							logger.Debug("JobQueue::Dequeue(), No processable job at the moment. Will wait " + waitMillis + " millis!");
 							if (waitMillis >= 0)

@@ -472,7 +472,7 @@ namespace Lantaria.Pod.PreProcessor
 		public int NumCopies
 		{
 			get { return HasProperty("NumCopies") ? GetIntProperty("NumCopies") : 1; }
-			set { SetProperty("NumCopies", value); }
+			set { SetProperty("NumCopies", value.ToString()); }
 		}
 
 		public bool Duplex

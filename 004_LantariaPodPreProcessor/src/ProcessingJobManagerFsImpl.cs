@@ -474,7 +474,8 @@ namespace Lantaria.Pod.PreProcessor
 			catch (Exception e)
 			{
 				logger.Fatal("ProcessingJobManagerFsImpl::CreateJobDataFile(), Can not create job data file: " + outFile, e);
-				return null;
+				// no job is made: the provider keeps the data and offers it again
+				throw;
 			}
 			return outFile;
 		}

@@ -61,7 +61,7 @@ namespace Lantaria.Pod.PreProcessor
             int numPages = ParseNumPages(xmlDoc);
             if (numPages > 0)
             {
-                job.SetProperty("NumPages", numPages);
+                job.SetProperty("NumPages", numPages.ToString());
                 fc.Pages = numPages;
             }
 
@@ -92,7 +92,11 @@ namespace Lantaria.Pod.PreProcessor
                     string dppAddress = job.GetStringProperty("DppAddress");
                     int copies = job.NumCopies;
                     if ((copies > 1) && (jobMaps.Length > 1))
-                        throw new Exception("Cannot have multiple copies of multiple prepopulated forms");
+                    {
+                        logger.Error("PsGenPreProcessor::Process, Cannot have multiple copies of multiple prepopulated forms");
+                        job.Status = ProcessingJob.JobStatus.FAILURE;
+                        return;
+                    }
                     copies = Math.Max(jobMaps.Length, copies);
                     // a copied pattern is allocated once and printed as many times as asked
                     if (fc.PatternType == ProcessingConfig.PatternType.Copied)
@@ -172,7 +176,7 @@ namespace Lantaria.Pod.PreProcessor
                     Hashtable ht = TraverseXmlTree(childNode);
                     foreach (DictionaryEntry item in ht)
                     {
-                        valueTable.Add(item.Key, item.Value);
+                        valueTable[item.Key] = item.Value;
                     }
                 }
             }
@@ -188,7 +192,7 @@ namespace Lantaria.Pod.PreProcessor
         private JobDataMap[] FindPrepopValues(XmlDocument doc)
         {
             XmlNode firstNode = doc.FirstChild;
-            if (firstNode.NodeType == XmlNodeType.XmlDeclaration)
+            while (firstNode.NodeType != XmlNodeType.Element)
             {
                 firstNode = firstNode.NextSibling;
             }

@@ -74,8 +74,8 @@ namespace Lantaria.Pod.PreProcessor
 			string[] dirNames = Directory.GetDirectories(strTmpDir);
 			foreach (string dirName in dirNames)
 			{
-				// only delete directories that start with the same jobId and cfgName
-				if (dirName.StartsWith(basePath))
+				// only delete directories that start with the same jobId and cfgName (and then the allocation's ticks)
+				if (dirName.StartsWith(basePath) && char.IsDigit(dirName[basePath.Length]))
 				{
 					try
 					{
@@ -96,8 +96,8 @@ namespace Lantaria.Pod.PreProcessor
 			string[] fileNames = Directory.GetFiles(strTmpDir);
 			foreach (string fileName in fileNames)
 			{
-				// only delete files that start with the same jobId and cfgName
-				if (fileName.StartsWith(basePath))
+				// only delete files that start with the same jobId and cfgName (and then the allocation's ticks)
+				if (fileName.StartsWith(basePath) && char.IsDigit(fileName[basePath.Length]))
 				{
 					try
 					{

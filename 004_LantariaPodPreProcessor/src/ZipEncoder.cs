@@ -41,7 +41,8 @@ namespace Lantaria.Pod.PreProcessor
 
       string[] zippedFilePaths = new string[job.OverlayFiles.Count];
 
-      for(int i=0 ; i<Math.Max(job.PrepopDocuments.Length, job.NumCopies) ; i++)
+      // one zip for each pattern's overlays: a copied pattern has one for all its copies
+      for(int i=0 ; i<zippedFilePaths.Length ; i++)
       {
         int index = job.NumCopies > 1 ? 0 : i;
         JobDataMap prepop = job.PrepopDocuments[index];

@@ -196,7 +196,9 @@ namespace PreProcessor.Tests
 			job.Properties = new System.Collections.Hashtable();
 			job.JobDataFile = data;
 			job.InputFilePath = Path.Combine(dir, "inbox", "left.xml");
+			job.NumCopies = 3;
 			File.WriteAllText(Path.Combine(Home("inprocess"), "7_x.pji"), job.Serialize());
+			Assert.Equal(3, new ProcessingJob(job.Serialize(), log4net.LogManager.GetLogger("test")).NumCopies);
 			File.WriteAllText(Path.Combine(Home("inprocess"), "8_x.pji"), "");
 
 			Start(string.Format(SaveChain, Path.Combine(dir, "out") + Path.DirectorySeparatorChar));
@@ -204,6 +206,36 @@ namespace PreProcessor.Tests
 			Assert.True(WaitFor(() => File.Exists(Path.Combine(Home("success"), "7_x.pji"))));
 			Assert.Equal("<order>7</order>", File.ReadAllText(Path.Combine(dir, "out", "left.xml.saved")));
 			Assert.True(File.Exists(Path.Combine(Home("failed"), "8_x.pji")));
+		}
+
+		[Fact]
+		public void JobDataThatCannotBeWrittenUnderItsIdIsOfferedAgainAndRunsUnderTheNext()
+		{
+			Directory.CreateDirectory(Home("inprocess"));
+			File.WriteAllText(Path.Combine(Home("inprocess"), "1_x.pjd"), "<stale/>");
+			Start(string.Format(SaveChain, Path.Combine(dir, "out") + Path.DirectorySeparatorChar));
+			Drop("order.xml", "<order>2</order>");
+
+			Assert.True(Ends("success", 2), Problems());
+			Assert.Equal("<order>2</order>", File.ReadAllText(Path.Combine(dir, "out", "order.xml.saved")));
+			Assert.Equal("<stale/>", File.ReadAllText(Path.Combine(Home("inprocess"), "1_x.pjd")));
+		}
+
+		[Fact]
+		public void QueueWaitsForTheEarliestRetryNotTheFirstQueued()
+		{
+			JobQueue queue = new JobQueue { Logger = log4net.LogManager.GetLogger("test") };
+			foreach (int seconds in new[] { 60, 1 })
+			{
+				ProcessingJob job = new ProcessingJob(seconds, "x", log4net.LogManager.GetLogger("test"));
+				job.Properties = new System.Collections.Hashtable();
+				job.Status = ProcessingJob.JobStatus.RETRY_LATER;
+				job.RetryTicksTimestamp = DateTime.Now.AddSeconds(seconds).Ticks;
+				queue.Enqueue(job);
+			}
+			System.Threading.Tasks.Task<ProcessingJob> next = System.Threading.Tasks.Task.Run(() => queue.Dequeue());
+			Assert.True(next.Wait(10000));
+			Assert.Equal(1, next.Result.JobId);
 		}
 	}
 }

@@ -162,6 +162,25 @@ namespace PreProcessor.Tests
 		}
 
 		[Fact]
+		public void CopiesOfACopiedPatternShareOneZippedAndUploadedOverlay()
+		{
+			StartPrepop("copied");
+			Drop("a.xml", Job(null, "<customer>Ann</customer>").Replace("</s:processors>",
+				"<s:object ref='psGenPreProcessor'><s:propertymapping name='NumCopies' value='2' /></s:object></s:processors>"));
+			Assert.True(Ends("success"), Problems());
+			Assert.Contains("Ann", Gs("txtwrite", Path.Combine(Unzip(Allocated().Last()), "overlay.1.eps")));
+		}
+
+		[Fact]
+		public void AWidgetTheLayoutTakesOutOfPrepopulationIsNotDrawn()
+		{
+			StartPrepop();
+			Drop("a.xml", Job("<s:Widget name='customer' prepop='false' />", "<customer>Ann</customer>"));
+			Assert.True(Ends("success"), Problems());
+			Assert.DoesNotContain("Ann", Gs("txtwrite", Path.Combine(Unzip(Allocated().Last()), "overlay.1.eps")));
+		}
+
+		[Fact]
 		public void RefusedUploadIsRetriedBeyondMaxRetriesAndLogsThePaperDescription()
 		{
 			StartPrepop();

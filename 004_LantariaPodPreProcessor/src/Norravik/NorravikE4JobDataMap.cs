@@ -21,7 +21,7 @@ namespace Lantaria.Pod.PreProcessor.Norravik
     }
     public override string GetValue(string key1, string key2)
     {
-      lock (new object())
+      lock (this)
       {
         if (key1 == "print_date")
         {
@@ -69,7 +69,7 @@ namespace Lantaria.Pod.PreProcessor.Norravik
           strValue += strarValues[0];
           if (strarValues.Length > 1)
           {
-            strValue += "," + strarValues[1].Substring(0, strarValues[1].Length<2?1:2);
+            strValue += "," + strarValues[1].Substring(0, Math.Min(strarValues[1].Length, 2));
           }
 
           return strValue;
