@@ -49,27 +49,37 @@ namespace Lantaria.Pod.PreProcessor
         public void Process(ProcessingJob job)
         {
             string[] filePaths = job.GetStringArrayProperty("FilesToPrint");
-            if (!File.Exists(filePaths[0]))
+            // The override fields name job properties that choose the printer for the job
+            string printerHost = strOverrideHostField != null && job.HasProperty(strOverrideHostField) ? job.GetStringProperty(strOverrideHostField) : strPrinterHost;
+            string printerName = strOverrideNameField != null && job.HasProperty(strOverrideNameField) ? job.GetStringProperty(strOverrideNameField) : strPrinterName;
+            foreach (string filePath in filePaths)
             {
-                logger.Error("DirectPrintAgent::Process, File does not exist: " + filePaths[0]);
-                job.Status = ProcessingJob.JobStatus.FAILURE;
-                return;
-            }
-
-            logger.Debug("DirectPrintAgent::Process(), about to print: " + filePaths[0]);
-
-            int res = PrintFile(strPrinterHost, strPrinterName, filePaths[0]);
-            switch (res)
-            {
-                case PRINT_STATUS_ERROR:
-                    job.Status = ProcessingJob.JobStatus.RETRY_LATER;
-                    break;
-                case PRINT_STATUS_FATAL:
+                if (!File.Exists(filePath))
+                {
+                    logger.Error("DirectPrintAgent::Process, File does not exist: " + filePath);
                     job.Status = ProcessingJob.JobStatus.FAILURE;
-                    break;
-                default:
-                    job.Status = ProcessingJob.JobStatus.SUCCESS;
-                    break;
+                    return;
+                }
+
+                logger.Debug("DirectPrintAgent::Process(), about to print: " + filePath);
+
+                int res = PrintFile(printerHost, printerName, filePath);
+                switch (res)
+                {
+                    case PRINT_STATUS_ERROR:
+                        job.Status = ProcessingJob.JobStatus.RETRY_LATER;
+                        break;
+                    case PRINT_STATUS_FATAL:
+                        job.Status = ProcessingJob.JobStatus.FAILURE;
+                        break;
+                    default:
+                        job.Status = ProcessingJob.JobStatus.SUCCESS;
+                        break;
+                }
+                if (job.Status != ProcessingJob.JobStatus.SUCCESS)
+                {
+                    return;
+                }
             }
         }
 
@@ -92,6 +102,7 @@ namespace Lantaria.Pod.PreProcessor
                 string errtxt = p.StandardOutput.ReadToEnd();
 
                 p.WaitForExit();
+                p.Close();
 
                 if (errtxt != null && errtxt.IndexOf("Error:") != -1)
                 {

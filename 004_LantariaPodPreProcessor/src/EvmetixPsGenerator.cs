@@ -108,16 +108,21 @@ namespace Lantaria.Pod.PreProcessor {
       logger.Info("EvmetixPsGenerator::CreatePs, Starting generating postscript");
       logger.Debug("EvmetixPsGenerator::CreatePs, postscript file: '" + originalPsFile + "', switches: '" + allowedSwitches + "'");
 
-      if (offsetMode)
+      try
       {
-        doc.GeneratePatternForOffset(originalPsFile);
+        if (offsetMode)
+        {
+          doc.GeneratePatternForOffset(originalPsFile);
+        }
+        else
+        {
+          doc.GeneratePatternForLaser(originalPsFile, safeColorMode);
+        }
       }
-      else
+      finally
       {
-        doc.GeneratePatternForLaser(originalPsFile, safeColorMode);
+        doc.Dispose();
       }
-
-      doc.Dispose();
       logger.Debug("EvmetixPsGenerator::CreatePs, PS-file created");
 
       string psFileAfterPidgetMerge = tempFileService.AllocateFile(job.JobId, job.ConfigName, ".ps");

@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.ComponentModel;
+using System.Threading.Tasks;
 using log4net;
 
 namespace Lantaria.Pod.PreProcessor
@@ -89,16 +90,9 @@ namespace Lantaria.Pod.PreProcessor
 
 				p.Start();
 				logger.Debug("ExternalProgramAgent::Execute(), process started with id " + p.Id);
-				string output = p.StandardOutput.ReadToEnd();
-				string error = p.StandardError.ReadToEnd();
-
-				if(output.Length > 0) {
-					logger.Debug("ExternalProgramAgent::Execute(), standard ouput: " + output);
-				}
-
-				if(error.Length > 0) {
-					logger.Debug("ExternalProgramAgent::Execute(), standard error: " + error);
-				}
+				// Both streams are read while the process runs, so that neither pipe fills up and the time-out is kept
+				Task<string> output = p.StandardOutput.ReadToEndAsync();
+				Task<string> error = p.StandardError.ReadToEndAsync();
 
 				if (timeOut == 0)
 				{
@@ -125,13 +119,21 @@ namespace Lantaria.Pod.PreProcessor
 
 				if (p.HasExited)
 				{
+					if(output.Result.Length > 0) {
+						logger.Debug("ExternalProgramAgent::Execute(), standard ouput: " + output.Result);
+					}
+
+					if(error.Result.Length > 0) {
+						logger.Debug("ExternalProgramAgent::Execute(), standard error: " + error.Result);
+					}
+
 					logger.Debug("ExternalProgramAgent::Execute(), Processing started at: " + p.StartTime + 
 						" and ended at: " + p.ExitTime);
 				}
 
 				int processId = -1;
 
-				if (p != null)
+				if (p.HasExited)
 				{
 					processId = p.ExitCode;
 					p.Close();
@@ -149,6 +151,10 @@ namespace Lantaria.Pod.PreProcessor
 				else
 					logger.Error("ExternalProgramAgent::Execute, " + w.Message);
 				return -1;
+			}
+			finally
+			{
+				p.Close();
 			}
 		}
 	}

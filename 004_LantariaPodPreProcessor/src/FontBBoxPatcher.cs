@@ -128,8 +128,10 @@ namespace Lantaria.Pod.PreProcessor
 					// Check if byte seems to follow the pattern
 					if (b2 != ps1[int1])
 					{
-						// No match and we're done on this search
+						// No match and we're done on this search; the byte is read again, as it may begin the pattern
 						locked = false;
+						memStream.SetLength(memStream.Length - 1);
+						instream.BaseStream.Position--;
 						break;
 					}
 				}

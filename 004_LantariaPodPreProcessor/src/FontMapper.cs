@@ -154,7 +154,7 @@ namespace Lantaria.Pod.PreProcessor {
           mappedFontName = "Times New Roman";
           break;
         default:
-          mappedFontName = psFont;
+          mappedFontName = fontName;
           break;
       }
 

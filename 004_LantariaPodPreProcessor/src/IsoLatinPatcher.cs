@@ -99,9 +99,13 @@ namespace Lantaria.Pod.PreProcessor
 
 			try
 			{
-				StreamReader input = new StreamReader(fileName);
-				string theFile = input.ReadToEnd();
-				input.Close();
+				// ISO-Latin-1 keeps every byte of the file as it is
+				System.Text.Encoding latin1 = System.Text.Encoding.GetEncoding("ISO-8859-1");
+				string theFile;
+				using (StreamReader input = new StreamReader(fileName, latin1))
+				{
+					theFile = input.ReadToEnd();
+				}
 
 				string targetWord = "\n%%EndProlog";
 		
@@ -130,9 +134,10 @@ namespace Lantaria.Pod.PreProcessor
 
 				// Write the file.
 
-				StreamWriter output = new StreamWriter(fileName);
-				output.Write(theFile);
-				output.Close();
+				using (StreamWriter output = new StreamWriter(fileName, false, latin1))
+				{
+					output.Write(theFile);
+				}
 			}
 			catch (Exception e)
 			{

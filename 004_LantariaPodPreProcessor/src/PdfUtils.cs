@@ -15,11 +15,18 @@ namespace Lantaria.Pod.PreProcessor
             iTextSharp.text.pdf.PdfReader fgReader = new iTextSharp.text.pdf.PdfReader(foregroundPdf);
             iTextSharp.text.pdf.PdfStamper stamp = new iTextSharp.text.pdf.PdfStamper(bgReader, new FileStream(outputPdf, FileMode.Create));
             int n = bgReader.NumberOfPages;
-            for (int i = 1; i <= n; i++)
+            try
             {
-                stamp.GetOverContent(i).AddTemplate(stamp.GetImportedPage(fgReader, i), 1, 0, 0, 1, 0, 0);
+                for (int i = 1; i <= n; i++)
+                {
+                    stamp.GetOverContent(i).AddTemplate(stamp.GetImportedPage(fgReader, i), 1, 0, 0, 1, 0, 0);
+                }
             }
-            stamp.Close();
+            finally
+            {
+                stamp.Close();
+                fgReader.Close();
+            }
         }
 
         public static void PS2Pdf(String ps, String pdf, String Ps2PdfOptions)
@@ -133,12 +140,15 @@ namespace Lantaria.Pod.PreProcessor
             p.StartInfo.UseShellExecute = false;
 
             p.Start();
+            // standard error is read beside standard output, so that neither pipe fills up
+            System.Threading.Tasks.Task<string> errorRead = p.StandardError.ReadToEndAsync();
             string output = p.StandardOutput.ReadToEnd();
-            string error = p.StandardError.ReadToEnd();
+            string error = errorRead.Result;
 
             int timeout = 0;
             // We fail if error on stderr.
             if (error.Length > 0) {
+                p.Close();
                 throw new Exception("Found output on standard error while executing program '" + program +
                                     "' with arguments '" + arguments + "', aborting: " + error);
             }

@@ -31,6 +31,7 @@ namespace Lantaria.Pod.PreProcessor
 			if (this.ServiceExists(PreProcessorServiceInstaller.ServiceName) 
 				&& (service.Status == ServiceControllerStatus.Running))
 				service.Stop();
+			service.Close();
 
 			base.Install(stateSaver);
 		}
@@ -55,6 +56,7 @@ namespace Lantaria.Pod.PreProcessor
 			if (this.ServiceExists(PreProcessorServiceInstaller.ServiceName)
 				&& (service.Status == ServiceControllerStatus.Stopped) )
 				service.Start();
+			service.Close();
 
 			base.Commit(savedState);
 		}

@@ -37,15 +37,18 @@ namespace Lantaria.Pod.PreProcessor
 			string regex = "\\sshowpage\\s";
 			string replaceString = "\n% I removed s h o w p a g e \n";
 
-			StreamReader file = new StreamReader(filePath);
-			string output = file.ReadToEnd();
-			file.Close();
+			string output;
+			using (StreamReader file = new StreamReader(filePath))
+			{
+				output = file.ReadToEnd();
+			}
 
 			output = Regex.Replace(output, regex, replaceString);
 
-			StreamWriter outwriter = new StreamWriter(filePath);
-			outwriter.Write(output);
-			outwriter.Close();
+			using (StreamWriter outwriter = new StreamWriter(filePath))
+			{
+				outwriter.Write(output);
+			}
 		}
 
 		/// <summary>
@@ -55,21 +58,22 @@ namespace Lantaria.Pod.PreProcessor
 		/// <param name="outputPath">Path to store the resulting file.</param>
 		public void JoinOffsetFile(ArrayList psFiles, string outputPath)
 		{
-			StreamWriter outFile = new StreamWriter(outputPath);
-
-			//iterate over all post scripts
-			for (int i = 0; i < psFiles.Count; i++)
+			using (StreamWriter outFile = new StreamWriter(outputPath))
 			{
-				StreamReader inFile = new StreamReader((string)psFiles[i]);
-				string line = null;
-				while ((line = inFile.ReadLine()) != null)
+				//iterate over all post scripts
+				for (int i = 0; i < psFiles.Count; i++)
 				{
-					outFile.Write(line + "\n");
+					using (StreamReader inFile = new StreamReader((string)psFiles[i]))
+					{
+						string line = null;
+						while ((line = inFile.ReadLine()) != null)
+						{
+							outFile.Write(line + "\n");
 
+						}
+					}
 				}
-				inFile.Close();
 			}
-			outFile.Close();
 		}
 
 		/// <summary>
@@ -142,12 +146,12 @@ namespace Lantaria.Pod.PreProcessor
 						outFile.Write(line + "\n");
 						//this is to be ugly...but fast ;)
 						int counter = 0;
-						while (!(line = inFile.ReadLine()).EndsWith("translate") && counter <= 10)
+						while ((line = inFile.ReadLine()) != null && !line.EndsWith("translate") && counter <= 10)
 						{
 							outFile.Write(line + "\n");
 							counter++;
 						}
-						if (counter == 10) throw new Exception("Unable to find translate command - unable to rotate");
+						if (line == null || !line.EndsWith("translate")) throw new Exception("Unable to find translate command - unable to rotate");
 						if (hiresboundingboxString == "")
 							throw new Exception("PageHiresBoundingBox was not set - unable to rotate");
 						string translation;
@@ -236,7 +240,7 @@ namespace Lantaria.Pod.PreProcessor
 			string[] psParts = pageSize.Split(new char[] { '[', ']' }, 3);
 			//psParts[0] = "/PageSize"
 			string[] sizes = psParts[1].Split(new char[] { ' ' }, 2);
-			return psParts[0] + "[" + sizes[1] + " " + sizes[0] + "]";
+			return psParts[0] + "[" + sizes[1] + " " + sizes[0] + "]" + (psParts.Length > 2 ? psParts[2] : "");
 		}
 
 		private string createRotatedTranslation(string pageHiResBoundingBoxString)

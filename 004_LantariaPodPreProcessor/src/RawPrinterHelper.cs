@@ -108,7 +108,7 @@ namespace Lantaria.Pod.PreProcessor
 		public static bool SendFileToPrinter(string szPrinterName, string szFileName , string documentName)
 		{
 			// Open the file.
-			FileStream fs = new FileStream(szFileName, FileMode.Open);
+			FileStream fs = new FileStream(szFileName, FileMode.Open, FileAccess.Read);
 			// Create a BinaryReader on the file.
 			BinaryReader br = new BinaryReader(fs);
 			Byte[] bytes = new Byte[fs.Length];
@@ -141,16 +141,16 @@ namespace Lantaria.Pod.PreProcessor
 			// the string to ANSI text.
 			pBytes = Marshal.StringToCoTaskMemAnsi(szString);
 			// Send the converted ANSI string to the printer.
-			SendBytesToPrinter(szPrinterName, pBytes, dwCount);
+			bool bSuccess = SendBytesToPrinter(szPrinterName, pBytes, dwCount);
 			Marshal.FreeCoTaskMem(pBytes);
-			return true;
+			return bSuccess;
 		}
 
 
 		public static bool SendChunkedFileToPrinter(string szPrinterName, string szFileName, string documentName)
 		{
 			// Open the file.
-			FileStream fs = new FileStream(szFileName, FileMode.Open);
+			FileStream fs = new FileStream(szFileName, FileMode.Open, FileAccess.Read);
 
 			// Create a BinaryReader on the file.
 			BinaryReader br = new BinaryReader(fs);
@@ -201,6 +201,12 @@ namespace Lantaria.Pod.PreProcessor
 							if( ! bSuccess )
 							{
 								errorCode = Marshal.GetLastWin32Error();
+								// release what was taken before the failure is reported
+								Marshal.FreeCoTaskMem(pUnmanagedBytes);
+								EndPagePrinter(hPrinter);
+								EndDocPrinter(hPrinter);
+								ClosePrinter(hPrinter);
+								br.Close();
 								throw new Exception("Could not WritePrinter(): " + errorCode);
 							}
 						}

@@ -22,8 +22,10 @@ namespace Lantaria.Pod.PreProcessor
 		/// <param name="outputDirectory">Directory to extract zip files to</param>
 		public static void ZipExtract(string inputFileName, string outputDirectory)
 		{
-			FileStream inputStream = new FileStream(inputFileName, FileMode.Open);
-			ZipExtract(inputStream, outputDirectory);			
+			using (FileStream inputStream = new FileStream(inputFileName, FileMode.Open))
+			{
+				ZipExtract(inputStream, outputDirectory);
+			}
 		}
 		public static void ZipExtract(Stream inputStream, string outputDirectory)
 		{
@@ -43,7 +45,7 @@ namespace Lantaria.Pod.PreProcessor
 			{
 				filename = ze.Name;
 
-				string targetPath = Path.GetFullPath( outputDirectory + @"\" + filename );
+				string targetPath = Path.GetFullPath( outputDirectory + Path.DirectorySeparatorChar + filename );
 				if( !targetPath.StartsWith(basePath, StringComparison.OrdinalIgnoreCase) )
 				{
 					throw new IOException("Zip entry '" + filename + "' resolves outside the output directory");

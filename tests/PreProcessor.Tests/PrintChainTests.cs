@@ -99,7 +99,7 @@ namespace PreProcessor.Tests
 		}
 
 		[Fact]
-		public void PsDoctorRotatesThePageAndAddsAComment()
+		public void PsDoctorRotatesThePageFailsWithoutATranslateAndAddsAComment()
 		{
 			string ps = Path.Combine(dir, "generated.ps"), rotated = Path.Combine(dir, "rotated.ps"), commented = Path.Combine(dir, "commented.ps");
 			File.WriteAllText(ps, "%!PS-Adobe-3.0\n%%BoundingBox: 0 0 595 842\n%%EndComments\n%%Page: 1 1\n%%PageHiResBoundingBox: 0 0 595.28 841.89\n"
@@ -108,6 +108,9 @@ namespace PreProcessor.Tests
 			doctor.Rotate(ps, rotated);
 			Assert.Equal("%!PS-Adobe-3.0\n%%BoundingBox: 0 0 595 842\n%%EndComments\n%%Page: 1 1\n%%PageHiResBoundingBox: 0 0 841.89 595.28\n"
 				+ "%%BeginPageSetup\n/PageSize [842 595]\n%%EndPageSetup\n0 595.28 translate -90 rotate\nshowpage\n%%Trailer\n%%BoundingBox: 0 0 842 595\n%%EOF\n", File.ReadAllText(rotated));
+
+			File.WriteAllText(ps, File.ReadAllText(ps).Replace("%%EndPageSetup\n", "%%EndPageSetup\n" + string.Concat(Enumerable.Repeat("gsave grestore\n", 12))));
+			Assert.ThrowsAny<Exception>(() => doctor.Rotate(ps, Path.Combine(dir, "unrotated.ps")));
 
 			doctor.AddComment(rotated, commented, "% PrintProcessorOriginalFile: a.xml");
 			Assert.Equal(new[] { "%!PS-Adobe-3.0", "%%BoundingBox: 0 0 595 842", "% PrintProcessorOriginalFile: a.xml", "%%EndComments" }, File.ReadAllLines(commented).Take(4));

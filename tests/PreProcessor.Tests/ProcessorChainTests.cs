@@ -68,25 +68,41 @@ namespace PreProcessor.Tests
 		[InlineData("false", "0")]
 		[InlineData("true", "3")]
 		[InlineData("no-such-program", "0")]
-		public void ExternalProgramAgentFailsTheJob(string program, string successExitCode)
+		[InlineData("sleep", "0", "60", "1000")]
+		public void ExternalProgramAgentFailsTheJob(string program, string successExitCode, string arguments = "", string timeOut = "0")
 		{
-			Start(Agent("ExternalProgramAgent", "<property name='ExternalProgram' value='" + program + "' /><property name='SuccessExitCode' value='" + successExitCode + "' />"));
+			Start(Agent("ExternalProgramAgent", "<property name='ExternalProgram' value='" + program + "' /><property name='SuccessExitCode' value='" + successExitCode
+				+ "' /><property name='ExternalProgramArguments' value='" + arguments + "' /><property name='ExternalProgramTimeOut' value='" + timeOut + "' />"));
 			Drop("a.xml", "<a/>");
 			Assert.True(Ends("failed"));
 		}
 
 		[Fact]
-		public void DirectPrintAgentSpoolsThroughLprAndRetriesForAnUnknownQueue()
+		public void ExternalProgramAgentTakesAProgramThatWritesMuchToStandardError()
 		{
-			string spool = Path.Combine(dir, "spool");
-			Directory.CreateDirectory(Path.Combine(spool, "printhost", "laser"));
-			Environment.SetEnvironmentVariable("PREPROCESSOR_SPOOL", spool);
-			Start(Step("print", "JobDataFile:FilesToPrint", Agent("DirectPrintAgent", "<property name='PrinterHost' value='printhost' /><property name='PrinterName' value='laser' />")));
+			// (timeout ends dd, should its error stream not be read)
+			Start(Agent("ExternalProgramAgent", "<property name='ExternalProgram' value='timeout' /><property name='ExternalProgramArguments' value='30 dd if=/dev/zero of=/dev/stderr bs=1000 count=300' />"));
 			Drop("a.xml", "<a/>");
 			Assert.True(Ends("success"));
-			Assert.Equal("<a/>", File.ReadAllText(Path.Combine(spool, "printhost", "laser", "1_x.pjd")));
+		}
 
-			Directory.Delete(Path.Combine(spool, "printhost", "laser"), true);
+		[Fact]
+		public void DirectPrintAgentSpoolsEachFileThroughLprToTheJobsQueueAndRetriesForAnUnknownQueue()
+		{
+			string spool = Path.Combine(dir, "spool"), extra = Path.Combine(dir, "extra.ps");
+			Directory.CreateDirectory(Path.Combine(spool, "printhost", "laser"));
+			Directory.CreateDirectory(Path.Combine(spool, "printhost", "chosen"));
+			File.WriteAllText(extra, "%!PS");
+			Environment.SetEnvironmentVariable("PREPROCESSOR_SPOOL", spool);
+			Start(Step("print", "JobDataFile:FilesToPrint|" + extra + ":FilesToPrint|chosen:Queue", Agent("DirectPrintAgent",
+				"<property name='PrinterHost' value='printhost' /><property name='PrinterName' value='laser' /><property name='PrinterNameOverrideField' value='Queue' />")));
+			Drop("a.xml", "<a/>");
+			Assert.True(Ends("success"));
+			Assert.Equal("<a/>", File.ReadAllText(Path.Combine(spool, "printhost", "chosen", "1_x.pjd")));
+			Assert.Equal("%!PS", File.ReadAllText(Path.Combine(spool, "printhost", "chosen", "extra.ps")));
+			Assert.Empty(Directory.GetFiles(Path.Combine(spool, "printhost", "laser")));
+
+			Directory.Delete(Path.Combine(spool, "printhost", "chosen"), true);
 			Drop("b.xml", "<b/>");
 			Assert.True(WaitFor(() => Logged("Will retry Job: 2") > 0));
 		}
@@ -135,12 +151,15 @@ namespace PreProcessor.Tests
 		}
 
 		[Fact]
-		public void IsoLatinPatcherReencodesTheFontsBeforeTheEndOfThePrologAndFailsForAMissingFile()
+		public void IsoLatinPatcherReencodesTheFontsBeforeTheEndOfThePrologAndKeepsTheFilesBytes()
 		{
+			System.Text.Encoding latin1 = System.Text.Encoding.GetEncoding("ISO-8859-1");
 			Start(Step("latin", "JobDataFile:FileToPatch", Agent("IsoLatinPatcher", "")) + SaveAs("JobDataFile", "patched.ps"));
-			Drop("a.xml", "%!PS\n%%EndProlog\nshowpage\n");
+			File.WriteAllBytes(Path.Combine(dir, "a.part"), latin1.GetBytes("%!PS\n%%EndProlog\n(\u00c5sa) show showpage\n"));
+			File.Move(Path.Combine(dir, "a.part"), Path.Combine(dir, "inbox", "a.xml"));
 			Assert.True(Ends("success"));
-			string patched = File.ReadAllText(Out("patched.ps"));
+			string patched = File.ReadAllText(Out("patched.ps"), latin1);
+			Assert.EndsWith("%%EndProlog\n(\u00c5sa) show showpage\n", patched);
 			int prolog = patched.IndexOf("%%EndProlog");
 			foreach (string font in new[] { "Courier", "Times-Roman", "Helvetica" })
 				Assert.InRange(patched.IndexOf(font), 0, prolog);
@@ -217,7 +236,7 @@ namespace PreProcessor.Tests
 			File.WriteAllText(formConfig, "<Form><PatternType>unique</PatternType><Pages>2</Pages></Form>");
 			Start(Step("psGenPreProcessor", "JobDataFile:XmlDataFile", Agent("PsGenPreProcessor",
 				"<property name='PatternManager'>" + Agent("PatternManagerFakeImpl", "") + "</property><property name='TmpFileService' ref='tempFiles' />")), formConfig);
-			Drop("a.xml", "<root><name>Ann</name></root>");
+			Drop("a.xml", "<root><name>Ann</name><name>Bo</name></root>");
 			Assert.True(Ends("success"), Problems());
 			string info = File.ReadAllText(Path.Combine(Home("success"), "1_x.pji"));
 			Assert.Contains("patternid=21.1971.9.0", info.ToLower());

@@ -31,6 +31,7 @@ namespace Lantaria.Pod.PreProcessor.PapgenApi
       Trace.WriteLine("dpix: "+dpiX+", dpiy: "+dpiY+", inches: "+inch+", mm: "+InchToMM(inch)+" ad: "+InchToAD(inch));
 
       graph.Dispose();
+      form.Dispose();
 
       return inch;
     }
@@ -81,6 +82,8 @@ namespace Lantaria.Pod.PreProcessor.PapgenApi
     /// <returns>equivalent pixel float</returns>
     public static float InchToPixels(float inches)
     {
+      // PixelsToInch reads the monitor's DPI
+      PixelsToInch(0);
       return dpiX * inches;
     }
 	  
