@@ -2,6 +2,7 @@ namespace Lantaria.Pod.PreProcessor {
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Xml;
 using log4net;
 
@@ -44,13 +45,13 @@ internal class FormConfig
     XmlElement Width = (XmlElement)configNode.SelectSingleNode("//Width");
     if (Width != null)
     {
-      width = Double.Parse(Width.InnerText);
+      width = Double.Parse(Width.InnerText, CultureInfo.InvariantCulture);
     }
     height = 0;
     XmlElement Height = (XmlElement)configNode.SelectSingleNode("//Height");
     if (Height != null)
     {
-      height = Double.Parse(Height.InnerText);
+      height = Double.Parse(Height.InnerText, CultureInfo.InvariantCulture);
     }
 
     XmlElement Name = (XmlElement)configNode.SelectSingleNode("//Name");

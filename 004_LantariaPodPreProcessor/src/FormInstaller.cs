@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections;
+using System.Globalization;
 using System.IO;
 using System.Text;
 using System.Xml;
@@ -153,12 +154,12 @@ namespace Lantaria.Pod.PreProcessor
 
 			XmlElement formWidthEntry = doc.CreateElement("entry", ns);
 			formWidthEntry.SetAttribute("key", "FormWidth");
-			formWidthEntry.SetAttribute("value", formConfig.Width.ToString());
+			formWidthEntry.SetAttribute("value", formConfig.Width.ToString(CultureInfo.InvariantCulture));
 			localConfigProperties.AppendChild(formWidthEntry);
 
 			XmlElement formHeightEntry = doc.CreateElement("entry", ns);
 			formHeightEntry.SetAttribute("key", "FormHeight");
-			formHeightEntry.SetAttribute("value", formConfig.Height.ToString());
+			formHeightEntry.SetAttribute("value", formConfig.Height.ToString(CultureInfo.InvariantCulture));
 			localConfigProperties.AppendChild(formHeightEntry);
 
 			// set resource directory string

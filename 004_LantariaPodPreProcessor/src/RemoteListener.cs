@@ -154,8 +154,8 @@ namespace Lantaria.Pod.PreProcessor
                 app.Pages = config.Pages;
                 app.Modified = (string)config.Properties["modified"];
                 app.PatternType = (string)config.Properties["patterntype"];
-                app.Width = config.Properties.Contains("formwidth") ? double.Parse((string)config.Properties["formwidth"]) : 0;
-                app.Height = config.Properties.Contains("formheight") ? double.Parse((string)config.Properties["formheight"]) : 0;
+                app.Width = config.Properties.Contains("formwidth") ? double.Parse((string)config.Properties["formwidth"], cultureInfo) : 0;
+                app.Height = config.Properties.Contains("formheight") ? double.Parse((string)config.Properties["formheight"], cultureInfo) : 0;
 
                 list.Add(app);
             }
@@ -253,7 +253,7 @@ namespace Lantaria.Pod.PreProcessor
                 XmlNamespaceManager nsmgr = new XmlNamespaceManager(doc.NameTable);
                 nsmgr.AddNamespace("mh", "http://www.springframework.net");
                 XmlElement registryElement = (XmlElement)doc.SelectSingleNode("/mh:objects/mh:object[@id='registry']", nsmgr);
-                XmlElement tmpElement = (XmlElement)registryElement.SelectSingleNode("//mh:property[@name='Url']", nsmgr);
+                XmlElement tmpElement = (XmlElement)registryElement.SelectSingleNode("mh:property[@name='Url']", nsmgr);
 
                 String registryUrl = "https://"+host+"/liveforms/registry/rpc.php";
                 tmpElement.SetAttribute("value", registryUrl);
@@ -277,6 +277,9 @@ namespace Lantaria.Pod.PreProcessor
                 setNodeProperty(registryElement, "ProxyMode", proxyMode, nsmgr);
                 setNodeProperty(registryElement, "ProxyAddress", proxyAddress, nsmgr);
                 setNodeProperty(registryElement, "ProxyDomain", proxyDomain, nsmgr);
+                // the registry reads its proxy credentials from here at each start
+                setNodeProperty(registryElement, "ProxyUsername", proxyUsername, nsmgr);
+                setNodeProperty(registryElement, "ProxyPassword", proxyPassword, nsmgr);
 
                 doc.Save(configFile);
 
@@ -307,7 +310,7 @@ namespace Lantaria.Pod.PreProcessor
         }
 
         private void setNodeProperty(XmlElement element, String propertyName, String propertyValue, XmlNamespaceManager mngr) {
-            String xpath = "//mh:property[@name='" + propertyName+"']";
+            String xpath = "mh:property[@name='" + propertyName+"']";
             XmlElement registryElement = (XmlElement)element.SelectSingleNode(xpath, mngr);
             if (registryElement == null) {
                 registryElement = element.OwnerDocument.CreateElement("property", "http://www.springframework.net");
@@ -328,11 +331,11 @@ namespace Lantaria.Pod.PreProcessor
             XmlNamespaceManager nsmgr = new XmlNamespaceManager(doc.NameTable);
             nsmgr.AddNamespace("mh", "http://www.springframework.net");
             XmlElement registryElement = (XmlElement)doc.SelectSingleNode("/mh:objects/mh:object[@id='registry']", nsmgr);
-            XmlElement tmpElement = (XmlElement)registryElement.SelectSingleNode("//mh:property[@name='BasicAuthUsername']", nsmgr);
-            XmlElement tmpElement2 = (XmlElement)registryElement.SelectSingleNode("//mh:property[@name='BasicAuthPassword']", nsmgr);
+            XmlElement tmpElement = (XmlElement)registryElement.SelectSingleNode("mh:property[@name='BasicAuthUsername']", nsmgr);
+            XmlElement tmpElement2 = (XmlElement)registryElement.SelectSingleNode("mh:property[@name='BasicAuthPassword']", nsmgr);
 
-            String bAuthUsername = tmpElement.GetAttribute("value");
-            String bAuthPassword = tmpElement2.GetAttribute("value");
+            String bAuthUsername = tmpElement == null ? string.Empty : tmpElement.GetAttribute("value");
+            String bAuthPassword = tmpElement2 == null ? string.Empty : tmpElement2.GetAttribute("value");
             if (bAuthUsername != string.Empty && bAuthPassword != string.Empty) {
                 var wc = new Credential();
                 wc.Target = "PrintProcessor";
@@ -342,10 +345,10 @@ namespace Lantaria.Pod.PreProcessor
                 wc.Save();
             }
                 
-            XmlElement pUsername = (XmlElement)registryElement.SelectSingleNode("//mh:property[@name='ProxyUsername']", nsmgr);
-            XmlElement pPass = (XmlElement)registryElement.SelectSingleNode("//mh:property[@name='ProxyPassword']", nsmgr);
-            String proxyUN = pUsername.GetAttribute("value");
-            String proxyPass = pPass.GetAttribute("value");
+            XmlElement pUsername = (XmlElement)registryElement.SelectSingleNode("mh:property[@name='ProxyUsername']", nsmgr);
+            XmlElement pPass = (XmlElement)registryElement.SelectSingleNode("mh:property[@name='ProxyPassword']", nsmgr);
+            String proxyUN = pUsername == null ? string.Empty : pUsername.GetAttribute("value");
+            String proxyPass = pPass == null ? string.Empty : pPass.GetAttribute("value");
             if (proxyUN != string.Empty && proxyPass != string.Empty) {
                 var pc = new Credential();
                 pc.Target = "PrintProcessorProxy";
@@ -387,6 +390,10 @@ namespace Lantaria.Pod.PreProcessor
                     else if (status == HttpStatusCode.NotFound)
                     {
                         result.message = "Could not contact Evmetix Live Forms registry. The requested file was not found: " + e.Response.ResponseUri + ". Please verify the hostname and that your Evmetix Live Forms system is properly installed.";
+                    }
+                    else
+                    {
+                        result.message = "Unable to download applications due to error: " + e.Message;
                     }
                 }
                 else

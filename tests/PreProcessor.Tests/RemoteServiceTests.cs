@@ -15,8 +15,8 @@ namespace PreProcessor.Tests
 {
 	/// <summary>
 	/// The service started with `mono PreProcessor.exe standalone` from a copy of the build output in a temp folder
-	/// (its own HOME for the credential store, the user's Mono certificate store), with an app x installed and its registry Url
-	/// pointing at FakeRegistry.
+	/// (its own HOME for the credential store, the user's Mono certificate store, a Swedish locale with its decimal comma),
+	/// with an app x installed and its registry Url pointing at FakeRegistry.
 	/// </summary>
 	public class ServiceProcess : IDisposable
 	{
@@ -52,6 +52,7 @@ namespace PreProcessor.Tests
 			ProcessStartInfo start = new ProcessStartInfo("mono", "PreProcessor.exe standalone") { WorkingDirectory = Dir, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
 			start.EnvironmentVariables["HOME"] = Dir;
 			start.EnvironmentVariables["XDG_CONFIG_HOME"] = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+			start.EnvironmentVariables["LC_ALL"] = "sv_SE.UTF-8";
 			process = Process.Start(start);
 			process.OutputDataReceived += (s, e) => { };
 			process.ErrorDataReceived += (s, e) => { };
@@ -265,6 +266,10 @@ namespace PreProcessor.Tests
 		public RemoteRegistrySettingsTests(ServiceProcess service)
 		{
 			this.service = service;
+			// another object with a Url and proxy properties before the registry's
+			if (!File.ReadAllText(Path.Combine(service.Dir, "common.xml")).Contains("id=\"exporter\""))
+				service.Edit("common.xml", "<object id=\"registry\"", "<object id=\"exporter\" type=\"Lantaria.Pod.PreProcessor.HttpExportAgent, PreProcessor\">"
+					+ "<property name=\"Url\" value=\"https://export.example/\" /><property name=\"ProxyAddress\" value=\"exportproxy:3128\" /></object>\n  <object id=\"registry\"");
 		}
 
 		[Theory]
@@ -279,6 +284,9 @@ namespace PreProcessor.Tests
 			Assert.Contains("value=\"https://forms.example/liveforms/registry/rpc.php\"", common);
 			Assert.Contains("<property name=\"ProxyMode\" value=\"" + mode + "\" />", common);
 			Assert.Contains("<property name=\"BasicAuthPassword\" value=\"\" />", common);
+			Assert.Contains("<property name=\"ProxyUsername\" value=\"pat\" />", common);
+			Assert.Contains("<property name=\"Url\" value=\"https://export.example/\" />", common);
+			Assert.Contains("<property name=\"ProxyAddress\" value=\"exportproxy:3128\" />", common);
 			Hashtable settings = service.Transfer.GetRegistrySettings().hashTable;
 			Assert.Equal("forms.example", settings["hostname"]);
 			Assert.Equal("ann", settings["username"]);
