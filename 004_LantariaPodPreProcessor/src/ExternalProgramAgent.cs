@@ -14,7 +14,7 @@ namespace Lantaria.Pod.PreProcessor
 	{
 		private ILog logger;
 		private string strExternalProgram;
-		private string strExternalProgramArguments;
+		private string strExternalProgramArguments = "";
 		private int successExitCode;
 		private int timeOut;
 		

@@ -57,7 +57,7 @@ namespace PreProcessor.Tests
 		[Fact]
 		public void ExternalProgramAgentRunsTheProgramWithSubstitutedArgumentsAndFailsOnOtherExitCodesOrAMissingProgram()
 		{
-			Start(Step("run", "JobDataFile:Source", Agent("ExternalProgramAgent",
+			Start(Agent("ExternalProgramAgent", "<property name='ExternalProgram' value='true' />") + Step("run", "JobDataFile:Source", Agent("ExternalProgramAgent",
 				"<property name='ExternalProgram' value='cp' /><property name='ExternalProgramArguments' value='$Source$ " + Out("copied.xml") + "' />")));
 			Drop("a.xml", "<a/>");
 			Assert.True(Ends("success"));
