@@ -136,7 +136,6 @@ namespace Lantaria.Pod.PreProcessor
 				if (p.HasExited)
 				{
 					processId = p.ExitCode;
-					p.Close();
 				}
 
 				return processId;

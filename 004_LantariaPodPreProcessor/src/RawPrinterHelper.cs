@@ -163,6 +163,7 @@ namespace Lantaria.Pod.PreProcessor
 			// 8 MB
 			byte[] bytes;
 			int errorCode = 0;
+			bool writeFailed = false;
 			int wroteCount = 0;
 
 
@@ -201,13 +202,9 @@ namespace Lantaria.Pod.PreProcessor
 							if( ! bSuccess )
 							{
 								errorCode = Marshal.GetLastWin32Error();
-								// release what was taken before the failure is reported
-								Marshal.FreeCoTaskMem(pUnmanagedBytes);
-								EndPagePrinter(hPrinter);
-								EndDocPrinter(hPrinter);
-								ClosePrinter(hPrinter);
-								br.Close();
-								throw new Exception("Could not WritePrinter(): " + errorCode);
+								// reported below, once what was taken is released
+								writeFailed = true;
+								break;
 							}
 						}
 						// Free the unmanaged memory that you allocated earlier.
@@ -220,6 +217,10 @@ namespace Lantaria.Pod.PreProcessor
 			}
 			br.Close();
 
+			if (writeFailed)
+			{
+				throw new Exception("Could not WritePrinter(): " + errorCode);
+			}
 			return bSuccess;
 		}
 		#endregion Raw Print Functions
