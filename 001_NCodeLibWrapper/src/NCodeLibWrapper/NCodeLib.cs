@@ -62,7 +62,7 @@ namespace NCodeLibWrapper
 
 			using (msclr.interop.marshal_context ctx = new msclr.interop.marshal_context())
 			{
-				pPubData.szFileName = ctx.ToManagedString((char*)pPubData.PublishingInfoPtr->szFileName);
+				pPubData.szFileName = ctx.ToManagedString(pPubData.PublishingInfoPtr->szFileName);
 				pPubData.pattern_type = pPubData.PublishingInfoPtr->pattern_type;
 				pPubData.numpages = pPubData.PublishingInfoPtr->numpages;
 				pPubData.vecPageDesc = new PageInfo[pPubData.numpages];
