@@ -111,9 +111,9 @@ namespace NPapgen.Evmetix
 		internal static extern int EvmetixDocRemoveAppInfo(IntPtr doc, [In, MarshalAs(UnmanagedType.LPArray)] byte[] name);
 
 		[DllImport(PAPGEN_DLL_NAME, EntryPoint = "EvmetixDoc_GenerateEPSForLaserU", ExactSpelling = true)]
-		internal static extern int EvmetixDocGenerateEPSForLaser(IntPtr ad, [In, MarshalAs(UnmanagedType.LPArray)] byte[] outputFile, [In, MarshalAs(UnmanagedType.I1)] bool limitedColors, int pageNumber);
+		internal static extern int EvmetixDocGenerateEPSForLaser(IntPtr doc, [In, MarshalAs(UnmanagedType.LPArray)] byte[] outputFile, [In, MarshalAs(UnmanagedType.I1)] bool limitedColors, int pageNumber);
 		[DllImport(PAPGEN_DLL_NAME, EntryPoint = "EvmetixDoc_GenerateEPSForOffsetU", ExactSpelling = true)]
-		internal static extern int EvmetixDocGenerateEPSForOffset(IntPtr ad, [In, MarshalAs(UnmanagedType.LPArray)] byte[] outputFile, int pageNumber);
+		internal static extern int EvmetixDocGenerateEPSForOffset(IntPtr doc, [In, MarshalAs(UnmanagedType.LPArray)] byte[] outputFile, int pageNumber);
 
 		#endregion
 
@@ -218,7 +218,7 @@ namespace NPapgen.Evmetix
 		[DllImport(PAPGEN_DLL_NAME, EntryPoint = "DrawingArea_GetUserAreas")]
 		internal static extern int DrawingAreaGetUserAreas(IntPtr drawingArea, IntPtr[] userAreas, int numberOfAreas);
 		[DllImport(PAPGEN_DLL_NAME, EntryPoint = "DrawingArea_GetNameU", ExactSpelling = true)]
-		internal static extern int DrawingAreaGetName(IntPtr drawingArea, [Out, MarshalAs(UnmanagedType.LPArray)] byte[] buf, int size);
+		internal static extern int DrawingAreaGetName(IntPtr drawingArea, [Out, MarshalAs(UnmanagedType.LPArray)] byte[] buffer, int size);
 		[DllImport(PAPGEN_DLL_NAME, EntryPoint = "DrawingArea_GetTop")]
 		internal static extern float DrawingAreaGetTop(IntPtr drawingArea);
 		[DllImport(PAPGEN_DLL_NAME, EntryPoint = "DrawingArea_GetLeft")]
@@ -232,7 +232,7 @@ namespace NPapgen.Evmetix
 		#region UserArea
 
 		[DllImport(PAPGEN_DLL_NAME, EntryPoint = "UserArea_GetNameU", ExactSpelling = true)]
-		internal static extern int UserAreaGetName(IntPtr ua, [Out, MarshalAs(UnmanagedType.LPArray)] byte[] buffer, int size);
+		internal static extern int UserAreaGetName(IntPtr userArea, [Out, MarshalAs(UnmanagedType.LPArray)] byte[] buffer, int size);
 		[DllImport(PAPGEN_DLL_NAME, EntryPoint = "UserArea_GetTop")]
 		internal static extern float UserAreaGetTop(IntPtr userArea);
 		[DllImport(PAPGEN_DLL_NAME, EntryPoint = "UserArea_GetLeft")]

@@ -150,26 +150,26 @@ namespace NPapgen.Evmetix.ComponentModel
         /// <param name="dpi">Printer resolution.</param>
         public string GeneratePADAsString(float dpi)
         {
-            StringBuilder padFormatedM = null;
+            StringBuilder padFormatted = null;
             int strLen;
             string str;
             lock (Library.Lock)
             {
-                padFormatedM = null;
+                padFormatted = null;
 
                 // First pass: a null builder with Int32.MaxValue as the limit asks only for the
                 // length of the PAD text, returned as strLen; a negative value throws on the next
                 // line.
-                strLen = PPGMInternalCAPI.EvmetixDocGeneratePADAsString(_resourceHandle, padFormatedM, Int32.MaxValue, dpi);
+                strLen = PPGMInternalCAPI.EvmetixDocGeneratePADAsString(_resourceHandle, padFormatted, Int32.MaxValue, dpi);
                 GapatException.RaiseIfResultLessThenZero(strLen);
                 // The second call gets a builder of capacity strLen and the same number as its
                 // limit; for example, a length of 1200 from the first pass yields a 1200-character
                 // buffer that the second pass fills.
-                padFormatedM = new StringBuilder(strLen);
+                padFormatted = new StringBuilder(strLen);
                 GapatException.RaiseIfResultLessThenZero(
-                    PPGMInternalCAPI.EvmetixDocGeneratePADAsString(_resourceHandle, padFormatedM, strLen, dpi));
+                    PPGMInternalCAPI.EvmetixDocGeneratePADAsString(_resourceHandle, padFormatted, strLen, dpi));
                 
-                str = padFormatedM.ToString();
+                str = padFormatted.ToString();
             }
             return str;
         }
@@ -425,27 +425,27 @@ namespace NPapgen.Evmetix.ComponentModel
         /// <returns>List of Page objects.</returns>
         public IList<Page> GetPages()
         {
-            IntPtr[] pagesM = null;
+            IntPtr[] pageHandles = null;
             int pageCnt;
             IList<Page>  retVal;
             Page page;
             lock (Library.Lock)
             {
-                pagesM      = null;
+                pageHandles = null;
                 // First pass: a null array with Int32.MaxValue as the limit returns only the page
                 // count.
-                pageCnt     = PPGMInternalCAPI.EvmetixDocGetPages(_resourceHandle, pagesM, Int32.MaxValue);
+                pageCnt     = PPGMInternalCAPI.EvmetixDocGetPages(_resourceHandle, pageHandles, Int32.MaxValue);
                 GapatException.RaiseIfResultLessThenZero(pageCnt);
                 // The array is sized to the count and the second call fills it with page handles;
                 // with 3 pages the list gets 3 Page wrappers, and with 0 pages an empty list is
                 // returned.
-                pagesM = new IntPtr[pageCnt];
+                pageHandles = new IntPtr[pageCnt];
                 GapatException.RaiseIfResultLessThenZero(
-                    PPGMInternalCAPI.EvmetixDocGetPages(_resourceHandle, pagesM, pageCnt));
+                    PPGMInternalCAPI.EvmetixDocGetPages(_resourceHandle, pageHandles, pageCnt));
                 retVal      = new List<Page>(pageCnt);
-                foreach (IntPtr p_page in pagesM)
+                foreach (IntPtr pageHandle in pageHandles)
                 {
-                    page    = new Page(p_page);
+                    page    = new Page(pageHandle);
                     page.Parent = this;
                     retVal.Add(page);
                 }

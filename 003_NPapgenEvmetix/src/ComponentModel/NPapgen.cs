@@ -429,7 +429,7 @@ namespace NPapgen.Evmetix.ComponentModel
 			}
 		}
 
-		public int AddClearPattern(PointF bottmoLeft, SizeF size)
+		public int AddClearPattern(PointF bottomLeft, SizeF size)
 		{
 			lock (Library.Lock)
 			{
@@ -437,7 +437,7 @@ namespace NPapgen.Evmetix.ComponentModel
 
 				// Uses the same vertical-first order as AddImage and returns the native index of
 				// the new clear pattern area.
-				index = PPGMInternalCAPI.PageAddClearPattern(_resourceHandle, bottmoLeft.Y, bottmoLeft.X, size.Width, size.Height);
+				index = PPGMInternalCAPI.PageAddClearPattern(_resourceHandle, bottomLeft.Y, bottomLeft.X, size.Width, size.Height);
 				GapatException.RaiseIfResultLessThenZero(index);
 
 				return index;

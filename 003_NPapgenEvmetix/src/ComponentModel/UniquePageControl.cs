@@ -47,7 +47,7 @@ namespace NPapgen.Evmetix.ComponentModel
       {
         // Stays null when the size query reports a length of zero, so callers must handle a null
         // address as well as the exception.
-        PageAddress pageAdress = null;
+        PageAddress pageAddress = null;
         try
         {
           // Find out the size of the string.
@@ -64,7 +64,7 @@ namespace NPapgen.Evmetix.ComponentModel
           {
             // Get the value
             GapatException.RaiseIfResultLessThenZero(PPGMInternalCAPI.UpcGetUniquePage(_resourceHandle, name, bufferLength));
-            pageAdress = new PageAddress(name.ToString());
+            pageAddress = new PageAddress(name.ToString());
           }
         }
         catch(GapatException e)
@@ -76,7 +76,7 @@ namespace NPapgen.Evmetix.ComponentModel
           throw new NoMorePatternInBookException();
         }
         
-        return pageAdress;
+        return pageAddress;
       }
     }
     

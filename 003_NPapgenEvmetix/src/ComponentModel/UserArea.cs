@@ -34,10 +34,10 @@ namespace NPapgen.Evmetix.ComponentModel
     {
       lock (Library.Lock)
       {
-        byte[] name1 = UtfConvert.StringToUtf8(name);
+        byte[] nameUtf8 = UtfConvert.StringToUtf8(name);
         // The name crosses to the native side as UTF-8 bytes. The native call takes the Y position
         // before the X position, followed by width and height.
-        _resourceHandle = PPGMInternalCAPI.DrawingAreaCreateUserArea(parent.ResourceHandle, name1, position.Y, position.X, size.Width, size.Height);
+        _resourceHandle = PPGMInternalCAPI.DrawingAreaCreateUserArea(parent.ResourceHandle, nameUtf8, position.Y, position.X, size.Width, size.Height);
         if (_resourceHandle == IntPtr.Zero)
         {
           // A zero handle means creation failed, and it is reported as CREATION_FAILED.
@@ -101,9 +101,9 @@ namespace NPapgen.Evmetix.ComponentModel
     {
       lock (Library.Lock)
       {
-        byte[] name1 = UtfConvert.StringToUtf8(name);
+        byte[] nameUtf8 = UtfConvert.StringToUtf8(name);
         // Removes the entry by name, and a negative native result raises GapatException.
-        GapatException.RaiseIfResultLessThenZero(PPGMInternalCAPI.UserAreaRemoveAppInfo(_resourceHandle, name1));
+        GapatException.RaiseIfResultLessThenZero(PPGMInternalCAPI.UserAreaRemoveAppInfo(_resourceHandle, nameUtf8));
       }
     }
 
@@ -113,11 +113,11 @@ namespace NPapgen.Evmetix.ComponentModel
       {
         // The name is converted once and reused for both the size query and the fetch, so both
         // calls look up the same key.
-        byte[] name1 = UtfConvert.StringToUtf8(name);
-        int length = PPGMInternalCAPI.UserAreaGetAppInfo(_resourceHandle, name1, null, Int32.MaxValue);
+        byte[] nameUtf8 = UtfConvert.StringToUtf8(name);
+        int length = PPGMInternalCAPI.UserAreaGetAppInfo(_resourceHandle, nameUtf8, null, Int32.MaxValue);
         GapatException.RaiseIfResultLessThenZero(length);
         byte[] value = new byte[length];
-        GapatException.RaiseIfResultLessThenZero(PPGMInternalCAPI.UserAreaGetAppInfo(_resourceHandle, name1, value, length));
+        GapatException.RaiseIfResultLessThenZero(PPGMInternalCAPI.UserAreaGetAppInfo(_resourceHandle, nameUtf8, value, length));
 
         // Trims using the length from the size query, which is also the buffer's length because
         // the buffer was created with it.
@@ -131,12 +131,12 @@ namespace NPapgen.Evmetix.ComponentModel
     {
       lock (Library.Lock)
       {
-        byte[] name1 = UtfConvert.StringToUtf8(name);
-        byte[] value1 = UtfConvert.StringToUtf8(value);
+        byte[] nameUtf8 = UtfConvert.StringToUtf8(name);
+        byte[] valueUtf8 = UtfConvert.StringToUtf8(value);
 
         // The non-negative native result is returned to the caller, and the code names it a count
         // of app-info entries.
-        int appInfoCount = PPGMInternalCAPI.UserAreaSetAppInfo(_resourceHandle, name1, value1);
+        int appInfoCount = PPGMInternalCAPI.UserAreaSetAppInfo(_resourceHandle, nameUtf8, valueUtf8);
         GapatException.RaiseIfResultLessThenZero(appInfoCount);
         return appInfoCount;        
       }
