@@ -65,15 +65,15 @@ namespace Lantaria.Pod.PreProcessor
 			string cmdLineArgs = job.SubstituteWithProperties(strExternalProgramArguments);
 			this.logger.Debug("ExternalProgramAgent::Process(), program arguments are: '" + cmdLineArgs + "'");
 
-			int processId = Execute(strExternalProgram, cmdLineArgs);
-			if (processId != this.SuccessExitCode)
+			int exitCode = Execute(strExternalProgram, cmdLineArgs);
+			if (exitCode != this.SuccessExitCode)
 			{
-				this.logger.Error("ExternalProgramAgent::Process, process FAILED with exit code: " + processId);
+				this.logger.Error("ExternalProgramAgent::Process, process FAILED with exit code: " + exitCode);
 				job.Status = ProcessingJob.JobStatus.FAILURE;
 				return;
 			}
 
-			this.logger.Debug("ExternalProgramAgent::Process(), process ended with exit code: " + processId);
+			this.logger.Debug("ExternalProgramAgent::Process(), process ended with exit code: " + exitCode);
 		}
 
 		int Execute(string program, string arguments)
@@ -131,14 +131,14 @@ namespace Lantaria.Pod.PreProcessor
 						" and ended at: " + p.ExitTime);
 				}
 
-				int processId = -1;
+				int exitCode = -1;
 
 				if (p.HasExited)
 				{
-					processId = p.ExitCode;
+					exitCode = p.ExitCode;
 				}
 
-				return processId;
+				return exitCode;
 			}
 			catch(Win32Exception w) 
 			{

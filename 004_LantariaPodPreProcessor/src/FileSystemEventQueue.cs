@@ -124,7 +124,7 @@ namespace Lantaria.Pod.PreProcessor
 
         private long MillisToTicks(int millis)
         {
-            return ((long)millis) * 10000;
+            return millis * TimeSpan.TicksPerMillisecond;
         }
     }
 }

@@ -70,15 +70,15 @@ namespace Lantaria.Pod.PreProcessor
 			BinaryWriter outstream = new BinaryWriter(File.OpenWrite(outFile));
 			BinaryReader instream = new BinaryReader(File.OpenRead(inFile));
 
-			int ret = 0, int1 = 0;
-			byte b1, b2;
+			int ret = 0, patternIndex = 0;
+			byte firstByte, nextByte;
 
 			System.Text.ASCIIEncoding encoding = new System.Text.ASCIIEncoding();
-			string p1 = "/FontBBox[0 0 1 1]/";		  // Pattern we search
-			string p2 = "/FontBBox[0 0 0.3 0.3]/";    // Pattern we instert
-			char[] ps1 = p1.ToCharArray();
-			byte[] pb2 = encoding.GetBytes(p2);
-			int n1 = p1.Length;
+			string searchPattern = "/FontBBox[0 0 1 1]/";		  // Pattern we search
+			string patchPattern = "/FontBBox[0 0 0.3 0.3]/";    // Pattern we instert
+			char[] searchChars = searchPattern.ToCharArray();
+			byte[] patchBytes = encoding.GetBytes(patchPattern);
+			int patternLength = searchPattern.Length;
 
 			// Length of file
 			long fileSize = instream.BaseStream.Length;
@@ -96,20 +96,20 @@ namespace Lantaria.Pod.PreProcessor
 				locked = true;
 
 				// Read 1 byte
-				b1 = instream.ReadByte();
+				firstByte = instream.ReadByte();
 
-				if (b1 != ps1[0])  // First letter of search pattern
+				if (firstByte != searchChars[0])  // First letter of search pattern
 				{
 					// Just copy this byte to output and continue
-					outstream.Write(b1);
+					outstream.Write(firstByte);
 					continue;
 				}
 
 				// Seems like we are approcimate right - track this byte in memory
-				memStream.WriteByte(b1);
+				memStream.WriteByte(firstByte);
 				
 				// - copy and check for equal
-				for (int1 = 1; int1 < n1; int1++)
+				for (patternIndex = 1; patternIndex < patternLength; patternIndex++)
 				{
 					// Check if EOF has been reach
 					if (instream.BaseStream.Position + 1 > fileSize)
@@ -120,13 +120,13 @@ namespace Lantaria.Pod.PreProcessor
 					}
 
 					// Read the byte
-					b2 = instream.ReadByte();
+					nextByte = instream.ReadByte();
 
 					// Track byte sequence
-					memStream.WriteByte(b2);
+					memStream.WriteByte(nextByte);
                     					
 					// Check if byte seems to follow the pattern
-					if (b2 != ps1[int1])
+					if (nextByte != searchChars[patternIndex])
 					{
 						// No match and we're done on this search; the byte is read again, as it may begin the pattern
 						locked = false;
@@ -140,7 +140,7 @@ namespace Lantaria.Pod.PreProcessor
 				{
 					// copy new pattern
 					logger.Debug("FontBBoxPatcher::InsertPatch2(), found FontBBox at position " + outstream.BaseStream.Position);
-					outstream.Write(pb2);
+					outstream.Write(patchBytes);
 					ret++;
 				}
 				else

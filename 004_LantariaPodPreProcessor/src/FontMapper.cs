@@ -13,23 +13,23 @@ namespace Lantaria.Pod.PreProcessor {
 
     public static string MapToPSFont(string name, string style)
     {
-      string p1 = "";
+      string styleSuffix = "";
 
       switch(name) {
         case "Times":
           switch(style) {
             case "bold":
-              p1 = "Bold";
+              styleSuffix = "Bold";
               break;
             case "italic":
-              p1 = "Italic";
+              styleSuffix = "Italic";
               break;
             case "boldItalic":
-              p1 = "BoldItalic";
+              styleSuffix = "BoldItalic";
               break;
             case "regluar":
             default:
-              p1 = "Roman";
+              styleSuffix = "Roman";
               break;
           }
           break;
@@ -38,22 +38,22 @@ namespace Lantaria.Pod.PreProcessor {
         default:
           switch(style) {
             case "bold":
-              p1 = "Bold";
+              styleSuffix = "Bold";
               break;
             case "italic":
-              p1 = "Oblique";
+              styleSuffix = "Oblique";
               break;
             case "boldItalic":
-              p1 = "BoldOblique";
+              styleSuffix = "BoldOblique";
               break;
             case "regular":
             default:
-              p1 = "";
+              styleSuffix = "";
               break;
           }
           break;
       }
-      return name + ((p1.Length > 0 )?"-"+p1:"");
+      return name + ((styleSuffix.Length > 0 )?"-"+styleSuffix:"");
     }
 
     public static string MapPSToItextFontName(string psFont)

@@ -42,28 +42,28 @@ internal class FormConfig
     }
 
     width = 0;
-    XmlElement Width = (XmlElement)configNode.SelectSingleNode("//Width");
-    if (Width != null)
+    XmlElement widthXml = (XmlElement)configNode.SelectSingleNode("//Width");
+    if (widthXml != null)
     {
-      width = Double.Parse(Width.InnerText, CultureInfo.InvariantCulture);
+      width = Double.Parse(widthXml.InnerText, CultureInfo.InvariantCulture);
     }
     height = 0;
-    XmlElement Height = (XmlElement)configNode.SelectSingleNode("//Height");
-    if (Height != null)
+    XmlElement heightXml = (XmlElement)configNode.SelectSingleNode("//Height");
+    if (heightXml != null)
     {
-      height = Double.Parse(Height.InnerText, CultureInfo.InvariantCulture);
+      height = Double.Parse(heightXml.InnerText, CultureInfo.InvariantCulture);
     }
 
-    XmlElement Name = (XmlElement)configNode.SelectSingleNode("//Name");
-    if (Name != null)
+    XmlElement nameXml = (XmlElement)configNode.SelectSingleNode("//Name");
+    if (nameXml != null)
     {
-      this.description = Name.InnerText.Trim();
+      this.description = nameXml.InnerText.Trim();
     }
 
-    XmlElement Pages = (XmlElement)configNode.SelectSingleNode("//Pages");
-    if (Pages != null)
+    XmlElement pagesXml = (XmlElement)configNode.SelectSingleNode("//Pages");
+    if (pagesXml != null)
     {
-      this.pages = short.Parse(Pages.InnerText);
+      this.pages = short.Parse(pagesXml.InnerText);
     }
 
     // Check root element for indication of prepopulated forms

@@ -191,46 +191,46 @@ namespace Lantaria.Pod.PreProcessor
 
 			if (formConfig.Prepopulation)
 			{
-				XmlElement generateOverlayIec = (XmlElement)doc.SelectSingleNode("//mh:entry[@key='GenerateOverlay']", nsmgr);
-				generateOverlayIec.SetAttribute("value", "true");
+				XmlElement generateOverlayEntry = (XmlElement)doc.SelectSingleNode("//mh:entry[@key='GenerateOverlay']", nsmgr);
+				generateOverlayEntry.SetAttribute("value", "true");
 
 				XmlElement processors = (XmlElement)doc.SelectSingleNode("//mh:property[@name='Processors']/mh:list", nsmgr);
-				XmlElement obj1 = doc.CreateElement("object", ns);
-				obj1.SetAttribute("type", "Lantaria.Pod.PreProcessor.ForwardingProcessor, PreProcessor");
-				obj1.SetAttribute("parent", "loggable");
-				XmlElement id1 = doc.CreateElement("property", ns);
-				id1.SetAttribute("name", "Id");
-				id1.SetAttribute("value", "zipGenerator");
-				XmlElement id2 = doc.CreateElement("property", ns);
-				id2.SetAttribute("name", "PropertyMapping");
-				id2.SetAttribute("value", "OverlayPsFile:FilesToZip|JobDataFile:FilesToZip|overlay.tar:ZipFileNames|prepop.xml:ZipFileNames");
-				XmlElement id3 = doc.CreateElement("property", ns);
-				id3.SetAttribute("name", "Processor");
-				id3.SetAttribute("ref", "zipFileGenerator");
-				obj1.AppendChild(id1);
-				obj1.AppendChild(id2);
-				obj1.AppendChild(id3);
+				XmlElement zipGenerator = doc.CreateElement("object", ns);
+				zipGenerator.SetAttribute("type", "Lantaria.Pod.PreProcessor.ForwardingProcessor, PreProcessor");
+				zipGenerator.SetAttribute("parent", "loggable");
+				XmlElement zipIdProperty = doc.CreateElement("property", ns);
+				zipIdProperty.SetAttribute("name", "Id");
+				zipIdProperty.SetAttribute("value", "zipGenerator");
+				XmlElement zipMappingProperty = doc.CreateElement("property", ns);
+				zipMappingProperty.SetAttribute("name", "PropertyMapping");
+				zipMappingProperty.SetAttribute("value", "OverlayPsFile:FilesToZip|JobDataFile:FilesToZip|overlay.tar:ZipFileNames|prepop.xml:ZipFileNames");
+				XmlElement zipProcessorProperty = doc.CreateElement("property", ns);
+				zipProcessorProperty.SetAttribute("name", "Processor");
+				zipProcessorProperty.SetAttribute("ref", "zipFileGenerator");
+				zipGenerator.AppendChild(zipIdProperty);
+				zipGenerator.AppendChild(zipMappingProperty);
+				zipGenerator.AppendChild(zipProcessorProperty);
 
 
 
-				XmlElement obj2 = doc.CreateElement("object", ns);
-				obj2.SetAttribute("type", "Lantaria.Pod.PreProcessor.ForwardingProcessor, PreProcessor");
-				obj2.SetAttribute("parent", "loggable");
-				XmlElement id4 = doc.CreateElement("property", ns);
-				id4.SetAttribute("name", "Id");
-				id4.SetAttribute("value", "overlayExporter");
-				XmlElement id5 = doc.CreateElement("property", ns);
-				id5.SetAttribute("name", "PropertyMapping");
-				id5.SetAttribute("value", "ZippedFilePath:FileToForward");
-				XmlElement id6 = doc.CreateElement("property", ns);
-				id6.SetAttribute("name", "Processor");
-				id6.SetAttribute("ref", "registryHttpExporter");
-				obj2.AppendChild(id4);
-				obj2.AppendChild(id5);
-				obj2.AppendChild(id6);
+				XmlElement overlayExporter = doc.CreateElement("object", ns);
+				overlayExporter.SetAttribute("type", "Lantaria.Pod.PreProcessor.ForwardingProcessor, PreProcessor");
+				overlayExporter.SetAttribute("parent", "loggable");
+				XmlElement exportIdProperty = doc.CreateElement("property", ns);
+				exportIdProperty.SetAttribute("name", "Id");
+				exportIdProperty.SetAttribute("value", "overlayExporter");
+				XmlElement exportMappingProperty = doc.CreateElement("property", ns);
+				exportMappingProperty.SetAttribute("name", "PropertyMapping");
+				exportMappingProperty.SetAttribute("value", "ZippedFilePath:FileToForward");
+				XmlElement exportProcessorProperty = doc.CreateElement("property", ns);
+				exportProcessorProperty.SetAttribute("name", "Processor");
+				exportProcessorProperty.SetAttribute("ref", "registryHttpExporter");
+				overlayExporter.AppendChild(exportIdProperty);
+				overlayExporter.AppendChild(exportMappingProperty);
+				overlayExporter.AppendChild(exportProcessorProperty);
 
-				processors.AppendChild(obj1);
-				processors.AppendChild(obj2);
+				processors.AppendChild(zipGenerator);
+				processors.AppendChild(overlayExporter);
 
 			}
 
@@ -380,15 +380,13 @@ namespace Lantaria.Pod.PreProcessor
 		{
 			string[] apps = registry.ListApps();
 
-			string[] currentApps = apps;
-
 			//Remove obsolete forms
 			foreach (string remApp in FilterApps(apps, false))
 			{
 				DeleteApp(remApp);
 			}
 
-			this.FetchApplications(currentApps);
+			this.FetchApplications(apps);
 		}
 
 		public void FetchApplications(string[] apps)

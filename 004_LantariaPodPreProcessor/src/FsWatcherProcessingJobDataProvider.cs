@@ -113,8 +113,7 @@ namespace Lantaria.Pod.PreProcessor
                 Thread.CurrentThread.Name = this.strProviderName;
             }
 
-            String fileName = (string) fsea.FullPath.Clone();
-            this.eventQueue.Enqueue(fileName);
+            this.eventQueue.Enqueue(fsea.FullPath);
         }
 
         private void OnError(object source, ErrorEventArgs eeh) {

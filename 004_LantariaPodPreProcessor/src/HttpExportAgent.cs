@@ -101,7 +101,6 @@ namespace Lantaria.Pod.PreProcessor
 			{
 				if (e.Status == WebExceptionStatus.ProtocolError)
 				{
-					HttpWebResponse response = (HttpWebResponse) e.Response;
 					logger.Error("HttpExportAgent::Process, protocol error: '" + e.Message + "'");
 				} else {
 					logger.Error("HttpExportAgent::Process, connection error: '" + e.Message + "'");

@@ -27,10 +27,10 @@ namespace Lantaria.Pod.PreProcessor
 			set { theDictionary = value;}
 		}
 
-		public virtual string GetValue(string key1)
+		public virtual string GetValue(string key)
 		{
-			if(key1 != null)
-				return (string)theDictionary[key1];
+			if(key != null)
+				return (string)theDictionary[key];
 			else return "";
 		}
 

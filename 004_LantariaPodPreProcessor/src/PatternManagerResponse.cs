@@ -108,15 +108,15 @@ namespace Lantaria.Pod.PreProcessor
 			string[] strData = responseData.Split('\n');
 			foreach(string line in strData) 
 			{
-				string[] tmp = line.Split(new char[] {':'}, 2);
-				if (tmp.Length == 2) 
+				string[] pair = line.Split(new char[] {':'}, 2);
+				if (pair.Length == 2) 
 				{
-					string key = tmp[0];
-					string val = tmp[1];
+					string key = pair[0];
+					string val = pair[1];
 					if ("pattern" == key) 
 					{
-						string[] tmp2 = val.Split('|');
-						foreach(string id in tmp2)
+						string[] ids = val.Split('|');
+						foreach(string id in ids)
 							patternId.Add(id);
 					} 
 					else if ("size" == key) 

@@ -29,10 +29,10 @@ namespace Lantaria.Pod.PreProcessor
             }
         }
 
-        public static void PS2Pdf(String ps, String pdf, String Ps2PdfOptions)
+        public static void PS2Pdf(String ps, String pdf, String ps2PdfOptions)
         {
             String program = "ps2pdf13.bat";
-            String arguments = " -dEPSCrop " + Ps2PdfOptions + " \"" + ps + "\" \"" + pdf + "\"";
+            String arguments = " -dEPSCrop " + ps2PdfOptions + " \"" + ps + "\" \"" + pdf + "\"";
             Execute(program, arguments);
         }
 
@@ -164,17 +164,17 @@ namespace Lantaria.Pod.PreProcessor
                 }
             }
 
-            int processId = -1;
+            int exitCode = -1;
 
             if (p != null)
             {
-                processId = p.ExitCode;
+                exitCode = p.ExitCode;
                 p.Close();
             }
 
-            if (processId != 0)
+            if (exitCode != 0)
             {
-                throw new Exception("'" + program + "' with arguments '" + arguments + "' returned with exit code " + processId);
+                throw new Exception("'" + program + "' with arguments '" + arguments + "' returned with exit code " + exitCode);
             } 
         }
 
