@@ -38,7 +38,7 @@ namespace Lantaria.Pod.PreProcessor {
 
       FormConfig formConfig = (FormConfig)job.GetObjectProperty("FormConfig");
       int licenseTemplateId = job.GetIntProperty("LicenseTemplateId");
-      bool rotate2 = job.GetBoolProperty("Rotate", false);
+      bool rotate = job.GetBoolProperty("Rotate", false);
       bool tumble = job.GetBoolProperty("Tumble", false);
       PsDoctor doctor = new PsDoctor();
 
@@ -69,7 +69,7 @@ namespace Lantaria.Pod.PreProcessor {
         allowedSwitches += " -!";
 
       //If rotated, or PR-file, use one page per ps-file
-      if (rotate2 || (!job.Print))
+      if (rotate || (!job.Print))
       {
         allowedSwitches += " --pagesize 1 ";
       }
@@ -130,7 +130,7 @@ namespace Lantaria.Pod.PreProcessor {
       doctor.AddComment(originalPsFile, psFileAfterPidgetMerge, supplementFileComment);
       originalPsFile = psFileAfterPidgetMerge;
 
-      if (!offsetMode && rotate2)
+      if (!offsetMode && rotate)
       {
         doctor.Rotate(originalPsFile, outputFileName);
       }
@@ -210,9 +210,6 @@ namespace Lantaria.Pod.PreProcessor {
             foreach (FormWidget widget in clearpatternWidgets)
             {
                 string widgetType = widget.Type;
-                float top = widget.Top;
-                float left = widget.Left;
-                int totalFormPages = formConfig.Pages;
                 if (widgetType == "hidepattern")
                 {
                     page.AddClearPattern(new PointF(widget.Left, widget.Top + widget.Height), new SizeF(widget.Width, widget.Height));

@@ -75,11 +75,11 @@ namespace Lantaria.Pod.PreProcessor
 		void AssertHasRequiredAttributes(XmlNode widgetNode)
 		{
 
-			foreach (String a in requiredAttributes)
+			foreach (String attribute in requiredAttributes)
 			{
-				if (widgetNode.Attributes.GetNamedItem(a) == null)
+				if (widgetNode.Attributes.GetNamedItem(attribute) == null)
 				{
-					throw new Exception("Missing required attribute:" + a);
+					throw new Exception("Missing required attribute:" + attribute);
 				}
 			}
 		}

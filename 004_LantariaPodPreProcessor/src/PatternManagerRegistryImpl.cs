@@ -310,8 +310,7 @@ namespace Lantaria.Pod.PreProcessor
 		{
 			if (host == null)
 			{
-				Uri tmpUrl = new Uri(patternManagerUrl);
-				host = tmpUrl.Host;
+				host = new Uri(patternManagerUrl).Host;
 			}
 			
 			string requestUrl = patternManagerUrl 
@@ -396,8 +395,7 @@ namespace Lantaria.Pod.PreProcessor
 			WebHeaderCollection headers = response.Headers;
 			for (int i=0; i < headers.Count; i++)
 			{
-				string logStr2 = "Response header: " + headers.GetKey(i) + ": " + headers[i];
-				logger.Debug(logStr2);
+				logger.Debug("Response header: " + headers.GetKey(i) + ": " + headers[i]);
 			}
 
 			// Get the response's stream as a string
@@ -405,12 +403,12 @@ namespace Lantaria.Pod.PreProcessor
 			StreamReader responseReader = new StreamReader(responseStream);
 
 			char[] charArray = new char[256];
-			int bytesread = responseReader.Read(charArray, 0, 256);
+			int charsRead = responseReader.Read(charArray, 0, charArray.Length);
 			string responseData = "";
-			while (bytesread > 0)
+			while (charsRead > 0)
 			{
-				responseData += new string(charArray, 0, bytesread);
-				bytesread = responseReader.Read(charArray, 0, 256);
+				responseData += new string(charArray, 0, charsRead);
+				charsRead = responseReader.Read(charArray, 0, charArray.Length);
 			}
 
 			logger.Debug("Response data: " + responseData); 

@@ -114,12 +114,12 @@ namespace Lantaria.Pod.PreProcessor
 			{
 				Spring.Context.Support.XmlApplicationContext ctx = new Spring.Context.Support.XmlApplicationContext(new String[] { commonConfigFile, fi.FullName });
 				ProcessingConfig pc = (ProcessingConfig)ctx.GetObject(Path.GetFileNameWithoutExtension(fi.FullName));
-				foreach (ProcessingConfig pc2 in configList)
+				foreach (ProcessingConfig existing in configList)
 				{
-					if (pc2.Name == pc.Name)
+					if (existing.Name == pc.Name)
 					{
 						logger.Debug("ProcessingConfigManager::BuildApplicationList(), found config with same name in list, replacing " + pc.Name);
-						configList.Remove(pc2);
+						configList.Remove(existing);
 						break;
 					}
 				}

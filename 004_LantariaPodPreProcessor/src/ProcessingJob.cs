@@ -107,21 +107,21 @@ namespace Lantaria.Pod.PreProcessor
 		{
 			get 
 			{
-				string _labelfield = this.GetStringProperty("IdentifierField");
-				ArrayList _labels = new ArrayList();
+				string labelField = this.GetStringProperty("IdentifierField");
+				ArrayList labels = new ArrayList();
 				
 				foreach (JobDataMap srcdoc in this.PrepopDocuments)
 				{
-					if (_labelfield != null && srcdoc.Contains(_labelfield))
+					if (labelField != null && srcdoc.Contains(labelField))
 					{
-						_labels.Add(srcdoc.GetValue(_labelfield));
+						labels.Add(srcdoc.GetValue(labelField));
 					}
 					else
 					{
-						_labels.Add("");
+						labels.Add("");
 					}
 				}
-				return (string[])_labels.ToArray(typeof(string));
+				return (string[])labels.ToArray(typeof(string));
 			}
 		}
 
@@ -266,7 +266,7 @@ namespace Lantaria.Pod.PreProcessor
 		{
 			return Serialize(true);
 		}
-		public void OverrideProperies(IDictionary defaultProps)
+		public void OverrideProperties(IDictionary defaultProps)
 		{
 			IEnumerator keys = defaultProps.Keys.GetEnumerator();
 			while (keys.MoveNext())
@@ -529,10 +529,10 @@ namespace Lantaria.Pod.PreProcessor
 			int index;
 			if ((index = str.IndexOf(tokenBegin)) != -1)
 			{
-				int index2;
-				if ((index2 = str.IndexOf(tokenEnd, index + 1)) != -1)
+				int endIndex;
+				if ((endIndex = str.IndexOf(tokenEnd, index + 1)) != -1)
 				{
-					return str.Substring(index, index2 - index + 1);
+					return str.Substring(index, endIndex - index + 1);
 				}
 				else
 				{

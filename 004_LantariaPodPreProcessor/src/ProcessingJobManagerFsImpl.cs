@@ -330,7 +330,7 @@ namespace Lantaria.Pod.PreProcessor
 							+ ", since the form '" + job.ConfigName + "' could not be found.");
 						continue;
 					}
-					job.OverrideProperies(config.Properties);
+					job.OverrideProperties(config.Properties);
 
 					this.logger.Debug("ProcessingJobManagerFsImpl::GetPendingJobs(), Found a pending job, jobId: " + job.JobId
 						+ ", cfgName: " + job.ConfigName);

@@ -60,7 +60,7 @@ namespace Lantaria.Pod.PreProcessor
 				return;
 			} 
 
-			string inputFile = (string)job.GetStringProperty("FileToConvertToPdf");
+			string inputFile = job.GetStringProperty("FileToConvertToPdf");
 			string outputFile = tempFileService.AllocateFile(job.JobId, job.ConfigName);
 
 			logger.Debug("Ps2PdfConverter::Process(), starting ps2pdf with options: " + this.Ps2PdfOptions);

@@ -200,15 +200,15 @@ namespace Lantaria.Pod.PreProcessor
             XmlNodeList prepopDocs = doc.SelectNodes("//prepopdocument");
             if (prepopDocs.Count > 0)
             {
-                JobDataMap[] tht = new JobDataMap[prepopDocs.Count];
+                JobDataMap[] prepopMaps = new JobDataMap[prepopDocs.Count];
                 for (int i = 0; i < prepopDocs.Count; i++)
                 {
                     JobDataMap jobMap = NewJobDataMap();
                     jobMap.OriginalXML = prepopDocs[i];
                     jobMap.PrepopValues = TraverseXmlTree(prepopDocs[i]);
-                    tht[i] = jobMap;
+                    prepopMaps[i] = jobMap;
                 }
-                return tht;
+                return prepopMaps;
             }
             else
             {

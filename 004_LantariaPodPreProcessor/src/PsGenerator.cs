@@ -89,8 +89,8 @@ namespace Lantaria.Pod.PreProcessor
 				try
 				{
 					// Create PS file for printing
-					EvmetixPsGenerator apg = new EvmetixPsGenerator(logger, tempFileService, patMgr, debugMode);
-					apg.CreatePs(
+					EvmetixPsGenerator evmetixPsGenerator = new EvmetixPsGenerator(logger, tempFileService, patMgr, debugMode);
+					evmetixPsGenerator.CreatePs(
                         job,
 						job.GetStringArrayProperty("BackgroundEpsFiles"),
 						job.PatternIds,
@@ -509,14 +509,14 @@ namespace Lantaria.Pod.PreProcessor
 
 				// Step 2: PS-files
 
-				for (int intPageNumber = 0; intPageNumber < formConfig.Pages; intPageNumber++)
+				for (int pageNumber = 0; pageNumber < formConfig.Pages; pageNumber++)
 				{
 					// Allocate temp overlay file name (PS)
 					string psOverlayFileName = tempFileService.AllocateFile(job.JobId, job.ConfigName,
-						"-overlay_" + intPageNumber + ".eps");
+						"-overlay_" + pageNumber + ".eps");
 
 					logger.Debug("PsGenerator::GenerateOverlayFiles(), starting converting PDF to EPS");
-					PdfUtils.PdfToPS2PS(tempPDFFile, psOverlayFileName, intPageNumber + 1);
+					PdfUtils.PdfToPS2PS(tempPDFFile, psOverlayFileName, pageNumber + 1);
 					logger.Debug("PsGenerator::GenerateOverlayFiles(), done creating overlay");
 
 					// Store PS file-path on job-obj, by patternId
@@ -525,7 +525,7 @@ namespace Lantaria.Pod.PreProcessor
 						job.OverlayFiles[patternId] = new string[formConfig.Pages];
 					}
 
-					((string[])job.OverlayFiles[patternId])[intPageNumber] = psOverlayFileName;
+					((string[])job.OverlayFiles[patternId])[pageNumber] = psOverlayFileName;
 
 				}
 

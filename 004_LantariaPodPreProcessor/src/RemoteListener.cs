@@ -175,21 +175,21 @@ namespace Lantaria.Pod.PreProcessor
             Uri uri = new Uri(reg.Url);
 
             WindowsPrintAgent printer = (WindowsPrintAgent)xmlAppContext.GetObject("defaultPrinter");
-            Credential wc = new Credential();
-            wc.Target = "PrintProcessor";
-            Credential pc = new Credential();
-            pc.Target = "PrintProcessorProxy";
-            wc.Load();
-            pc.Load();
+            Credential registryCredential = new Credential();
+            registryCredential.Target = "PrintProcessor";
+            Credential proxyCredential = new Credential();
+            proxyCredential.Target = "PrintProcessorProxy";
+            registryCredential.Load();
+            proxyCredential.Load();
             res.hashTable.Add("hostname",uri.Host);
-            res.hashTable.Add("username",string.IsNullOrWhiteSpace(wc.Username) ? "" : wc.Username.ToString());
-            res.hashTable.Add("password",wc.Password.ToString());
+            res.hashTable.Add("username",string.IsNullOrWhiteSpace(registryCredential.Username) ? "" : registryCredential.Username.ToString());
+            res.hashTable.Add("password",registryCredential.Password.ToString());
             res.hashTable.Add("defaultPrinter",printer.PrinterName);
             res.hashTable.Add("logfile", GetLogFilePath());
             res.hashTable.Add("proxyMode", reg.ProxyMode.ToString());
             res.hashTable.Add("proxyAddress", reg.ProxyAddress);
-            res.hashTable.Add("proxyUsername", string.IsNullOrWhiteSpace(pc.Username)? "" : pc.Username.ToString());
-            res.hashTable.Add("proxyPassword", pc.Password.ToString());
+            res.hashTable.Add("proxyUsername", string.IsNullOrWhiteSpace(proxyCredential.Username)? "" : proxyCredential.Username.ToString());
+            res.hashTable.Add("proxyPassword", proxyCredential.Password.ToString());
             res.hashTable.Add("proxyDomain", reg.ProxyDomain);
 
             return res;
@@ -253,26 +253,26 @@ namespace Lantaria.Pod.PreProcessor
                 XmlNamespaceManager nsmgr = new XmlNamespaceManager(doc.NameTable);
                 nsmgr.AddNamespace("mh", "http://www.springframework.net");
                 XmlElement registryElement = (XmlElement)doc.SelectSingleNode("/mh:objects/mh:object[@id='registry']", nsmgr);
-                XmlElement tmpElement = (XmlElement)registryElement.SelectSingleNode("mh:property[@name='Url']", nsmgr);
+                XmlElement urlElement = (XmlElement)registryElement.SelectSingleNode("mh:property[@name='Url']", nsmgr);
 
                 String registryUrl = "https://"+host+"/liveforms/registry/rpc.php";
-                tmpElement.SetAttribute("value", registryUrl);
+                urlElement.SetAttribute("value", registryUrl);
 
                 setNodeProperty(registryElement, "BasicAuthUsername", "", nsmgr);
                 setNodeProperty(registryElement, "BasicAuthPassword", "", nsmgr);
-                var wc = new Credential();
-                wc.Target = "PrintProcessor";
-                wc.PersistanceType = PersistanceType.Enterprise;
-                wc.Username = basicAuthUsername;
-                wc.Password = basicAuthPassword;
-                wc.Save();
+                var registryCredential = new Credential();
+                registryCredential.Target = "PrintProcessor";
+                registryCredential.PersistanceType = PersistanceType.Enterprise;
+                registryCredential.Username = basicAuthUsername;
+                registryCredential.Password = basicAuthPassword;
+                registryCredential.Save();
 
-                var pc = new Credential();
-                pc.Target = "PrintProcessorProxy";
-                pc.PersistanceType = PersistanceType.Enterprise;
-                pc.Username = proxyUsername;
-                pc.Password = proxyPassword;
-                pc.Save();
+                var proxyCredential = new Credential();
+                proxyCredential.Target = "PrintProcessorProxy";
+                proxyCredential.PersistanceType = PersistanceType.Enterprise;
+                proxyCredential.Username = proxyUsername;
+                proxyCredential.Password = proxyPassword;
+                proxyCredential.Save();
 
                 setNodeProperty(registryElement, "ProxyMode", proxyMode, nsmgr);
                 setNodeProperty(registryElement, "ProxyAddress", proxyAddress, nsmgr);
@@ -331,18 +331,18 @@ namespace Lantaria.Pod.PreProcessor
             XmlNamespaceManager nsmgr = new XmlNamespaceManager(doc.NameTable);
             nsmgr.AddNamespace("mh", "http://www.springframework.net");
             XmlElement registryElement = (XmlElement)doc.SelectSingleNode("/mh:objects/mh:object[@id='registry']", nsmgr);
-            XmlElement tmpElement = (XmlElement)registryElement.SelectSingleNode("mh:property[@name='BasicAuthUsername']", nsmgr);
-            XmlElement tmpElement2 = (XmlElement)registryElement.SelectSingleNode("mh:property[@name='BasicAuthPassword']", nsmgr);
+            XmlElement usernameElement = (XmlElement)registryElement.SelectSingleNode("mh:property[@name='BasicAuthUsername']", nsmgr);
+            XmlElement passwordElement = (XmlElement)registryElement.SelectSingleNode("mh:property[@name='BasicAuthPassword']", nsmgr);
 
-            String bAuthUsername = tmpElement == null ? string.Empty : tmpElement.GetAttribute("value");
-            String bAuthPassword = tmpElement2 == null ? string.Empty : tmpElement2.GetAttribute("value");
+            String bAuthUsername = usernameElement == null ? string.Empty : usernameElement.GetAttribute("value");
+            String bAuthPassword = passwordElement == null ? string.Empty : passwordElement.GetAttribute("value");
             if (bAuthUsername != string.Empty && bAuthPassword != string.Empty) {
-                var wc = new Credential();
-                wc.Target = "PrintProcessor";
-                wc.PersistanceType = PersistanceType.Enterprise;
-                wc.Username = bAuthUsername;
-                wc.Password = bAuthPassword;
-                wc.Save();
+                var registryCredential = new Credential();
+                registryCredential.Target = "PrintProcessor";
+                registryCredential.PersistanceType = PersistanceType.Enterprise;
+                registryCredential.Username = bAuthUsername;
+                registryCredential.Password = bAuthPassword;
+                registryCredential.Save();
             }
                 
             XmlElement pUsername = (XmlElement)registryElement.SelectSingleNode("mh:property[@name='ProxyUsername']", nsmgr);
@@ -350,12 +350,12 @@ namespace Lantaria.Pod.PreProcessor
             String proxyUN = pUsername == null ? string.Empty : pUsername.GetAttribute("value");
             String proxyPass = pPass == null ? string.Empty : pPass.GetAttribute("value");
             if (proxyUN != string.Empty && proxyPass != string.Empty) {
-                var pc = new Credential();
-                pc.Target = "PrintProcessorProxy";
-                pc.PersistanceType = PersistanceType.Enterprise;
-                pc.Username = proxyUN;
-                pc.Password = proxyPass;
-                pc.Save();
+                var proxyCredential = new Credential();
+                proxyCredential.Target = "PrintProcessorProxy";
+                proxyCredential.PersistanceType = PersistanceType.Enterprise;
+                proxyCredential.Username = proxyUN;
+                proxyCredential.Password = proxyPass;
+                proxyCredential.Save();
             }
                     
         }
@@ -519,12 +519,12 @@ namespace Lantaria.Pod.PreProcessor
 
                 root.AppendChild(settings);
 
-                string configFile = (string)GetConfigWithId(printJob.appId).Properties["applicationdirectory"];
+                string appDirectory = (string)GetConfigWithId(printJob.appId).Properties["applicationdirectory"];
 
-                if ( configFile != null ) 
+                if ( appDirectory != null ) 
                 {
                     // Add additional data
-                    string appConfigPath = configFile + Path.DirectorySeparatorChar + "config.xml";
+                    string appConfigPath = appDirectory + Path.DirectorySeparatorChar + "config.xml";
                     if (File.Exists(appConfigPath))
                     {
                         FormConfig formConfig = new FormConfig(appConfigPath);

@@ -106,21 +106,21 @@ namespace Lantaria.Pod.PreProcessor
 			nsmgr.AddNamespace("settingsNS", "http://www.velrimex.se/printprocessor");
 
 			XmlNode settingsNode = modifiedPrepopXmlFile.SelectSingleNode("//settingsNS:settings", nsmgr);
-			XmlDocument stripedPrepopXmlFile = new XmlDocument(modifiedPrepopXmlFile.NameTable);
-			XmlNode root = stripedPrepopXmlFile.CreateElement("root");
-			root.AppendChild( stripedPrepopXmlFile.ImportNode(settingsNode, true) );
-			stripedPrepopXmlFile.AppendChild(root);
+			XmlDocument strippedPrepopXmlFile = new XmlDocument(modifiedPrepopXmlFile.NameTable);
+			XmlNode root = strippedPrepopXmlFile.CreateElement("root");
+			root.AppendChild( strippedPrepopXmlFile.ImportNode(settingsNode, true) );
+			strippedPrepopXmlFile.AppendChild(root);
 
 			// Add the prepop element (with original data) to the prepop XML file
 			if(jobdataMap.OriginalXML != null)
 			{
 				foreach(XmlNode originalDataNode in jobdataMap.OriginalXML.ChildNodes)
 				{
-					root.AppendChild( stripedPrepopXmlFile.ImportNode(originalDataNode, true) );
+					root.AppendChild( strippedPrepopXmlFile.ImportNode(originalDataNode, true) );
 				}
 			}			
 			
-			stripedPrepopXmlFile.Save(resultFilePath);
+			strippedPrepopXmlFile.Save(resultFilePath);
 
 			// Return the path of the resulting stripped prepop XML file
 			return resultFilePath;

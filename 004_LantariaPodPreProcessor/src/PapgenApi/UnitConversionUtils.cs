@@ -26,7 +26,7 @@ namespace Lantaria.Pod.PreProcessor.PapgenApi
       dpiX = graph.DpiX;
       dpiY = graph.DpiY;
 
-      float inch = ((float)pixels) / dpiX;
+      float inch = pixels / dpiX;
 
       Trace.WriteLine("dpix: "+dpiX+", dpiy: "+dpiY+", inches: "+inch+", mm: "+InchToMM(inch)+" ad: "+InchToAD(inch));
 
