@@ -195,9 +195,9 @@ namespace Lantaria.Pod.PreProcessor
                 {
 
                     PdfReader reader = new PdfReader(sourceFiles[i]);
-                    int num = reader.NumberOfPages;
+                    int pageCount = reader.NumberOfPages;
 
-                    for (int page = 1; page <= num; page++)
+                    for (int page = 1; page <= pageCount; page++)
                     {
                         PdfImportedPage importedPage = copy.GetImportedPage(reader, page);
                         copy.AddPage(importedPage);
