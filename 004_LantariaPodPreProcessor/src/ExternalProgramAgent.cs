@@ -117,6 +117,8 @@ namespace Lantaria.Pod.PreProcessor
 					}
 				}
 
+				int exitCode = -1;
+
 				if (p.HasExited)
 				{
 					if(output.Result.Length > 0) {
@@ -129,12 +131,6 @@ namespace Lantaria.Pod.PreProcessor
 
 					logger.Debug("ExternalProgramAgent::Execute(), Processing started at: " + p.StartTime + 
 						" and ended at: " + p.ExitTime);
-				}
-
-				int exitCode = -1;
-
-				if (p.HasExited)
-				{
 					exitCode = p.ExitCode;
 				}
 
